@@ -1,0 +1,5 @@
+namespace Seldazo.Core.Services;
+
+public static partial class ReportService
+{
+}

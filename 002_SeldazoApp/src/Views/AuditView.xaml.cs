@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Seldazo.App.Views;
+
+public partial class AuditView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; behaviour lives in the bound view model.
+    /// </summary>
+    public AuditView()
+    {
+        InitializeComponent();
+    }
+}

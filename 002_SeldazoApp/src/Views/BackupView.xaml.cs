@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Seldazo.App.Views;
+
+public partial class BackupView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; behaviour lives in the bound view model.
+    /// </summary>
+    public BackupView() => InitializeComponent();
+}
