@@ -74,7 +74,7 @@ public static class AppSettings
     /// bool.TryParse only accepts "True"/"False" in any letter case, which matches what SetBool
     /// writes through bool.ToString().
     /// </summary>
-    public static bool GetBool(string key, bool def)
+    public static bool GetBool(string key, bool def = false)
         => bool.TryParse(Get(key), out var b) ? b : def;
 
     /// <summary>

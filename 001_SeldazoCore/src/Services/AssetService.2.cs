@@ -382,13 +382,3 @@ public static class AssetService
     }
 }
 
-/// <summary>الأصل مع الإهلاك اللي اتحسب عليه لحد النهارده وصافي قيمته.</summary>
-public record AssetRow(FixedAsset Asset, decimal Accumulated)
-{
-    public decimal NetValue => PricingEngine.Money(Asset.Cost - Accumulated);
-}
-
-public record AssetCategorySummary(string Category, int Count, decimal Cost, decimal Accumulated)
-{
-    public decimal Net => PricingEngine.Money(Cost - Accumulated);
-}

@@ -114,7 +114,7 @@ public static class DemoDataService
                 : bt == BusinessType.Restaurant ? L.T("مورد اللحوم والخضار")
                 : bt == BusinessType.Supermarket ? L.T("شركة التوزيع المتحدة") : L.T("مورد الجملة"),
             Phone = "01011112222", IsActive = true,
-        }, balance: 1500m);
+        }, openingBalance: 1500m);
 
         // The collected order matters: the open table order takes the first three products, and
         // pharmacy shelf locations and lot numbers are numbered from the count seen so far.
@@ -206,7 +206,7 @@ public static class DemoDataService
             }).ToList();
             // The order total is passed as the plain sum of Qty * UnitPrice, with no tax applied.
             OrderService.Save(new OpenOrder { OrderType = OrderType.DineIn, TableId = table?.Id, Guests = 3 },
-                oLines, oLines.Sum(l => l.Qty * l.UnitPrice), sendToKitchen: true);
+                oLines, oLines.Sum(l => l.Qty * l.UnitPrice), markKitchen: true);
         }
 
         // باقات تجريبية لـ«الخدمات»
@@ -220,7 +220,7 @@ public static class DemoDataService
             // paid. The monthly plan starts 12 days from now.
             if (yearPlan != null)
                 SubscriptionService.Create(customer.Id, yearPlan.Id, null, yearPlan.SellPrice, 12,
-                    DateTime.Today.AddYears(-1), null, null, renew: true, feePaid: yearPlan.SellPrice);
+                    DateTime.Today.AddYears(-1), null, null, billNow: true, paid: yearPlan.SellPrice);
             if (monthPlan != null)
                 SubscriptionService.Create(customer.Id, monthPlan.Id, null, monthPlan.SellPrice, 1,
                     DateTime.Today.AddDays(12), null, null);

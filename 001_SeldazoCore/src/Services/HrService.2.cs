@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Seldazo.Core.Data;
 using Seldazo.Core.Entities;
 using Seldazo.Core.Pricing;

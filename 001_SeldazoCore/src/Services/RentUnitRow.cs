@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Seldazo.Core.Services;
 
 /// <summary>عناصر التأجير — صف في الشاشة (وحدة + عقدها الساري + اسم المستأجر).</summary>
-public sealed record RentUnitRow(RentUnit Unit, RentContract? Contract, string? Tenant)
+public sealed record RentUnitRow(RentUnit Unit, RentContract? Contract = null, string? Tenant = null)
 {
     public string KindText => RentalService.KindName(Unit.Kind);
     public string StatusText => RentalService.UnitStatusName(Unit.Status);

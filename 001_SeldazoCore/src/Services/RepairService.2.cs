@@ -466,6 +466,33 @@ public static class RepairService
         return new RepairRow(r, c?.Name ?? "", c?.Phone);
     }
 
+    /// <summary>
+    /// قائمة الأوامر: المفتوحة فقط أو الكل، بحالة واحدة أو بدونها، وبحث في الرقم والعميل
+    /// والهاتف والجهاز والسيريال. الأحدث أولاً.
+    /// </summary>
+    public static List<RepairRow> List(bool openOnly, string? status, string? search)
+    {
+        using var db = Db.Create();
+        var q = db.RepairOrders.AsNoTracking();
+        if (openOnly) q = q.Where(r => OpenStatuses.Contains(r.Status));
+        if (!string.IsNullOrEmpty(status)) q = q.Where(r => r.Status == status);
+        var orders = q.OrderByDescending(r => r.Id).ToList();
+        var ids = orders.Select(r => r.CustomerId).Distinct().ToList();
+        var custs = db.Customers.AsNoTracking().Where(c => ids.Contains(c.Id)).ToDictionary(c => c.Id);
+        IEnumerable<RepairRow> rows = orders.Select(r => custs.TryGetValue(r.CustomerId, out var c)
+            ? new RepairRow(r, c.Name, c.Phone) : new RepairRow(r, "", null));
+        if (!string.IsNullOrWhiteSpace(search))
+        {
+            var t = search.Trim();
+            rows = rows.Where(r => r.Order.Number.Contains(t, StringComparison.OrdinalIgnoreCase)
+                                   || r.CustomerName.Contains(t, StringComparison.OrdinalIgnoreCase)
+                                   || (r.CustomerPhone ?? "").Contains(t)
+                                   || r.Device.Contains(t, StringComparison.OrdinalIgnoreCase)
+                                   || (r.Order.Serial ?? "").Contains(t, StringComparison.OrdinalIgnoreCase));
+        }
+        return rows.ToList();
+    }
+
     // One query, counted in SQL — for the dashboard chips.
     public static Dictionary<string, int> Counts()
     {

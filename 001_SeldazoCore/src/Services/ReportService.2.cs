@@ -3,11 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Seldazo.Core.Data;
 using Seldazo.Core.Entities;
 using IO = System.IO;
-using Seldazo.Core.Helpers;
 using Seldazo.Core.Localization;
-using static Seldazo.Core.Services.ReportDefinitions;
-using static Seldazo.Core.Services.ReportEngine;
-using static Seldazo.Core.Services.ReportShift;
 
 namespace Seldazo.Core.Services;
 

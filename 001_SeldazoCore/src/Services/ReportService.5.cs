@@ -1,7 +1,6 @@
 using System.Data;
 using Seldazo.Core.Data;
 using Seldazo.Core.Entities;
-using Seldazo.Core.Info;
 using Seldazo.Core.Localization;
 using Microsoft.EntityFrameworkCore;
 

@@ -18,7 +18,7 @@ public static partial class ReportService
             foreach (var rateGroup in Signed(invs.Where(i => i.MoneyIn == grp.sales)).ToList().GroupBy(x => x.Item1.TaxRate).OrderByDescending(g => g.Key))
             {
                 var tax = rateGroup.Sum(x => x.Item1.TaxAmount * x.Item2);
-                t.Rows.Add(grp.label, rateGroup.Key, rateGroup.Sum(x => x.Item1.Total * x.Item2), tax);
+                t.Rows.Add(grp.label, rateGroup.Key, rateGroup.Sum(x => x.Item1.NetAmount * x.Item2), tax);
                 if (grp.sales) outTax += tax; else inTax += tax;
             }
         // Net due is output tax minus input tax; for example 150 on sales and 90 on purchases
@@ -57,10 +57,10 @@ public static partial class ReportService
         // Expenses are negated so they reduce the column totals; an expense with any other method
         // appears in no column.
         add(L.T("(−) المصروفات"), -exps.Where(e => e.Method == PaymentMethod.Cash).Sum(e => e.Amount), -exps.Where(e => e.Method == PaymentMethod.Card).Sum(e => e.Amount), -exps.Where(e => e.Method == PaymentMethod.Transfer).Sum(e => e.Amount));
-        // A supplier move is placed in a column by the type of the account it was paid from; Out −
-        // In makes payments positive and refunds negative. A move whose account id is missing from
+        // A supplier move is placed in a column by the type of the account it was paid from; the
+        // negated amount makes payments positive and refunds negative. A move whose account id is missing from
         // the dictionary falls to the default AccountType.
-        decimal sm(params AccountType[] types) => sup.Where(m => types.Contains(accTypes.GetValueOrDefault(m.ByAccount))).Sum(m => m.Out - m.In);
+        decimal sm(params AccountType[] types) => sup.Where(m => types.Contains(accTypes.GetValueOrDefault(m.AccountId))).Sum(m => -m.Amount);
         add(L.T("(−/+) دفعات الموردين"), sm(AccountType.Cash), sm(AccountType.Bank), sm(AccountType.Wallet));
         t.Rows.Add(L.T("= الصافي"), tc, tk, tt, tc + tk + tt);
 

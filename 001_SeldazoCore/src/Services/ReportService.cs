@@ -116,6 +116,12 @@ public static partial class ReportService
     private static List<Invoice> SalesSide(AppDbContext db, DateTime start, DateTime end) =>
         Invoices(db, start, end, [InvoiceType.Sale, InvoiceType.SaleReturn]);
 
+    /// <summary>الفواتير السارية من الأنواع المطلوبة في الفترة [start, end) بسطورها.</summary>
+    private static List<Invoice> Invoices(AppDbContext db, DateTime start, DateTime end, params InvoiceType[] types) =>
+        db.Invoices.AsNoTracking().Include(i => i.Lines)
+            .Where(i => i.CreatedAt >= start && i.CreatedAt < end && i.Status == InvoiceStatus.Active && types.Contains(i.Type))
+            .OrderBy(i => i.CreatedAt).ToList();
+
     /// <summary>سطور الفواتير مع إشارة سالبة للمرتجعات تجعل الإجماليات تطرحها تلقائياً.</summary>
     private static IEnumerable<(InvoiceLine Line, int Sign, Invoice Invoice)> Signed(IEnumerable<Invoice> invoices)
     {

@@ -23,7 +23,7 @@ public static class SalesService
         ? AppSettings.PricesIncludeTax : AppSettings.PurchasePricesIncludeTax;
 
     /// <summary>احسب الفاتورة من غير ما تحفظ — والـ GrandTotal هو اللي المفروض يتحصّل.</summary>
-    public static InvoicePreview Preview(InvoiceType type, IReadOnlyList<LineInput> lines, decimal invoiceDiscount)
+    public static InvoicePreview Preview(InvoiceType type, IReadOnlyList<LineInput> lines, decimal invoiceDiscount = 0m)
     {
         var totals = PricingEngine.Calculate(lines, invoiceDiscount, Inclusive(type));
         return new InvoicePreview(totals, totals.Total, null);
@@ -401,7 +401,7 @@ public static class SalesService
 
                 case InvoiceType.PurchaseReturn:
                     line.CostTotal = InventoryService.AddMovement(db, prod, -baseQty, MovementReason.PurchaseReturn,
-                        source: "invoice", sourceId: inv.Id, sourceRef: number, batchId: req.BatchId);
+                        null, "invoice", inv.Id, number, batchId: req.BatchId);
                     break;
             }
         }

@@ -115,7 +115,7 @@ public static class ShiftService
             OpenedAt = p.From,
             ClosedAt = DateTime.Now,
             UserName = Session.UserName,
-            SummaryJson = JsonSerializer.Serialize(p.Summary.Select(s => new[] { s.Item, s.Value })),
+            SummaryJson = JsonSerializer.Serialize(p.Summary.Select(s => new[] { s.Label, s.Value })),
             CashJson = JsonSerializer.Serialize(counted.Select(a => new
             {
                 a.Id, a.Name, a.Expected, a.Counted, a.Diff

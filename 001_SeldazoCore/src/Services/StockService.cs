@@ -22,7 +22,7 @@ public sealed class ProductFilter
 /// <summary>
 /// Qty and Price are nullable, so a scan may carry neither.
 /// </summary>
-public sealed record ScanResult(Product Product, bool IsPack, decimal? Qty, decimal? Price);
+public sealed record ScanResult(Product Product, bool IsPack, decimal? Qty, decimal? Price = null);
 
 public sealed record BatchRow(ProductBatch Batch, string ProductName, string Unit)
 {

@@ -57,8 +57,8 @@ public static class SubscriptionService
     }
 
     /// <summary>تسجيل اشتراك جديد. billNow=true وتفعّلت فاتورة من أول دورة فوراً.</summary>
-    public static Subscription Create(int customerId, int? productId, string title, decimal price,
-        int periodMonths, DateTime start, DateTime? end, string notes,
+    public static Subscription Create(int customerId, int? productId, string? title, decimal price,
+        int periodMonths, DateTime start, DateTime? end, string? notes,
         bool billNow = false, decimal paid = 0, PaymentMethod method = PaymentMethod.Cash, int? accountId = null)
     {
         Require();
