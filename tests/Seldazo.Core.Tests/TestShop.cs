@@ -27,6 +27,23 @@ public sealed class TestShop : IDisposable
             throw new InvalidOperationException(error);
     }
 
+    /// <summary>A product with opening stock, the way the items page saves one.</summary>
+    public static Product Product(string name, decimal price, decimal stock = 0, decimal cost = 0) =>
+        InventoryService.SaveProduct(new Product { Name = name, Unit = "قطعة", SellPrice = price, CostPrice = cost }, stock, stock > 0 ? cost : null);
+
+    /// <summary>A sale at the point of sale: each (product, qty) at its sell price.</summary>
+    public static Invoice Sell(decimal cash, params (Product P, decimal Qty)[] lines) => SalesService.CreateInvoice(new InvoiceRequest
+    {
+        Type = InvoiceType.Sale, PaidCash = cash,
+        Lines = lines.Select(l => new InvoiceLineRequest { Kind = LineKind.Product, ProductId = l.P.Id, Qty = l.Qty, UnitPrice = l.P.SellPrice }).ToList(),
+    });
+
+    public static decimal Stock(int productId)
+    {
+        using var db = Db.Create();
+        return db.Products.Single(p => p.Id == productId).StockQty;
+    }
+
     public void Dispose()
     {
         AuthService.Logout();

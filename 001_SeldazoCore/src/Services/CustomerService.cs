@@ -8,7 +8,7 @@ namespace Seldazo.Core.Services
 {
     public static class CustomerService
     {
-        public static List<CustomerSummary> GetSummaries(string search)
+        public static List<CustomerSummary> GetSummaries(string? search = null)
         {
             using var db = Db.Create();
             var q = db.Customers.AsQueryable();

@@ -24,9 +24,9 @@ public static class DashboardService
         var invoices = db.Invoices.Include(i => i.Lines).AsNoTracking()
             .Where(i => i.CreatedAt >= since && i.Status == InvoiceStatus.Active).AsSplitQuery().ToList();
 
-        // Returns count against sales. A 100 sale and a 30 return give 70.
+        // Returns count against sales. A 100 sale and a 30 return give 70; their profit likewise.
         static decimal Net(IEnumerable<Invoice> list) => list.Sum(i => i.Type == InvoiceType.Sale ? i.NetTotal : -i.NetTotal);
-        static decimal Profit(IEnumerable<Invoice> list) => list.Sum(i => i.Profit);
+        static decimal Profit(IEnumerable<Invoice> list) => list.Sum(i => i.Type == InvoiceType.Sale ? i.Profit : -i.Profit);
 
         var sales = invoices.Where(i => i.Type is InvoiceType.Sale or InvoiceType.SaleReturn).ToList();
         var today0 = sales.Where(i => i.CreatedAt >= today).ToList();

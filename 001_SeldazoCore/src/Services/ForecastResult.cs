@@ -4,7 +4,7 @@ namespace Seldazo.Core.Services;
 /// Growth is nullable, so null can stand for no computed value, distinct from zero.
 /// </summary>
 public sealed record ForecastResult(
-    List<(DateTime Week, decimal Qty)>  Weeks,
-    List<(DateTime Day, decimal Q)>      Next,
-    List<(DateTime Day, decimal Q)>      Days,
+    List<(DateTime Start, decimal Qty)>  Weeks,
+    List<(DateTime Start, decimal Qty)>  Next,
+    List<(DateTime Date, decimal Net)>   Days,
     decimal? Growth);

@@ -254,7 +254,7 @@ public static class HrService
         return rows.Select(l => new LeaveRow(l, names.GetValueOrDefault(l.EmployeeId, ""))).ToList();
     }
 
-    public static HrMove AddMove(int employeeId, string kind, decimal amount, DateTime date, int? accountId, string? notes)
+    public static HrMove AddMove(int employeeId, string kind, decimal amount, DateTime date, int? accountId = null, string? notes = null)
     {
         RequireManage();
         if (!MoveKinds.Contains(kind)) throw new ArgumentException("kind");

@@ -4,7 +4,7 @@ using Seldazo.Core.Entities;
 namespace Seldazo.Core.Services;
 
 /// <summary>The part of a bill line a promotion scope can cover.</summary>
-public sealed record PromoLine(LineKind Kind, int? ProductId, int? CategoryId, bool IsPack);
+public sealed record PromoLine(LineKind Kind, int? ProductId, int? CategoryId, bool IsPack = false);
 
 /// <summary>The caller's coupon / redeem choices and the customer.</summary>
 public sealed record PromoRequest(

@@ -31,7 +31,7 @@ public static class SalesService
 
     /// <summary>عروض وكوبونات وترقية (للبيع) — لازمة عشان تظهر قبل الحفظ على طول.</summary>
     public static InvoicePreview Preview(InvoiceType type, IReadOnlyList<LineInput> lines, decimal invoiceDiscount,
-        IReadOnlyList<PromoLine> promoLines, PromoRequest? promo)
+        IReadOnlyList<PromoLine> promoLines, PromoRequest? promo = null)
     {
         // مرتجع وشراء وتالف ما فيهاش عروض — بنحسبها من غير
         if (type != InvoiceType.Sale || !Modules.Loyalty)
@@ -691,7 +691,7 @@ public static class SalesService
 
     #region قراءة الفواتير
     /// <summary>قائمة الفواتير في نطاق تاريخ (اختياري تقييد بنوع) + بحث برقم أو اسم أو تليفون.</summary>
-    public static List<Invoice> GetInvoices(DateTime from, DateTime to, string? search, bool includeVoided,
+    public static List<Invoice> GetInvoices(DateTime from, DateTime to, string? search = null, bool includeVoided = false,
         InvoiceType? type = null, int? shiftId = null)
     {
         using var db = Db.Create();
