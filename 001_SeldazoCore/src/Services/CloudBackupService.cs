@@ -168,9 +168,13 @@ public static class CloudBackupService
     {
         var dir = Path.Combine(Path.GetTempPath(), "Seldazo", Guid.NewGuid().ToString("N"));
         var file = Path.Combine(dir, "cloud" + BackupService.Extension);
+        // CreateBackup stamps LastBackupAt, but this temporary copy is no local backup: the stamp
+        // is put back so the local daily backup still runs.
+        var lastLocal = AppSettings.LastBackupAt;
         try
         {
             BackupService.CreateBackup(file, kind);
+            AppSettings.LastBackupAt = lastLocal;
             return File.ReadAllBytes(file);
         }
         finally

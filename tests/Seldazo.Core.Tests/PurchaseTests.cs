@@ -1,0 +1,57 @@
+using Seldazo.Core.Entities;
+using Seldazo.Core.Services;
+using Xunit;
+using static Seldazo.Core.Tests.TestShop;
+
+namespace Seldazo.Core.Tests;
+
+/// <summary>The purchases page, through the requests PurchaseViewModel builds.</summary>
+public class PurchaseTests
+{
+    private static InvoiceRequest Purchase(int supplierId, Product p, decimal qty, decimal cost, decimal paid = 0, decimal landed = 0, decimal? newPrice = null) => new()
+    {
+        Type = InvoiceType.Purchase, SupplierId = supplierId, PaidCash = paid, AllowCredit = true, LandedCost = landed,
+        Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = qty, UnitPrice = cost, NewSellPrice = newPrice }],
+    };
+
+    [Fact]
+    public void Purchase_averages_cost_spreads_landed_cost_and_changes_the_sell_price()
+    {
+        using var shop = new TestShop();
+        AppSettings.TaxEnabled = false;
+        var supplier = SupplierService.Save(new Supplier { Name = "المورد" });
+        var p = Product("أرز", 30, 10, 20);          // 10 at 20 = 200
+
+        // 10 more at 25 plus 50 freight = 300; average (200 + 300) / 20 = 25.
+        var inv = SalesService.CreateInvoice(Purchase(supplier.Id, p, 10, 25, landed: 50, newPrice: 35));
+        Assert.Equal(300m, inv.CostTotal);
+        var after = InventoryService.GetProduct(p.Id)!;
+        Assert.Equal(20m, after.StockQty);
+        Assert.Equal(25m, after.AverageCost);
+        Assert.Equal(35m, after.SellPrice);
+        Assert.Equal(250m, SupplierService.Balance(supplier.Id));
+    }
+
+    [Fact]
+    public void Purchase_return_takes_stock_back_and_lowers_what_the_supplier_is_owed()
+    {
+        using var shop = new TestShop();
+        AppSettings.TaxEnabled = false;
+        var supplier = SupplierService.Save(new Supplier { Name = "المورد" });
+        var p = Product("زيت", 60, 0, 0);
+        var inv = SalesService.CreateInvoice(Purchase(supplier.Id, p, 10, 40));
+
+        SalesService.CreateInvoice(new InvoiceRequest
+        {
+            Type = InvoiceType.PurchaseReturn, RefInvoiceId = inv.Id, AllowCredit = true,
+            Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = 3, UnitPrice = 40 }],
+        });
+        Assert.Equal(7m, Stock(p.Id));
+        Assert.Equal(280m, SupplierService.Balance(supplier.Id));
+        Assert.Throws<InvalidOperationException>(() => SalesService.CreateInvoice(new InvoiceRequest
+        {
+            Type = InvoiceType.PurchaseReturn, RefInvoiceId = inv.Id, AllowCredit = true,
+            Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = 8, UnitPrice = 40 }],
+        }));
+    }
+}
