@@ -76,7 +76,7 @@ namespace Seldazo.App
             {
                 // Closing or cancelling the licence window ends startup. Only a true dialog result
                 // lets the app continue.
-                var lw = new LicenseWindow(requireAccess: true);
+                var lw = new LicenseWindow(blocking: true);
                 if (!(lw.ShowDialog() ?? false)) { Shutdown(); return; }
             }
 

@@ -137,6 +137,8 @@ public class InvoiceLine
 
     /// <summary>الكمية بالوحدة الأساسية (العبوة × عدد وحداتها).</summary>
     [NotMapped] public decimal BaseQty => Qty * UnitFactor;
+    /// <summary>خصم السطر ونصيبه من خصم الفاتورة.</summary>
+    [NotMapped] public decimal TotalDiscount => Discount + InvoiceDiscount;
 }
 
 /// <summary>طلب مفتوح (صالة، تيك أواي، دليفري) — بنوده JSON حتى يتحول لفاتورة.</summary>
@@ -164,6 +166,7 @@ public class OpenOrder
 
     [NotMapped] public string Title => string.IsNullOrWhiteSpace(TableName) ? L.F("طلب #{0}", Number) : L.F("{0} — طلب #{1}", TableName, Number);
     [NotMapped] public TimeSpan Age => DateTime.Now - CreatedAt;
+    [NotMapped] public string OrderTypeName => Display.Of(OrderType);
 }
 
 /// <summary>مستند الفاتورة الإلكترونية (فاتورة أو إشعار دائن) وحالة إرساله.</summary>

@@ -13,4 +13,7 @@ public sealed class CustomerSummary
 }
 
 /// <summary>عنوان للعميل؛ العنوان الرئيسي (Customer.Address) رقمه صفر.</summary>
-public sealed record AddressItem(int Id, string Label, string Address);
+public sealed record AddressItem(int Id, string Label, string Address)
+{
+    public bool IsMain => Id == 0;
+}

@@ -35,7 +35,7 @@ public static partial class ReportService
     private static (DataTable Table, List<SummaryItem> Summary) StockMovements(AppDbContext db, DateTime start, DateTime end)
     {
         // الوارد والمنصرف بسبب الحركة
-        var movements = db.StockMovements.AsNoTracking().Include(m => m.Product).Where(m => m.CreatedAt >= start && m.CreatedAt < end).ToList();
+        var movements = db.StockMovements.AsNoTrackingWithIdentityResolution().Include(m => m.Product).Where(m => m.CreatedAt >= start && m.CreatedAt < end).ToList();
         // الرصيد الافتتاحي = مجموع حركات الصنف قبل بداية الفترة
         var before = db.StockMovements.AsNoTracking().Where(m => m.CreatedAt < start)
             .Select(m => new { m.ProductId, m.Qty }).ToList().GroupBy(m => m.ProductId)
@@ -64,7 +64,7 @@ public static partial class ReportService
     // ───── تقارير المصروفات (Expenses) ─────
 
     private static List<Expense> ExpensesIn(AppDbContext db, DateTime start, DateTime end) =>
-        db.Expenses.AsNoTracking().Include(e => e.Category)
+        db.Expenses.AsNoTrackingWithIdentityResolution().Include(e => e.Category)
             .Where(e => e.Date >= start && e.Date < end).OrderBy(e => e.Date).ToList();
 
     private static (DataTable Table, List<SummaryItem> Summary) ExpensesByCategory(AppDbContext db, DateTime start, DateTime end)

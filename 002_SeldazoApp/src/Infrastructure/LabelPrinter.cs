@@ -40,8 +40,8 @@ public static class LabelPrinter
         "40x20" => (40, 20),
         "38x25" => (38, 25),
         "58x40" => (58, 40),
-        "custom" => (Math.Clamp(AppSettings.LabelWidthMm, 15, 120),
-                     Math.Clamp(AppSettings.LabelHeightMm, 8, 80)),
+        "custom" => ((double)Math.Clamp(AppSettings.LabelWidthMm, 15, 120),
+                     (double)Math.Clamp(AppSettings.LabelHeightMm, 8, 80)),
         _ => (50, 25),
     };
 

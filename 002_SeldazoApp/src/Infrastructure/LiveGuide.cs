@@ -130,7 +130,7 @@ internal static class LiveGuide
         // Products with that barcode get no opening count, and it is also left out of the seeded
         // sales. The purchasing step later scans this same barcode.
         foreach (var p in stock.Where(p => p.Barcode != "6221034000069"))
-            InventoryService.Adjust(p.Id, p.IsWeighed ? 60 : 150, MovementReason.Opening,
+            InventoryService.Adjust(p.Id, p.IsWeighed ? 60 : 150, MovementReason.OpeningBalance,
                                     L.T("رصيد افتتاحي"), p.CostPrice);
 
         // Seeded sales use fixed whole quantities only, so weighed items are left out.
@@ -952,16 +952,16 @@ internal static class LiveGuide
         Step("r_list", () => {
             ClickNav(vm, "reports");
             rv = vm.CurrentPage as ReportsViewModel;
-            Report(rv!, ReportKind.FinancialPosition);
+            Report(rv!, ReportKind.ProfitAndLoss);
             Pause(1.0);
-            Report(rv!, ReportKind.TopSelling);
+            Report(rv!, ReportKind.SalesByProduct);
         });
 
         Step("r_more", () =>
         {
-            Report(rv!, ReportKind.NoMovement);
+            Report(rv!, ReportKind.SlowMoving);
             Pause(1.2);
-            Report(rv!, ReportKind.EndOfDay);
+            Report(rv!, ReportKind.CashClosing);
             Pause(0.6);
             MoveTo(ButtonByCommand(_main, "ExportCommand"));
             Pause(0.5);

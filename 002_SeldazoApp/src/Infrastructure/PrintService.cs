@@ -446,7 +446,7 @@ public static class PrintService
                 _ => L.T("مرتجع مشتريات"),
             };
         // A cancelled invoice keeps its title and only gets a suffix, so it still prints.
-        return inv.Status == InvoiceStatus.Cancelled ? title + L.T(" (ملغاة)") : title;
+        return inv.Status == InvoiceStatus.Voided ? title + L.T(" (ملغاة)") : title;
     }
 
     /// <summary>بنود الإجمالي (الإجمالي قبل الخصم / الخصم / الرسوم): عنوان → قيمة.</summary>
@@ -454,15 +454,15 @@ public static class PrintService
     {
         var lines = new List<(string, string, bool)>();
         var items = inv.Lines.Where(l => l.Kind is LineKind.Product or LineKind.Service).ToList();
-        // The pre-discount subtotal sums the Gross of product and service lines only; charge and
-        // rounding lines are listed separately after it.
+        // The pre-discount subtotal sums the Gross of product and service lines only; delivery
+        // lines are listed separately after it.
         if (inv.DiscountTotal > 0)
         {
             lines.Add((L.T("الإجمالي قبل الخصم"),
                        Num.Money(items.Sum(l => l.Gross)), false));
             lines.Add((L.T("الخصم"), "-" + Num.Money(inv.DiscountTotal), false));
         }
-        foreach (var fee in inv.Lines.Where(l => l.Kind is LineKind.Charge or LineKind.Rounding))
+        foreach (var fee in inv.Lines.Where(l => l.Kind is LineKind.Delivery))
             lines.Add((fee.Description, Num.Money(fee.LineTotal), false));
         // ضريبة VAT بشكل صريح؛ الفاتورة اللي ما عليهاش ضريبة مالهاش سطر.
         if (inv.TaxTotal > 0)
@@ -621,7 +621,7 @@ public static class PrintService
         if (inv.RefInvoiceNumber != null) Info(L.T("الفاتورة الأصلية"), inv.RefInvoiceNumber);
         Info(L.T("التاريخ"), Stamp(inv.CreatedAt));
         // Online orders omit the order-type row.
-        if (inv.OrderType != OrderType.Online)
+        if (inv.OrderType != OrderType.Walkin)
             Info(L.T("نوع الطلب"), Display.Of(inv.OrderType) + (inv.TableName != null ? " — " + inv.TableName : ""), true);
         if (!string.IsNullOrEmpty(inv.CustomerTaxId)) Info(L.T("الرقم الضريبي للعميل"), inv.CustomerTaxId);
         if (!deliveryBox && inv.IsSaleSide
@@ -795,8 +795,8 @@ public static class PrintService
         Row(party,
             Plain(L.T("المستخدم"), fg: Soft, padding: pad3, border: rule),
             Plain(inv.UserName, padding: pad3, border: rule),
-            Plain(inv.OrderType != OrderType.Online ? L.T("نوع الطلب") : "", fg: Soft, padding: pad3, border: rule),
-            Plain(inv.OrderType == OrderType.Online ? "" : Display.Of(inv.OrderType) + (inv.TableName != null ? " — " + inv.TableName : ""),
+            Plain(inv.OrderType != OrderType.Walkin ? L.T("نوع الطلب") : "", fg: Soft, padding: pad3, border: rule),
+            Plain(inv.OrderType == OrderType.Walkin ? "" : Display.Of(inv.OrderType) + (inv.TableName != null ? " — " + inv.TableName : ""),
                   padding: pad3, border: rule));
         party.Margin = new Thickness(0, 0, 0, 12);
         doc.Blocks.Add(party);

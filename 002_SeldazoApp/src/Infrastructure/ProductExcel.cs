@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using ClosedXML.Excel;
 using Microsoft.Win32;
@@ -135,7 +136,7 @@ public static partial class ProductExcel
     /// <summary>Whether a product NEEDS à-la-carte tracking under the current business — the same
     /// rule the editor auto-ticks the "متابعة المخزون" checkbox by.</summary>
     private static bool DefaultTrack(decimal qty) => qty > 0m
-        || AppSettings.BusinessType is not (BusinessType.Restaurant or BusinessType.CoffeeShop);
+        || AppSettings.BusinessType is not BusinessType.Restaurant;
 
     public static void Import()
     {
@@ -145,6 +146,170 @@ public static partial class ProductExcel
         var (added, updated, skipped, issues) = ImportFile(dlg.FileName);
         Dialogs.Info(L.F("تم الاستيراد: {0} صنف جديد — {1} صنف اتحدث — {2} صف فيه مشكلة", added, updated, skipped)
             + (issues.Count > 0 ? "\n\n" + string.Join("\n", issues) : ""));
+    }
+
+    /// <summary>
+    /// Adds or updates the products of the first worksheet. The header is the first of the top ten
+    /// rows that has a name column. A row updates the product with its barcode, else its code, else
+    /// its exact name; cells left empty keep the stored value. The quantity is posted as opening
+    /// stock for new products only. Portion links are wired after every row is saved, so a portion
+    /// may come before its main product. Problem rows are counted and listed with their row number.
+    /// </summary>
+    public static (int Added, int Updated, int Failed, List<string> Issues) ImportFile(string path)
+    {
+        using var wb = new XLWorkbook(path);
+        var ws = wb.Worksheets.First();
+        int lastRow = ws.LastRowUsed()?.RowNumber() ?? 0;
+
+        var map = new Dictionary<string, int>();
+        int header = 0;
+        for (int hr = 1; hr <= Math.Min(lastRow, 10) && header == 0; hr++)
+        {
+            map = HeaderMap(ws.Row(hr));
+            if (map.ContainsKey("Name")) header = hr;
+        }
+        if (header == 0)
+            throw new InvalidOperationException(L.T("الملف لازم يكون فيه صف عناوين فيه عمود «الاسم»"));
+
+        int added = 0, updated = 0, failed = 0;
+        var issues = new List<string>();
+        // Inactive products are matched too, so a stopped product is updated instead of duplicated.
+        var products = InventoryService.Search(new ProductFilter { IncludeInactive = true, Take = int.MaxValue });
+        var categories = InventoryService.GetCategories(false);
+        var portions = new List<(int Row, int ProductId, string Of, decimal Qty)>();
+
+        int? CategoryId(string name)
+        {
+            var c = categories.FirstOrDefault(x => x.Name.Trim().Equals(name, StringComparison.OrdinalIgnoreCase));
+            if (c == null)
+            {
+                c = InventoryService.SaveCategory(new Category { Name = name });
+                categories.Add(c);
+            }
+            return c.Id;
+        }
+
+        Product? Find(string barcode, string code, string name, int exceptId = 0) =>
+            (barcode != "" ? products.FirstOrDefault(p => p.Id != exceptId && p.Barcode == barcode) : null)
+            ?? (code != "" ? products.FirstOrDefault(p => p.Id != exceptId && p.Code == code) : null)
+            ?? (name != "" ? products.FirstOrDefault(p => p.Id != exceptId && p.Name.Trim() == name) : null);
+
+        for (int r = header + 1; r <= lastRow; r++)
+        {
+            string V(string field) => Val(field, ref map, ref ws, ref r);
+            decimal D(string field) => Dec(field, ref map, ref ws, ref r);
+
+            var name = V("Name");
+            var barcode = Num.Digits(V("Barcode"));
+            var code = Num.Digits(V("Code"));
+            if (name == "" && barcode == "" && code == "") continue; // blank row / note line
+            var existing = Find(barcode, code, name);
+            try
+            {
+                bool isNew = existing == null;
+                var p = existing ?? new Product();
+                if (name != "") p.Name = name;
+                if (barcode != "") p.Barcode = barcode;
+                if (code != "") p.Code = code;
+                if (V("Category") != "") p.CategoryId = CategoryId(V("Category"));
+                if (V("Unit") != "") p.Unit = V("Unit");
+                if (V("SellPrice") != "") p.SellPrice = D("SellPrice");
+                if (V("CostPrice") != "") p.CostPrice = D("CostPrice");
+                if (V("MinQty") != "") p.MinQty = D("MinQty");
+                if (V("Scientific") != "") p.ScientificName = V("Scientific");
+                if (V("Brand") != "") p.Brand = V("Brand");
+                if (V("PackUnit") != "") p.PackUnit = V("PackUnit");
+                if (V("PackQty") != "") p.PackQty = D("PackQty");
+                if (V("PackPrice") != "") p.PackPrice = D("PackPrice");
+                if (V("Tax") != "")
+                    p.TaxRate = Num.TryParse(V("Tax").TrimEnd('%'), out var tax) ? tax
+                        : throw new FormatException(L.T("نسبة الضريبة مش رقم"));
+
+                var qty = D("Qty");
+                var track = YesNo(V("TrackStock"));
+                if (isNew) p.TrackStock = track ?? DefaultTrack(qty);
+                else if (track is bool t) p.TrackStock = t;
+
+                var portionOf = V("PortionOf");
+                decimal portionQty = 0;
+                if (portionOf != "")
+                {
+                    var q = PortionQty(V("PortionQty"));
+                    if (q is not > 0m)
+                        throw new FormatException(L.T("اكتب الكمية اللي بتتخصم (مثلاً 0.5 للنص)"));
+                    portionQty = q.Value;
+                    // مافيش مخزون مستقل للجزء نفسه — ده بياخد من الصنف الأصلي
+                    p.TrackStock = false;
+                }
+
+                // The expiry and batch only label the opening stock of a new product.
+                DateTime? expiry = null;
+                if (isNew && V("Expiry") != "")
+                {
+                    if (ws.Cell(r, map["Expiry"]).TryGetValue<DateTime>(out var d)) expiry = d.Date;
+                    else if (DateTime.TryParseExact(Num.Digits(V("Expiry")), new[] { "yyyy/MM/dd", "yyyy-MM-dd", "yyyy/M/d", "dd/MM/yyyy", "d/M/yyyy" },
+                                 CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) expiry = d;
+                    else throw new FormatException(L.F("تاريخ الصلاحية «{0}» مش مفهوم — اكتبه yyyy/MM/dd", V("Expiry")));
+                }
+                if (isNew)
+                    p.TrackExpiry = Features.Expiry && (AppSettings.BusinessType == BusinessType.Pharmacy || expiry != null);
+
+                var saved = InventoryService.SaveProduct(p, isNew ? qty : 0, null,
+                    V("Batch") is { Length: > 0 } batch ? batch : null, expiry);
+                // The cache holds the saved copy so a later row with the same keys updates it.
+                if (isNew) { products.Add(saved); added++; }
+                else { products[products.IndexOf(existing!)] = saved; updated++; }
+                if (portionOf != "") portions.Add((r, saved.Id, portionOf, portionQty));
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or FormatException)
+            {
+                failed++;
+                issues.Add(L.F("صف {0}: {1}", r, ex.Message));
+                // The failed row may have changed the cached product; the stored one replaces it.
+                if (existing != null && InventoryService.GetProduct(existing.Id) is { } stored)
+                    products[products.IndexOf(existing)] = stored;
+            }
+        }
+
+        // الجزء بيتحفظ كوصفة بمكون واحد من صنف متابع مخزونه، زي شاشة الصنف
+        foreach (var (row, id, of, qty) in portions)
+        {
+            try
+            {
+                var key = Num.Digits(of);
+                var main = Find(key, key, of, id);
+                if (main == null || !main.TrackStock)
+                    throw new InvalidOperationException(L.F("الصنف «{0}» اللي بيتخصم منه مش موجود أو مش متابع مخزونه", of));
+                var lines = RecipeService.Lines(id);
+                if (lines.Count > 1)
+                    throw new InvalidOperationException(L.T("الصنف ليه وصفة كاملة — عدّلها من شاشة الوصفات"));
+                // An unchanged link is left alone, so importing the same sheet again writes nothing.
+                if (lines.Count == 1 && lines[0].Component.Id == main.Id && lines[0].Row.Qty == Math.Round(qty, 4)) continue;
+                RecipeService.Save(id, new[] { (main.Id, qty) });
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or FormatException)
+            {
+                failed++;
+                issues.Add(L.F("صف {0}: {1}", row, ex.Message));
+            }
+        }
+        return (added, updated, failed, issues);
+    }
+
+    /// <summary>
+    /// Header text → field, matched case-insensitively against each keyword as stored or as
+    /// translated (an English export writes translated headers). The leftmost column wins.
+    /// </summary>
+    private static Dictionary<string, int> HeaderMap(IXLRow row)
+    {
+        var map = new Dictionary<string, int>();
+        foreach (var cell in row.CellsUsed())
+        {
+            var text = cell.GetString().Trim().ToLowerInvariant();
+            var col = Columns.FirstOrDefault(c => c.Words.Any(w => w.ToLowerInvariant() == text || L.T(w).ToLowerInvariant() == text));
+            if (col.Field != null && !map.ContainsKey(col.Field)) map[col.Field] = cell.Address.ColumnNumber;
+        }
+        return map;
     }
 
     /// <summary>Cell value as text ("" when the column or cell is missing).</summary>

@@ -824,8 +824,8 @@ internal static class SmokeRunner
                 {
                     reports.SelectedReport = report;
                     Pump();
-                    if (report.Kind is ReportKind.SalesByDay or ReportKind.ProfitByProduct
-                        or ReportKind.StockValuation or ReportKind.CustomerBalances or ReportKind.TaxSummary)
+                    if (report.Kind is ReportKind.DailySales or ReportKind.ProductProfit
+                        or ReportKind.InventoryValuation or ReportKind.CustomerBalances or ReportKind.TaxSummary)
                         Save(win, Path.Combine(outDir, $"{++idx:00}-report-{report.Kind}.png"));
                 }
                 File.AppendAllText(log, "reports ok" + Environment.NewLine);

@@ -37,7 +37,7 @@ public partial class CustomersViewModel : ObservableObject
 
     // قائمة الأسعار (لائحة) الخاصة بالعميل.
     public List<PriceList> PriceLists { get; } = new[] { new PriceList { Id = 0, Name = L.T("— سعر البيع العادي —") } }
-        .Concat(PriceListService.GetAll(includeInactive: true)).ToList();
+        .Concat(PriceListService.GetAll(activeOnly: false)).ToList();
     [ObservableProperty] private PriceList? _editPriceList;
 
     // مجموعة العناوين المتعددة (سجل مستقل لكل عنوان).
@@ -73,11 +73,11 @@ public partial class CustomersViewModel : ObservableObject
     [RelayCommand]
     private void ImportExcel()
     {
-        if (Guard.Run(() => PartyExcel.Import(isCustomer: true))) Load();
+        if (Guard.Run(() => PartyExcel.Import(customers: true))) Load();
     }
 
     [RelayCommand]
-    private void ExportTemplate() => Guard.Run(() => PartyExcel.ExportTemplate(isCustomer: true));
+    private void ExportTemplate() => Guard.Run(() => PartyExcel.ExportTemplate(customers: true));
 
     // ---- عمليات بطاقة العميل ----
 

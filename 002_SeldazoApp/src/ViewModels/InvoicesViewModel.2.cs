@@ -33,7 +33,7 @@ public partial class InvoicesViewModel : ObservableObject
         _accountsLine = "";
 
         Types = new List<Option<InvoiceType?>> { new((InvoiceType?)null, L.T("كل الأنواع")) }
-            .Concat(Enum.GetValues<InvoiceType>().Select(t => new Option<InvoiceType?>(t, t.Of())))
+            .Concat(Enum.GetValues<InvoiceType>().Select(t => new Option<InvoiceType?>(t, Display.Of(t))))
             .ToList();
         ShiftOptions = (new List<Option<int?>> { new(null, L.T("كل الورديات")) }).Concat(
             Shifts.Recent(100).Select(s => new Option<int?>(s.Id,
@@ -73,10 +73,10 @@ public partial class InvoicesViewModel : ObservableObject
                       && EInvoiceService.On && Session.Can(Perm.EInvoiceManage)
                       && !TaxDocs.Any(d => d.Kind == "invoice" && d.Status != "rejected");
 
-        var moves = value is null ? new List<(string Account, decimal Debit)>()
+        var moves = value is null ? new List<(string Account, decimal Amount)>()
             : SalesService.AccountMovesFor(value.Id);
         AccountsLine = moves.Count == 0 ? ""
-            : L.T("الحسابات: ") + string.Join(L.T("، "), moves.Select(m => $"{m.Account} {m.Debit:#,0.00}"));
+            : L.T("الحسابات: ") + string.Join(L.T("، "), moves.Select(m => $"{m.Account} {m.Amount:#,0.00}"));
     }
 
     partial void OnTypeChanged(Option<InvoiceType?> value) => Load();
@@ -124,11 +124,11 @@ public partial class InvoicesViewModel : ObservableObject
     {
         if (Selected is null) return;
         if (Selected.Status != InvoiceStatus.Active) { Dialogs.Error(L.T("الفاتورة ملغاة")); return; }
-        if (Selected.Type != InvoiceType.Sale && Selected.Type != InvoiceType.PurchaseRaw)
+        if (Selected.Type != InvoiceType.Sale && Selected.Type != InvoiceType.Purchase)
         { Dialogs.Error(L.T("المرتجع بيتعمل من فاتورة بيع أو شراء")); return; }
         // The return screen receives only the invoice number and whether it is a purchase return;
         // it loads everything else itself.
-        WeakReferenceMessenger.Default.Send(new StartReturnMessage(Selected.Number, Selected.Type == InvoiceType.PurchaseRaw));
+        WeakReferenceMessenger.Default.Send(new StartReturnMessage(Selected.Number, Selected.Type == InvoiceType.Purchase));
     }
 
     [RelayCommand]
@@ -140,7 +140,7 @@ public partial class InvoicesViewModel : ObservableObject
         // summed per type.
         decimal S(InvoiceType t) => active.Where(i => i.Type == t).Sum(i => i.NetTotal);
         Summary = L.F("{0} فاتورة سارية — مبيعات {1:#,0.00} — مرتجع {2:#,0.00} — مشتريات {3:#,0.00}",
-            active.Count, S(InvoiceType.Sale), S(InvoiceType.Return), S(InvoiceType.PurchaseRaw));
+            active.Count, S(InvoiceType.Sale), S(InvoiceType.SaleReturn), S(InvoiceType.Purchase));
     }
 
     [RelayCommand]

@@ -658,7 +658,7 @@ public partial class PosViewModel : ObservableObject
     private List<CartLine> ExtraLines()
     {
         var extras = new List<CartLine>();
-        var items = Lines.Where(l => l.Kind is LineKind.Item or LineKind.Custom).ToList();
+        var items = Lines.Where(l => l.Kind is LineKind.Product or LineKind.Custom).ToList();
         if (ServicePercent > 0 && items.Count > 0)
         {
             // Service is a percentage of the item total after line and invoice discounts. For
@@ -678,7 +678,7 @@ public partial class PosViewModel : ObservableObject
         try
         {
             var all = Lines.Concat(ExtraLines()).ToList();
-            var type = IsReturn ? InvoiceType.Return : InvoiceType.Sale;
+            var type = IsReturn ? InvoiceType.SaleReturn : InvoiceType.Sale;
             var promoLines = all.Select(l => new PromoLine(l.Kind, l.Product?.Id, l.Product?.CategoryId, l.IsPack && l.HasPack)).ToList();
             // Returns ignore the invoice discount and promotions. Their prices are already net
             // from the original invoice.
@@ -713,7 +713,7 @@ public partial class PosViewModel : ObservableObject
             // index counts only the filtered service lines.
             ServiceCharge = all.Where(l => l.Kind == LineKind.Service).Select((l, i) => t.Lines[Lines.Count + i].Total).Sum();
             Total = t.Total;
-            ItemsCount = Lines.Where(l => l.Kind == LineKind.Item).Sum(l => l.Qty);
+            ItemsCount = Lines.Where(l => l.Kind == LineKind.Product).Sum(l => l.Qty);
             // Shown with one decimal. For example, an invoice discount of 15 on a subtotal of 120
             // gives 12.5. A zero subtotal shows 0.
             InvoiceDiscountPercent = SubTotal > 0 ? Math.Round(t.InvoiceDiscount / SubTotal * 100, 1) : 0;
@@ -762,7 +762,7 @@ public partial class PosViewModel : ObservableObject
         if (input is null) return;
         input = input.Trim();
         // Net is the item and custom lines after their own discounts. Extras are excluded.
-        var net = Lines.Where(l => l.Kind is LineKind.Item or LineKind.Custom)
+        var net = Lines.Where(l => l.Kind is LineKind.Product or LineKind.Custom)
                        .Sum(l => PricingEngine.Money(l.Qty * l.UnitPrice) - l.Discount);
         decimal discount;
         if (input.EndsWith('%') && Num.TryParse(input.TrimEnd('%'), out var pct))
@@ -990,7 +990,7 @@ public partial class PosViewModel : ObservableObject
                 var product = l.ProductId is int pid ? InventoryService.GetProduct(pid) : null;
                 // Item lines whose product is gone are dropped. Non-item lines such as custom
                 // lines are kept without a product.
-                if (l.Kind != LineKind.Item || product is not null)
+                if (l.Kind != LineKind.Product || product is not null)
                 {
                     var line = new CartLine
                     {
@@ -1047,7 +1047,7 @@ public partial class PosViewModel : ObservableObject
         // The cart is cleared only when the save succeeded.
         if (Guard.Run(() =>
         {
-            var (saved, _) = OrderService.Save(OrderInput(), Lines.Select(l => l.ToOrderLine()).ToList(), Total, sendKitchenToo: false);
+            var (saved, _) = OrderService.Save(OrderInput(), Lines.Select(l => l.ToOrderLine()).ToList(), Total, markKitchen: false);
             StatusMessage = L.F("✔ اتعلق {0} — {1:N2}", saved.Title, Total);
         }))
         {
@@ -1064,7 +1064,7 @@ public partial class PosViewModel : ObservableObject
         if (IsDineIn && ShowTables && Table is null) { Dialogs.Error(L.T("اختار الترابيزة")); return; }
         Guard.Run(() =>
         {
-            var (o, fresh) = OrderService.Save(OrderInput(), Lines.Select(l => l.ToOrderLine()).ToList(), Total, sendKitchenToo: true);
+            var (o, fresh) = OrderService.Save(OrderInput(), Lines.Select(l => l.ToOrderLine()).ToList(), Total, markKitchen: true);
             // The saved order becomes the tracked order, so later saves update it instead of
             // making a new one.
             _order = o;                                             // الحفظ يكتب الرقم — لازم يبقى طلب متتبع عشان شاشة المطبخ/أوامر المطبخ تشوفه
@@ -1201,7 +1201,7 @@ public partial class PosViewModel : ObservableObject
         var extras = ExtraLines();
         var request = new InvoiceRequest
         {
-            Type = IsReturn ? InvoiceType.Return : InvoiceType.Sale,
+            Type = IsReturn ? InvoiceType.SaleReturn : InvoiceType.Sale,
             Lines = Lines.Concat(extras).Select(l => l.Request()).ToList(),
             InvoiceDiscount = IsReturn ? 0 : InvoiceDiscount,
             RefInvoiceId = _returnOriginal?.Id,
@@ -1245,7 +1245,7 @@ public partial class PosViewModel : ObservableObject
         if (kitchenFresh.Count > 0 && !IsReturn)
             Guard.Run(() => PrintService.PrintKitchen(
                 new OpenOrder { Number = 0, TableName = request.TableName, OrderType = request.OrderType, Notes = Notes },
-                kitchenFresh, copy: false));
+                kitchenFresh, reprint: false));
         if (PrintAfterSave) Guard.Run(() => PrintService.PrintInvoice(SalesService.GetInvoice(invoice.Id)!));
 
         // Change is read before ResetAll, because ResetAll zeroes Tendered and recalculates, which

@@ -4,13 +4,9 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Seldazo.Core.Appearance;
-using Seldazo.Core.Devices;
-using Seldazo.App.Services;
 using Seldazo.Core.Entities;
 using Seldazo.Core.Localization;
 using Seldazo.Core.Pricing;
-using Seldazo.Core.Printing;
 using Seldazo.Core.Services;
 
 namespace Seldazo.App.ViewModels;
@@ -123,7 +119,7 @@ public partial class CartLine : ObservableObject
         Qty = Qty, UnitPrice = UnitPrice, Discount = Discount,
         TaxRate = TaxRate ?? (Product is not null ? InventoryService.TaxRateOf(Product)
                              : Kind == LineKind.Service ? 0 : AppSettings.EffectiveTaxRate),
-        Discountable = Kind is LineKind.Product or LineKind.Composite,
+        Discountable = Kind is LineKind.Product or LineKind.Custom,
     };
 
     public InvoiceLineRequest Request() => new()

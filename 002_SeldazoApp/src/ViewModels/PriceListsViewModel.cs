@@ -68,7 +68,7 @@ public partial class PriceListsViewModel : ObservableObject
         var counts = PriceListService.CustomerCounts();
 
         Lists.Clear();
-        foreach (var l in PriceListService.GetAll(includeInactive: false))
+        foreach (var l in PriceListService.GetAll(activeOnly: true))
             Lists.Add(new PriceListRow(l, counts.GetValueOrDefault(l.Id)));
 
         // Rows are rebuilt as new records, so the old Selected is matched by Id; a list that is

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Win32;
 using Seldazo.App.Infrastructure;
 using Seldazo.Core.Entities;
@@ -102,7 +103,7 @@ public partial class ProductEditViewModel : ObservableObject
             // with the feature enabled, and stock tracking starts off for the Price and Services
             // business types.
             TrackExpiry = Features.Expiry && AppSettings.BusinessType == BusinessType.Pharmacy;
-            TrackStock = AppSettings.BusinessType is not (BusinessType.Price or BusinessType.Services);
+            TrackStock = AppSettings.BusinessType is not BusinessType.Services;
             return;
         }
         _id = p.Id;
@@ -194,7 +195,7 @@ public partial class ProductEditViewModel : ObservableObject
     public string? VariantOf { get; }
     public bool IsVariant => VariantOf != null;
     public bool CanVariants => !IsVariant && !IsPortion;
-    public List<Category> Categories { get; } = InventoryService.GetCategories(withStats: false);
+    public List<Category> Categories { get; } = InventoryService.GetCategories();
     public List<Supplier> Suppliers { get; } = SupplierService.GetActive();
     public string[] UnitsList { get; } = SeedService.UnitsFor(AppSettings.BusinessType).Select(u => L.T(u)).ToArray();
     public bool ShowPacks { get; } = Features.PackUnits;

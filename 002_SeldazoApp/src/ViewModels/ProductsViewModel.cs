@@ -172,12 +172,12 @@ public partial class ProductsViewModel : ObservableObject
         var p = InventoryService.GetProduct(Selected.Id)!;
         var reason = kind switch
         {
-            "opening" => MovementReason.Opening,
-            "damage" => MovementReason.Damage,
-            "use" => MovementReason.InternalUse,
-            _ => MovementReason.Adjust,
+            "opening" => MovementReason.OpeningBalance,
+            "damage" => MovementReason.Damaged,
+            "use" => MovementReason.Consumption,
+            _ => MovementReason.Adjustment,
         };
-        var hint = reason == MovementReason.Adjust ? L.F("الكمية (+ للإضافة، − للخصم) — الرصيد الحالي {0}", p.StockText)
+        var hint = reason == MovementReason.Adjustment ? L.F("الكمية (+ للإضافة، − للخصم) — الرصيد الحالي {0}", p.StockText)
                                                    : L.F("الكمية ({0}) — الرصيد الحالي {1}", p.Unit, p.StockText);
         var qty = Dialogs.PromptNumber(Display.Of(reason) + " — " + p.Name, hint);
         // A cancelled prompt or zero quantity does nothing.
@@ -189,7 +189,7 @@ public partial class ProductsViewModel : ObservableObject
         int? batchId = null;
 
         // التكلفة بتتسأل لما الكمية بتدخل المخزن (افتتاحي أو تسوية موجبة)
-        if (qty > 0 && reason is MovementReason.Opening or MovementReason.Adjust && ShowCost)
+        if (qty > 0 && reason is MovementReason.OpeningBalance or MovementReason.Adjustment && ShowCost)
             cost = Dialogs.PromptNumber(p.Name, L.T("تكلفة الوحدة"), p.AverageCost) ?? p.AverageCost;
 
         if (p.TrackExpiry)
@@ -215,7 +215,7 @@ public partial class ProductsViewModel : ObservableObject
             }
         }
 
-        var notes = reason == MovementReason.Opening ? L.T("رصيد افتتاحي")
+        var notes = reason == MovementReason.OpeningBalance ? L.T("رصيد افتتاحي")
                     : Dialogs.Prompt(p.Name, L.T("السبب / البيان"));
         // A cancelled notes prompt aborts; an empty note is still accepted.
         if (notes is null) return;
@@ -295,7 +295,7 @@ public partial class ProductsViewModel : ObservableObject
         if (b is null) return;
         if (!Dialogs.Confirm(L.F("إعدام {0} من «{1}» تشغيلة {2}؟", Units.Qty(b.Qty), b.ProductName, b.BatchNo))) return;
         // The whole remaining batch quantity is written off as damage against that exact batch.
-        if (Guard.Run(() => InventoryService.Adjust(b.Batch.ProductId, -b.Qty, MovementReason.Damage,
+        if (Guard.Run(() => InventoryService.Adjust(b.Batch.ProductId, -b.Qty, MovementReason.Damaged,
                 L.F("إعدام تشغيلة {0} — صلاحية {1:yyyy/MM/dd}", b.BatchNo, b.ExpiryDate), null, null, null, b.Batch.Id)))
         { LoadExpiring(); Load(); }
     }

@@ -165,8 +165,8 @@ public partial class SettingsViewModel : ObservableObject
         // Hand-picked toggles are lost, though nothing is saved until Save.
         FTables = FOrderTypes = FKitchen = type == BusinessType.Restaurant;
         FExpiry = FScientific = type == BusinessType.Pharmacy;
-        // Pack units are on for every type except Restaurant and Cafe.
-        FPacks = type is not (BusinessType.Restaurant or BusinessType.Cafe);
+        // Pack units are on for every type except Restaurant.
+        FPacks = type is not BusinessType.Restaurant;
         FWeighed = type == BusinessType.Supermarket;
         FGrid = type != BusinessType.Pharmacy;
     }
@@ -657,7 +657,7 @@ public partial class SettingsViewModel : ObservableObject
         AppSettings.AppInk = newInk;
         // A changed business type, feature or module flag rebuilds the shell
         // once the settings are saved.
-        var bt = Business?.Value ?? BusinessType.Grocery;
+        var bt = Business?.Value ?? BusinessType.Supermarket;
         // This comparison must come before the assignments below. Once they run, the stored flags
         // equal the screen values and the change is no longer visible.
         if (bt != AppSettings.BusinessType || FTables != Features.Tables || FOrderTypes != Features.OrderTypes

@@ -78,12 +78,12 @@ public partial class SuppliersViewModel : ObservableObject
     [RelayCommand]
     private void ImportExcel()
     {
-        if (Guard.Run(() => PartyExcel.Import(customer: false)))
+        if (Guard.Run(() => PartyExcel.Import(customers: false)))
             Load();
     }
 
     [RelayCommand]
-    private void ExportTemplate() => Guard.Run(() => PartyExcel.ExportTemplate(customer: false));
+    private void ExportTemplate() => Guard.Run(() => PartyExcel.ExportTemplate(customers: false));
 
     partial void OnSelectedChanged(SupplierSummary? value)
     {

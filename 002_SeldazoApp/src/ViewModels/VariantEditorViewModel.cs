@@ -181,7 +181,7 @@ public partial class VariantEditorViewModel : ObservableObject
 
     void LoadRows()
     {
-        Rows = _masterId == 0 ? new() : VariantService.Variants(_masterId, includeAll: false)
+        Rows = _masterId == 0 ? new() : VariantService.Variants(_masterId, activeOnly: true)
             .Select(v => new VariantRowVm { Id = v.Id, Label = VariantService.Label(v), StockText = v.StockText,
                 Barcode = v.Barcode ?? "", Price = v.SellPrice, Active = v.IsActive }).ToList();
     }

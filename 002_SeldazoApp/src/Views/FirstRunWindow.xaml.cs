@@ -57,7 +57,7 @@ public partial class FirstRunWindow : Window
     }
 
     private BusinessType Business =>
-        BizSuper.IsChecked == true ? BusinessType.SuperMarket :
+        BizSuper.IsChecked == true ? BusinessType.Supermarket :
         BizPharmacy.IsChecked == true ? BusinessType.Pharmacy :
         BizRestaurant.IsChecked == true ? BusinessType.Restaurant :
         BizServices.IsChecked == true ? BusinessType.Services :

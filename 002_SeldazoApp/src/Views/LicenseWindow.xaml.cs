@@ -19,7 +19,7 @@ public partial class LicenseWindow : Window
     /// </summary>
     private readonly bool _blocking;
 
-    public LicenseWindow(bool blocking)
+    public LicenseWindow(bool blocking = false)
     {
         InitializeComponent();
         _blocking = blocking;

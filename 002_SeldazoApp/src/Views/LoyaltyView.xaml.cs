@@ -4,7 +4,6 @@ using Seldazo.App.Infrastructure;
 using Seldazo.App.Licensing;
 using Seldazo.App.ViewModels;
 using Seldazo.Core.Data;
-using Seldazo.Core.Data.Entities;
 using Seldazo.Core.Localization;
 using Seldazo.Core.Services;
 

@@ -8,6 +8,7 @@ using Seldazo.App.Licensing;
 using Seldazo.App.ViewModels;
 using Seldazo.Core.Localization;
 using Seldazo.Core.Services;
+using LicenseManager = Seldazo.App.Licensing.LicenseManager;
 
 namespace Seldazo.App.Views;
 
@@ -154,7 +155,7 @@ public partial class MainWindow : Window
             {
                 // If the licence is no longer usable, activation must succeed or the app logs out
                 // and shuts down.
-                var stillOk = new LicenseWindow(mustActivate: true) { Owner = this }.ShowDialog() == true;
+                var stillOk = new LicenseWindow(blocking: true) { Owner = this }.ShowDialog() == true;
                 if (!stillOk)
                 {
                     // Stops OnClosing from asking again during Shutdown.

@@ -2,7 +2,6 @@ using System.Windows.Controls;
 using Seldazo.App.Infrastructure;
 using Seldazo.App.ViewModels;
 using Seldazo.Core.Data;
-using Seldazo.Core.Data.Entities;
 using Seldazo.Core.Localization;
 using Seldazo.Core.Services;
 

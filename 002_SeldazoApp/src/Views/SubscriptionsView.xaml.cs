@@ -1,7 +1,6 @@
 using System.Printing;
 using System.Windows;
 using System.Windows.Controls;
-using Seldazo.App.Services;
 using Seldazo.App.ViewModels;
 
 namespace Seldazo.App.Views;
