@@ -241,6 +241,7 @@ public static class AssetService
             // and a partly depreciated asset resumes where it stopped.
             var left = PricingEngine.Money(a.Cost - a.Salvage - Accumulated(db, a.Id));
             var month = Monthly(a);
+            var booked = db.AssetDepreciations.Count(d => d.AssetId == a.Id);
             foreach (var per in PendingMonths(db, a, cut))
             {
                 // Stop once what is left of cost minus salvage is at most 0.004, so a leftover
@@ -249,7 +250,7 @@ public static class AssetService
                 // The last installment is whatever is left, not the full monthly amount. Example:
                 // cost 1000, salvage 100, life 7 gives 128.57 a month, and after six months the
                 // seventh posts the remaining 128.58.
-                var amt = Math.Min(month, left);
+                var amt = ++booked >= a.LifeMonths ? left : Math.Min(month, left);
                 db.AssetDepreciations.Add(new AssetDepreciation { AssetId = a.Id, Period = per, Amount = amt, CreatedAt = DateTime.Now });
                 left = PricingEngine.Money(left - amt);
                 total += amt; n++;
@@ -275,13 +276,14 @@ public static class AssetService
             // due.
             var left = a.Cost - a.Salvage - Accumulated(db, a.Id);
             var month = Monthly(a);
+            var booked = db.AssetDepreciations.Count(d => d.AssetId == a.Id);
             foreach (var per in PendingMonths(db, a, until))
             {
                 if (left <= 0.004m) break;
                 // Monthly returns 0 when life is zero, so without this break the loop would count
                 // every pending month as a zero installment and disagree with Depreciate's result.
                 if (month <= 0) break;            // عمر إنتاجي = صفر ⇒ قسط صفر
-                var amt = Math.Min(month, left);
+                var amt = ++booked >= a.LifeMonths ? left : Math.Min(month, left);
                 left -= amt; total += amt; n++;
             }
         }

@@ -15,7 +15,7 @@ public static partial class ReportService
         decimal outTax = 0, inTax = 0;
         (string label, bool sales)[] groups = [(L.T("مبيعات"), true), (L.T("مشتريات"), false)];
         foreach (var grp in groups)
-            foreach (var rateGroup in Signed(invs.Where(i => i.MoneyIn == grp.sales)).ToList().GroupBy(x => x.Item1.TaxRate).OrderByDescending(g => g.Key))
+            foreach (var rateGroup in Signed(invs.Where(i => i.IsSaleSide == grp.sales)).ToList().GroupBy(x => x.Item1.TaxRate).OrderByDescending(g => g.Key))
             {
                 var tax = rateGroup.Sum(x => x.Item1.TaxAmount * x.Item2);
                 t.Rows.Add(grp.label, rateGroup.Key, rateGroup.Sum(x => x.Item1.NetAmount * x.Item2), tax);
