@@ -50,12 +50,17 @@ public partial class AccountingViewModel : ObservableObject
 
     private void LoadChart()
     {
+        // Taken before the lists are replaced: a new list clears the selection of the combo boxes
+        // bound to it, which sets the parent and the ledger account to null.
+        var (parentId, ledgerId) = (AccParent?.Id, LedgerAccount?.Id);
         Chart = AccountingService.Chart();
         AllAccounts = Chart.Select(r => r.Account).ToList();
         PostingAccounts = AccountingService.PostingAccounts();
-        // The default ledger account is set only when none is chosen yet, so reloading the chart
+        AccParent = AllAccounts.FirstOrDefault(a => a.Id == parentId);
+        // The default ledger account is used only when none was chosen yet, so reloading the chart
         // keeps the user's pick.
-        LedgerAccount ??= AllAccounts.FirstOrDefault(a => a.Code == "1101");
+        LedgerAccount = AllAccounts.FirstOrDefault(a => a.Id == ledgerId)
+            ?? AllAccounts.FirstOrDefault(a => a.Code == "1101");
     }
 
     [RelayCommand]

@@ -69,11 +69,9 @@ public partial class AccountsViewModel : ObservableObject
 
     public AccountsViewModel()
     {
-        // Load runs before LoadDefaults because Lookup matches defaults against the Active list
-        // that Load fills.
+        // Load also runs LoadDefaults, after it fills the Active list that Lookup matches against.
         FormType = Types[0];
         Load();
-        LoadDefaults();
         // RunReport also runs the statement, so all tabs are filled on opening.
         RunReport();
     }
@@ -85,6 +83,9 @@ public partial class AccountsViewModel : ObservableObject
     [RelayCommand]
     private void Load()
     {
+        // Taken before the lists are replaced: a new list clears the selection of every combo box
+        // bound to it, which sets these properties to null.
+        var (from, to, cash, statement) = (TransferFrom, TransferTo, CashAccount, StatementAccount);
         Summaries = AccountService.GetSummaries(true);
         Active = Summaries.Where(s => s.IsActive).Select(s => s.Account).ToList();
         TotalBalance = Summaries.Where(s => s.IsActive).Sum(s => s.Balance);
@@ -94,15 +95,17 @@ public partial class AccountsViewModel : ObservableObject
 
         // Re-resolving against the fresh active list keeps the user's choice across a reload but
         // drops an account that was deactivated or deleted, falling back to the first active one.
-        TransferFrom = Resolve(TransferFrom) ?? Active.FirstOrDefault();
+        TransferFrom = Resolve(from) ?? Active.FirstOrDefault();
         // Falls back to the second active account so that source and destination start out
         // different; with one active account the destination stays null and Transfer does nothing.
-        TransferTo = Resolve(TransferTo) ?? Active.Skip(1).FirstOrDefault();
-        CashAccount = Resolve(CashAccount) ?? Active.FirstOrDefault();
+        TransferTo = Resolve(to) ?? Active.Skip(1).FirstOrDefault();
+        CashAccount = Resolve(cash) ?? Active.FirstOrDefault();
         // The statement may point at an inactive account, so it is matched against all summaries,
         // not only the active list.
-        StatementAccount = Summaries.Select(s => s.Account).FirstOrDefault(a => a.Id == StatementAccount?.Id)
+        StatementAccount = Summaries.Select(s => s.Account).FirstOrDefault(a => a.Id == statement?.Id)
             ?? Active.FirstOrDefault();
+        // The defaults are looked up again in the fresh active list for the same reason.
+        LoadDefaults();
     }
 
     private void LoadDefaults()

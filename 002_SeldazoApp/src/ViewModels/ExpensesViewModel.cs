@@ -51,14 +51,18 @@ public partial class ExpensesViewModel : ObservableObject
 
     void LoadCategories()
     {
+        // Taken before the list is replaced: a new list clears the selection of the pickers bound
+        // to it, which sets these two to null.
+        var (newId, editId) = (NewCategory?.Id, EditCategory?.Id);
         Categories = ExpenseService.GetCategories(includeInactive: true);
         var filters = new List<Option<int?>> { new(null, L.T("كل الأقسام")) };
         filters.AddRange(Categories.Select(c => new Option<int?>(c.Id, c.Name)));
         FilterOptions = filters;
-        // Only set when empty, so reloading categories after a save keeps the user's current
-        // filter and new-expense category.
+        // Looked up again by id, so reloading categories after a save keeps the user's current
+        // filter, new-expense category and the category being edited.
         FilterCategory ??= filters[0];
-        NewCategory ??= Categories.FirstOrDefault(c => c.IsActive);
+        NewCategory = ActiveCategories.FirstOrDefault(c => c.Id == newId) ?? Categories.FirstOrDefault(c => c.IsActive);
+        EditCategory = Categories.FirstOrDefault(c => c.Id == editId);
     }
 
     public List<ExpenseCategory> ActiveCategories => Categories.Where(c => c.IsActive).ToList();

@@ -121,6 +121,7 @@ public partial class MainWindow : Window
         _loggingOut = true;
         _clock.Stop();
         _licenseTimer.Stop();
+        _einvTimer.Stop();
         AppSettings.ClearAutoLogin();
         AuthService.Logout();
         ScaleService.Instance.Stop();
