@@ -666,7 +666,7 @@ public partial class PosViewModel : ObservableObject
             var service = PricingEngine.Money(
                 PricingEngine.Calculate(items.Select(l => l.Input()).ToList(), InvoiceDiscount, PricesIncludeTax).Total * ServicePercent / 100);
             if (service > 0)
-                extras.Add(new CartLine { Kind = LineKind.Service, Description = L.F("خدمة {0:0.##}%", ServicePercent), UnitPrice = service });
+                extras.Add(new CartLine { Kind = LineKind.Service, Description = L.F("خدمة {0:0.##}%", ServicePercent), UnitPrice = service, TaxRate = 0 });
         }
         if (IsDelivery && DeliveryFee > 0 && !IsReturn)
             extras.Add(new CartLine { Kind = LineKind.Delivery, Description = L.T("رسوم التوصيل"), UnitPrice = DeliveryFee, TaxRate = 0 });

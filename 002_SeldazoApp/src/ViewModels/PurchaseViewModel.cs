@@ -197,6 +197,9 @@ public partial class PurchaseViewModel : ObservableObject
                 MaxQty = r.Remaining,
                 TaxRate = r.Line.TaxRate.ToString("0.##"),
             };
+            // The line keeps the original line's unit, since Remaining and the cost below are in
+            // it. It is set before the cost so the pack toggle does not rescale that cost.
+            line.IsPack = r.Line.UnitFactor > 1 && prod.HasPack;
             // The returned unit cost is the original line's net after line and invoice discounts,
             // spread over its quantity. For example, gross 100, line discount 10, invoice discount
             // 5 and qty 3 give 85 / 3, rounded by PricingEngine.Money. A zero quantity falls back
@@ -204,8 +207,6 @@ public partial class PurchaseViewModel : ObservableObject
             line.UnitCost = r.Line.Qty > 0
                 ? PricingEngine.Money((r.Line.Gross - r.Line.Discount - r.Line.InvoiceDiscount) / r.Line.Qty)
                 : r.Line.UnitPrice;
-            // Lines loaded from an original invoice are always added as non-pack lines.
-            line.IsPack = false;
             line.Qty = r.Remaining;
             line.Changed += Recalculate;
             Lines.Add(line);
@@ -338,7 +339,7 @@ public partial class PurchaseViewModel : ObservableObject
         Lines.Clear();
         _original = null;
         SupplierRef = Notes = RefInvoice = "";
-        InvoiceDiscount = LandedCost = 0;
+        InvoiceDiscount = LandedCost = PaidCash = PaidCard = PaidTransfer = 0;
         // The supplier is unchanged, so its change handler will not fire by itself. It is called
         // directly to refresh the balance after the save.
         OnSupplierChanged(Supplier);

@@ -128,9 +128,9 @@ public partial class RecipesViewModel : ObservableObject
             Dialogs.Info(L.F("تم أمر الإنتاج {0}", o!.Number));
             ProduceNotes = "";
             Refresh();
-            // Refresh does not touch Needs, and stock has just changed, so the needs list is
-            // recomputed separately.
-            RefreshNeeds();
+            // Refresh replaces Producible, which drops the picker's selection; picking the product
+            // again from the new list recomputes the needs against the changed stock.
+            ProduceProduct = Producible.FirstOrDefault(x => x.Id == p.Id);
         }
     }
 

@@ -230,7 +230,7 @@ public partial class ShiftViewModel : ObservableObject
         var ds = DenomsText.Split(',', '،').Select(x => Num.TryParse(x.Trim(), out var v) ? v : 0)
             .Where(v => v > 0).ToList();
         if (ds.Count == 0) { Dialogs.Error(L.T("اكتب فئات العملة مفصولة بفاصلة")); return; }
-        Guard.Run(() => { Shifts.Required = Required; Shifts.Denoms = ds; });
+        if (!Guard.Run(() => { Shifts.Required = Required; Shifts.Denoms = ds; })) return;
         // Reloading rebuilds the denomination inputs from the saved list.
         Dialogs.Info(L.T("تم الحفظ")); Load();
     }
