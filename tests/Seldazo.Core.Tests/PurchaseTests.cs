@@ -30,6 +30,14 @@ public class PurchaseTests
         Assert.Equal(25m, after.AverageCost);
         Assert.Equal(35m, after.SellPrice);
         Assert.Equal(250m, SupplierService.Balance(supplier.Id));
+
+        // An item that tracks expiry is bought only with its expiry date.
+        var milk = InventoryService.SaveProduct(new Product { Name = "لبن", Unit = "علبة", SellPrice = 20, TrackExpiry = true });
+        Assert.Throws<InvalidOperationException>(() => SalesService.CreateInvoice(Purchase(supplier.Id, milk, 5, 15)));
+        var dated = Purchase(supplier.Id, milk, 5, 15);
+        dated.Lines[0] = new InvoiceLineRequest { Kind = LineKind.Product, ProductId = milk.Id, Qty = 5, UnitPrice = 15, BatchNo = "L7", ExpiryDate = DateTime.Today.AddDays(9) };
+        SalesService.CreateInvoice(dated);
+        Assert.Equal("L7", Assert.Single(InventoryService.GetBatches(milk.Id)).BatchNo);
     }
 
     [Fact]
