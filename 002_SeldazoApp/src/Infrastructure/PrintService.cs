@@ -453,16 +453,16 @@ public static class PrintService
     private static List<(string Label, string Value, bool Bold)> TotalLines(Invoice inv)
     {
         var lines = new List<(string, string, bool)>();
-        var items = inv.Lines.Where(l => l.Kind is LineKind.Product or LineKind.Service).ToList();
-        // The pre-discount subtotal sums the Gross of product and service lines only; delivery
-        // lines are listed separately after it.
+        var items = inv.Lines.Where(l => l.Kind is LineKind.Product or LineKind.Custom).ToList();
+        // The pre-discount subtotal sums the Gross of product and custom lines only; service
+        // charge and delivery lines are listed separately after it.
         if (inv.DiscountTotal > 0)
         {
             lines.Add((L.T("الإجمالي قبل الخصم"),
                        Num.Money(items.Sum(l => l.Gross)), false));
             lines.Add((L.T("الخصم"), "-" + Num.Money(inv.DiscountTotal), false));
         }
-        foreach (var fee in inv.Lines.Where(l => l.Kind is LineKind.Delivery))
+        foreach (var fee in inv.Lines.Where(l => l.Kind is LineKind.ServiceCharge or LineKind.Delivery))
             lines.Add((fee.Description, Num.Money(fee.LineTotal), false));
         // ضريبة VAT بشكل صريح؛ الفاتورة اللي ما عليهاش ضريبة مالهاش سطر.
         if (inv.TaxTotal > 0)
@@ -642,7 +642,7 @@ public static class PrintService
             Plain(L.T("الإجمالي"), 9, true, TextAlignment.Right, border: headLine));
         // Each item takes a full-width name row, then an optional notes row, then a quantity,
         // price and total row, so long names do not squeeze the three figure columns.
-        foreach (var line in inv.Lines.Where(l => l.Kind is LineKind.Product or LineKind.Service))
+        foreach (var line in inv.Lines.Where(l => l.Kind is LineKind.Product or LineKind.Custom))
         {
             Row(items, Plain(line.Description, narrow ? 9.5 : 10.5, true,
                              padding: new Thickness(2, 3, 2, 0), span: 3));
@@ -837,7 +837,7 @@ public static class PrintService
             {
                 Plain(seq.ToString(), fg: Soft, bg: bg, padding: cellPad),
                 Plain(l.Description + (string.IsNullOrEmpty(l.Notes) ? "" : " — " + l.Notes), bold: true, bg: bg, padding: cellPad),
-                Plain(l.Kind is LineKind.Product or LineKind.Service ? QtyText(l) : "", align: TextAlignment.Right, bg: bg, padding: cellPad),
+                Plain(l.Kind is LineKind.Product or LineKind.Custom ? QtyText(l) : "", align: TextAlignment.Right, bg: bg, padding: cellPad),
                 Plain(Num.Money(l.UnitPrice), align: TextAlignment.Right, bg: bg, padding: cellPad),
                 Plain(l.TotalDiscount > 0 ? Num.Money(l.TotalDiscount) : "", align: TextAlignment.Right, bg: bg, padding: cellPad),
                 Plain(l.TaxAmount > 0 ? Num.Money(l.TaxAmount) : "", align: TextAlignment.Right, bg: bg, padding: cellPad),
