@@ -1,9 +1,10 @@
 using ClosedXML.Excel;
 using Seldazo.App.Infrastructure;
 using Seldazo.Core.Services;
+using Seldazo.Core.Tests;
 using Xunit;
 
-namespace Seldazo.Core.Tests;
+namespace Seldazo.App.Tests;
 
 /// <summary>The items page's Excel import (ProductExcel.ImportFile, as ProductExcel.Import calls it).</summary>
 public class ProductExcelTests

@@ -108,8 +108,8 @@ public class EInvoiceTests : IDisposable
         Secret("OnlineSignKey", new string('a', 40));
         Assert.Contains("مفتاح الربط غلط", Assert.Throws<InvalidOperationException>(() => OnlineSignerService.Info()).Message);
         // The key travels in a header, so plain http goes only to this machine.
-        OnlineSignerService.Url = "http://signing-office.example";
-        Assert.Throws<InvalidOperationException>(() => OnlineSignerService.Info());
+        OnlineSignerService.Url = "http://signing-office.invalid";
+        Assert.Contains("https://", Assert.Throws<InvalidOperationException>(() => OnlineSignerService.Info()).Message);
     }
 
     [Fact]
@@ -149,6 +149,7 @@ public class EInvoiceTests : IDisposable
         Assert.Contains($">{ZatcaService.Pih0}<", first.Payload);
         Assert.Contains($">{first.Hash}<", second.Payload);
         Assert.Equal(first.Hash, second.PrevHash);
+        EInvoiceService.Enabled = false;   // nothing is sent to ZATCA's gateway from a test
 
         // 230 with 15% tax inside: 200 + 30.
         var qr = Tlv(second.Qr!);

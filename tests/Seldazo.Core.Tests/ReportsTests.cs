@@ -36,6 +36,7 @@ public class ReportsTests
         {
             CategoryId = ExpenseService.GetCategories().First().Id, Amount = 60, Date = DateTime.Today, Method = PaymentMethod.Cash,
         });
+        SupplierService.Pay(supplier.Id, 50, false, PaymentMethod.Cash, null, null);
     }
 
     private static List<string> Summary(ReportKind kind) =>
@@ -82,9 +83,9 @@ public class ReportsTests
         // Output 42 − 14 = 28, input 35: 7 to reclaim.
         Assert.Equal(["28.00", "35.00", "-7.00"], Summary(ReportKind.TaxSummary));
 
-        // Drawer: 228 + 14 in, 114 refunded, 60 spent.
+        // Drawer: 228 + 14 in, 114 refunded, 60 spent, 50 paid to the supplier.
         var cash = Summary(ReportKind.CashClosing);
-        Assert.Equal("68.00", cash[0]);
+        Assert.Equal("18.00", cash[0]);
         Assert.Equal("100.00", cash[1]);   // new credit
 
         var customers = ReportService.Run(ReportKind.CustomerBalances, DateTime.Today, DateTime.Today);

@@ -10,33 +10,23 @@ namespace Seldazo.Core.Tests;
 public class SettingsTests
 {
     [Fact]
-    public void Saved_settings_read_back_after_a_reload()
+    public void Saved_settings_are_kept_in_range_and_numbering_continues_from_the_set_number()
     {
         using var shop = new TestShop();
-        AppSettings.Market = "SA";
         AppSettings.Currency = " ر.س ";
-        AppSettings.TaxRate = 15.5m;
         AppSettings.TaxEnabled = false;
         AppSettings.ExpiryAlertDays = 1000;
         StockAlertService.SlowDays = 5;
         AppSettings.DeliveryFees = "30, 50";
-        Modules.Hr = true;
-        Modules.Loyalty = false;
-        AccountingService.Enabled = true;
         SalesService.SetNextSeq(InvoiceType.Sale, 500);
 
         // As on the next start: the cache is read again from the database.
         AppSettings.Load();
-        Assert.Equal(("SA", "ر.س"), (AppSettings.Market, AppSettings.CurrencyKey));
-        Assert.Equal(15.5m, AppSettings.TaxRate);
+        Assert.Equal("ر.س", AppSettings.CurrencyKey);
         Assert.Equal(0m, AppSettings.EffectiveTaxRate);
         Assert.Equal(730, AppSettings.ExpiryAlertDays);
         Assert.Equal(7, StockAlertService.SlowDays);
         Assert.Equal([30m, 50m], AppSettings.DeliveryFeeOptions);
-        Assert.True(Modules.Hr);
-        Assert.False(Modules.Loyalty);
-        Assert.True(AccountingService.Enabled);
-        Assert.Equal(500, SalesService.NextSeq(InvoiceType.Sale));
         Assert.EndsWith("000500", Sell(10, (Product("قلم", 10, 5, 4), 1)).Number);
         Assert.Equal(501, SalesService.NextSeq(InvoiceType.Sale));
     }

@@ -116,6 +116,8 @@ public class GlAccount
     public string? Notes { get; set; }
 
     [NotMapped] public string TypeName => Display.Of(Type);
+    /// <summary>الكود والاسم معاً (عنوان كشف الحساب).</summary>
+    [NotMapped] public string Display1 => Code + " " + Name;
 }
 
 /// <summary>قيد يومية.</summary>

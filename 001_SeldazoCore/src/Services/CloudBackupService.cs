@@ -24,7 +24,7 @@ namespace Seldazo.Core.Services;
 //   backup_status    → {"ok":true, "allowed":bool, "message":"…"|null,
 //                       "backups":[{"id":"…", "created":"2026-01-02T03:04:05Z", "size":1234,
 //                                   "machine_name":"PC1", "kind":"auto"|"manual"}]}
-//                      newest first; the server keeps the last 14 per licence and decides from
+//                      newest first; the server keeps the last 14 per machine and decides from
 //                      the plan whether cloud backup is allowed.
 //   backup_upload    sends machine_name, app_version, kind, created (UTC, yyyy-MM-ddTHH:mm:ssZ),
 //                    sha256 (hex of the encrypted blob), data (base64 of the encrypted blob)

@@ -57,10 +57,10 @@ public static partial class ReportService
         // Expenses are negated so they reduce the column totals; an expense with any other method
         // appears in no column.
         add(L.T("(−) المصروفات"), -exps.Where(e => e.Method == PaymentMethod.Cash).Sum(e => e.Amount), -exps.Where(e => e.Method == PaymentMethod.Card).Sum(e => e.Amount), -exps.Where(e => e.Method == PaymentMethod.Transfer).Sum(e => e.Amount));
-        // A supplier move is placed in a column by the type of the account it was paid from; the
-        // negated amount makes payments positive and refunds negative. A move whose account id is missing from
-        // the dictionary falls to the default AccountType.
-        decimal sm(params AccountType[] types) => sup.Where(m => types.Contains(accTypes.GetValueOrDefault(m.AccountId))).Sum(m => -m.Amount);
+        // A supplier move is placed in a column by the type of the account it was paid from; its
+        // signed amount makes payments negative and refunds positive. A move whose account id is
+        // missing from the dictionary falls to the default AccountType.
+        decimal sm(params AccountType[] types) => sup.Where(m => types.Contains(accTypes.GetValueOrDefault(m.AccountId))).Sum(m => m.Amount);
         add(L.T("(−/+) دفعات الموردين"), sm(AccountType.Cash), sm(AccountType.Bank), sm(AccountType.Wallet));
         t.Rows.Add(L.T("= الصافي"), tc, tk, tt, tc + tk + tt);
 

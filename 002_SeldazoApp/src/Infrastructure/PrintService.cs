@@ -620,7 +620,7 @@ public static class PrintService
         if (credit != null) Info(L.T("إشعار دائن"), credit.Number, true);
         if (inv.RefInvoiceNumber != null) Info(L.T("الفاتورة الأصلية"), inv.RefInvoiceNumber);
         Info(L.T("التاريخ"), Stamp(inv.CreatedAt));
-        // Online orders omit the order-type row.
+        // Walk-in sales omit the order-type row.
         if (inv.OrderType != OrderType.Walkin)
             Info(L.T("نوع الطلب"), Display.Of(inv.OrderType) + (inv.TableName != null ? " — " + inv.TableName : ""), true);
         if (!string.IsNullOrEmpty(inv.CustomerTaxId)) Info(L.T("الرقم الضريبي للعميل"), inv.CustomerTaxId);

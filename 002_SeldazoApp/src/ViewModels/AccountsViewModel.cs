@@ -69,9 +69,11 @@ public partial class AccountsViewModel : ObservableObject
 
     public AccountsViewModel()
     {
-        // Load also runs LoadDefaults, after it fills the Active list that Lookup matches against.
+        // Load runs before LoadDefaults because Lookup matches defaults against the Active list
+        // that Load fills.
         FormType = Types[0];
         Load();
+        LoadDefaults();
         // RunReport also runs the statement, so all tabs are filled on opening.
         RunReport();
     }
@@ -86,6 +88,7 @@ public partial class AccountsViewModel : ObservableObject
         // Taken before the lists are replaced: a new list clears the selection of every combo box
         // bound to it, which sets these properties to null.
         var (from, to, cash, statement) = (TransferFrom, TransferTo, CashAccount, StatementAccount);
+        var (defCash, defCard, defTransfer) = (DefaultCash, DefaultCard, DefaultTransfer);
         Summaries = AccountService.GetSummaries(true);
         Active = Summaries.Where(s => s.IsActive).Select(s => s.Account).ToList();
         TotalBalance = Summaries.Where(s => s.IsActive).Sum(s => s.Balance);
@@ -104,8 +107,8 @@ public partial class AccountsViewModel : ObservableObject
         // not only the active list.
         StatementAccount = Summaries.Select(s => s.Account).FirstOrDefault(a => a.Id == statement?.Id)
             ?? Active.FirstOrDefault();
-        // The defaults are looked up again in the fresh active list for the same reason.
-        LoadDefaults();
+        // The default pickers keep their (unsaved) picks the same way.
+        (DefaultCash, DefaultCard, DefaultTransfer) = (Resolve(defCash), Resolve(defCard), Resolve(defTransfer));
     }
 
     private void LoadDefaults()

@@ -112,7 +112,7 @@ public partial class CartLine : ObservableObject
 
     /// <summary>
     /// An explicit TaxRate always wins; otherwise the product's rate is used. Only product and
-    /// composite lines accept a discount.
+    /// custom lines accept a discount.
     /// </summary>
     public LineInput Input() => new()
     {

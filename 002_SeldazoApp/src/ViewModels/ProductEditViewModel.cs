@@ -100,8 +100,8 @@ public partial class ProductEditViewModel : ObservableObject
             Barcode = barcode ?? "";
             Unit = UnitsList.FirstOrDefault() ?? L.T("قطعة");
             // Only new products get these defaults. Expiry tracking starts on only for pharmacies
-            // with the feature enabled, and stock tracking starts off for the Price and Services
-            // business types.
+            // with the feature enabled, and stock tracking starts off for the Services business
+            // type.
             TrackExpiry = Features.Expiry && AppSettings.BusinessType == BusinessType.Pharmacy;
             TrackStock = AppSettings.BusinessType is not BusinessType.Services;
             return;

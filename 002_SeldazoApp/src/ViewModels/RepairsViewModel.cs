@@ -66,8 +66,7 @@ public partial class RepairsViewModel : ObservableObject
         if (value is not null)
         {
             foreach (var p in RepairService.PartsOf(value.Order.Id)) Parts.Add(p);
-            // The log keeps the status code; the list shows its name.
-            foreach (var e in RepairService.Events(value.Order.Id)) { e.Status = RepairService.StatusName(e.Status); Events.Add(e); }
+            foreach (var e in RepairService.Events(value.Order.Id)) Events.Add(e);
             var o = value.Order;
             // Delivered or returned orders have a status that is not in StatusOptions, so the
             // first open status is used instead.
