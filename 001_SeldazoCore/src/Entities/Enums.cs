@@ -33,7 +33,7 @@ public enum OpenOrderStatus { Open, Closed, Cancelled }
 /// <summary>حالة أمر الإنتاج (عمود رقمي): صفر = منفّذ، 1 = ملغي.</summary>
 public static class ProductionStatus
 {
-    public const int Done = 0, Void = 1;
+    public const int Void = 1;
 }
 
 /// <summary>حالة الوردية (عمود رقمي): صفر = مفتوحة، 1 = مقفولة.</summary>
