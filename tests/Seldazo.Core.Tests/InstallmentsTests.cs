@@ -86,4 +86,23 @@ public class InstallmentsTests
         Assert.Throws<InvalidOperationException>(() => InstallmentService.Pay(plan.Id, 100));
         Assert.Throws<InvalidOperationException>(() => InstallmentService.Cancel(plan.Id));
     }
+
+    [Fact]
+    public void Interest_and_its_refund_move_no_cash_in_the_drawer_or_the_ledger()
+    {
+        using var shop = new TestShop();
+        AccountingService.Enabled = true;
+        var c = Debtor();
+        string Drawer() => ReportService.Run(ReportKind.CashClosing, DateTime.Today, DateTime.Today).Summary[0].Value;
+
+        var plan = Plan(c, new DateTime(2030, 1, 1));
+        Assert.Equal("200.00", Drawer());   // the down payment only; the 100 interest is on the customer's account
+
+        InstallmentService.Cancel(plan.Id);
+        Assert.Equal("200.00", Drawer());
+        Assert.Equal(1000m, CustomerService.GetBalance(c.Id));
+        AccountingService.GenerateAuto(DateTime.Today, DateTime.Today);
+        var cash = AccountingService.TrialBalance(DateTime.Today, DateTime.Today).Single(r => r.Code == AccountingService.Cash);
+        Assert.Equal((200m, 0m), (cash.Debit, cash.Credit));
+    }
 }

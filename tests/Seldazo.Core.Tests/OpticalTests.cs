@@ -61,4 +61,24 @@ public class OpticalTests
         var rx = OpticalService.SaveRx(Rx(odCyl: "0", odAxis: null, pd: ""));
         Assert.Equal((0m, (decimal?)null, (decimal?)null), (rx.OdCyl, rx.OdAxis, rx.Pd));
     }
+
+    [Fact]
+    public void The_deposit_cap_taxes_the_frame_at_its_category_rate()
+    {
+        using var shop = new TestShop();
+        Modules.Optical = true;
+        AppSettings.PricesIncludeTax = false;
+        var exempt = InventoryService.SaveCategory(new Category { Name = "إطارات", TaxRate = 0 });
+        var frame = InventoryService.SaveProduct(new Product { Name = "فريم", Unit = "قطعة", SellPrice = 800, CategoryId = exempt.Id }, 3, 450);
+        var rx = OpticalService.SaveRx(Rx());
+
+        // Frame 800 at 0% + lenses 1000 at 14% = 1940; 2000 handed over is held at that.
+        var order = OpticalService.CreateOrder(new OpticalService.OrderInput
+        {
+            RxId = rx.Id, FrameProductId = frame.Id, LensPrice = 1000, Paid = 2000, Method = PaymentMethod.Cash,
+        });
+
+        Assert.Equal((1940m, 1940m), (order.Total, order.Deposit));
+        Assert.Equal(0m, CustomerService.GetBalance(rx.CustomerId));
+    }
 }

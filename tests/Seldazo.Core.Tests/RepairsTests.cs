@@ -88,4 +88,22 @@ public class RepairsTests
         Assert.Equal([b.Id], RepairService.List(false, null, b.Number).Select(r => r.Order.Id));
         Assert.Empty(RepairService.List(true, null, "01000000036"));
     }
+
+    [Fact]
+    public void Delivery_under_an_automatic_offer_caps_the_page_default_at_the_offer_price()
+    {
+        using var shop = new TestShop();
+        Modules.Loyalty = true;
+        PromoService.SaveOffer(new Offer { Name = "عشرة", Kind = "percent", Percent = 10 });
+        var screen = Product("شاشة A54", 500, 5, 300);
+        var order = Receive("01000000037");
+        RepairService.AddPart(order.Id, screen.Id, 1);
+        SetLabor(order.Id, 150);
+
+        // The page offers the full 650; the part is 50 off, labour takes no offer.
+        var inv = RepairService.Deliver(order.Id, RepairService.Total(order.Id))!;
+
+        Assert.Equal((600m, 600m, 0m), (inv.NetTotal, inv.PaidCash, inv.CreditAmount));
+        Assert.Equal(RepairService.Delivered, RepairService.Get(order.Id).Order.Status);
+    }
 }

@@ -71,4 +71,20 @@ public class SubscriptionsTests
         Assert.Equal(0, SubscriptionService.RenewDue().Done);
         Assert.Equal(0m, CustomerService.GetBalance(c.Id));
     }
+
+    [Fact]
+    public void Billing_a_service_under_an_automatic_offer_caps_the_payment_at_the_offer_price()
+    {
+        using var shop = new TestShop(BusinessType.Services);
+        Modules.Loyalty = true;
+        PromoService.SaveOffer(new Offer { Name = "عشرة", Kind = "percent", Percent = 10 });
+        var c = Client();
+        var service = InventoryService.SaveProduct(new Product { Name = "باقة إنترنت", Unit = "شهر", SellPrice = 300, TrackStock = false }, 0, null);
+
+        var s = SubscriptionService.Create(c.Id, service.Id, null, 300, 1, DateTime.Today, null, null, billNow: true, paid: 300);
+
+        var bill = Assert.Single(SubscriptionService.Bills(s.Id));
+        Assert.Equal((270m, 0m), (bill.Total, bill.Credit));
+        Assert.Equal(0m, CustomerService.GetBalance(c.Id));
+    }
 }

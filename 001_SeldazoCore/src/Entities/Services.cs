@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations.Schema;
+using Seldazo.Core.Services;
 
 namespace Seldazo.Core.Entities;
 
@@ -79,6 +81,7 @@ public class RepairEvent
     public string? Note { get; set; }
     public string UserName { get; set; } = "";
     public DateTime CreatedAt { get; set; }
+    [NotMapped] public string StatusText => RepairService.StatusName(Status);
 }
 
 public class BookingProvider

@@ -88,7 +88,7 @@ public static class InstallmentService
         if (interest > 0)
             db.CustomerPayments.Add(new CustomerPayment
             {
-                CustomerId = customerId, Amount = -interest, Method = PaymentMethod.Cash,
+                CustomerId = customerId, Amount = -interest, Method = PaymentMethod.Adjust,
                 Date = DateTime.Now, Notes = L.F("فوائد تقسيط {0}", plan.Number), UserName = Session.UserName,
             });
 
@@ -170,7 +170,7 @@ public static class InstallmentService
         if (refund > 0)
             db.CustomerPayments.Add(new CustomerPayment
             {
-                CustomerId = plan.CustomerId, Amount = refund, Method = PaymentMethod.Cash,
+                CustomerId = plan.CustomerId, Amount = refund, Method = PaymentMethod.Adjust,
                 Date = DateTime.Now, Notes = L.F("إلغاء فوائد تقسيط {0}", plan.Number), UserName = Session.UserName,
             });
         plan.Status = "cancelled";

@@ -210,7 +210,7 @@ namespace Seldazo.Core.Services
                 // created. First throws if the Rx, customer or product id does not exist.
                 rx = db.OpticalRxs.AsNoTracking().First(r => r.Id == o.RxId);
                 cust = db.Customers.AsNoTracking().First(x => x.Id == rx.CustomerId);
-                if (o.FrameProductId is { } fid) frame = db.Products.AsNoTracking().First(p => p.Id == fid);
+                if (o.FrameProductId is { } fid) frame = db.Products.AsNoTracking().Include(p => p.Category).First(p => p.Id == fid);
             }
             var lines = new List<InvoiceLineRequest>();
             if (frame != null)
@@ -229,12 +229,13 @@ namespace Seldazo.Core.Services
                 });
             if (lines.Count == 0) throw new InvalidOperationException(L.T("اختار الإطار أو اكتب سعر العدسات"));
 
-            // العربون محدود بالإجمالي الحقيقي (بعد الضرايب والخصومات).
+            // العربون محدود بالإجمالي الحقيقي (بعد الضرايب والخصومات والعروض).
             var total = SalesService.Preview(InvoiceType.Sale, lines.Select(l => new LineInput
             {
                 Qty = l.Qty, UnitPrice = l.UnitPrice, Discountable = true,
-                TaxRate = !AppSettings.TaxEnabled ? 0 : l.ProductId != null ? InventoryService.TaxRateOf(frame!, null) : AppSettings.EffectiveTaxRate,
-            }).ToList()).Total;
+                TaxRate = !AppSettings.TaxEnabled ? 0 : l.ProductId != null ? InventoryService.TaxRateOf(frame!, frame!.Category) : AppSettings.EffectiveTaxRate,
+            }).ToList(), 0, lines.Select(l => new PromoLine(l.Kind, l.ProductId, l.ProductId != null ? frame!.CategoryId : null)).ToList(),
+                new PromoRequest(null, 0, cust.Id, null)).Total;
             // The deposit is capped to the range 0 to the invoice total. For a total of 1500, a
             // payment of 2000 is stored as 1500 and a payment of -50 as 0.
             var deposit = PricingEngine.Money(Math.Max(0, Math.Min(o.Paid, total)));

@@ -354,6 +354,7 @@ public static class RepairService
 
         var lines = new List<InvoiceLineRequest>();
         var gross = new List<LineInput>();
+        var promo = new List<PromoLine>();
         // A return bills no parts. Only the labour line goes on the invoice, worded as a diagnosis
         // fee.
         if (!returned)
@@ -376,6 +377,7 @@ public static class RepairService
                         TaxRate = InventoryService.TaxRateOf(prod, prod.Category),
                         Discountable = true
                     });
+                    promo.Add(new PromoLine(LineKind.Product, prod.Id, prod.CategoryId));
                 }
             }
         }
@@ -393,6 +395,7 @@ public static class RepairService
                 Qty = 1, UnitPrice = order.Labor,
                 TaxRate = AppSettings.EffectiveTaxRate, Discountable = true
             });
+            promo.Add(new PromoLine(LineKind.Custom, null, null));
         }
 
         Invoice? invoice = null;
@@ -400,10 +403,11 @@ public static class RepairService
         // null InvoiceId and an event that has no note.
         if (lines.Count > 0)
         {
-            // Preview runs over the same gross lines that make up the invoice, so the default
-            // receipt follows the total that CreateInvoice will charge. Each part line takes its
-            // product's tax rate, and labour takes the shop-wide effective rate.
-            var total = SalesService.Preview(InvoiceType.Sale, gross).Total;
+            // Preview runs over the same gross lines that make up the invoice, with the automatic
+            // offers, so the default receipt follows the total that CreateInvoice will charge. Each
+            // part line takes its product's tax rate, and labour takes the shop-wide effective rate.
+            var total = SalesService.Preview(InvoiceType.Sale, gross, 0, promo,
+                new PromoRequest(null, 0, order.CustomerId, null)).Total;
             // If the customer already paid the deposit, the receipt is
             // the rest. Defaulting to the full total would double-charge
             // the customer.

@@ -149,6 +149,7 @@ public static class SubscriptionService
             ? new InvoiceLineRequest { Kind = LineKind.Product, ProductId = pid, Description = desc, Qty = 1, UnitPrice = s.Price }
             : new InvoiceLineRequest { Kind = LineKind.Custom, Description = desc, Qty = 1, UnitPrice = s.Price };
         decimal taxRate;
+        int? categoryId;
         using (var db = Db.Create())
         {
             var prod = s.ProductId is int ppid
@@ -157,11 +158,13 @@ public static class SubscriptionService
             // This rate has to follow the same product and category rule the invoice uses.
             // Otherwise the preview total and the real invoice total can differ.
             taxRate = prod != null ? InventoryService.TaxRateOf(prod, prod.Category) : AppSettings.EffectiveTaxRate;
+            categoryId = prod?.CategoryId;
         }
-        // This preview prices the single line with its tax so that paid can be capped at the
-        // invoice's grand total. Anything not paid becomes credit on the customer.
+        // This preview prices the single line with its tax and the automatic offers so that paid
+        // can be capped at the invoice's grand total. Anything not paid becomes credit on the customer.
         var preview = SalesService.Preview(InvoiceType.Sale, new[]
-            { new LineInput { Qty = 1, UnitPrice = s.Price, TaxRate = taxRate } }, 0);
+            { new LineInput { Qty = 1, UnitPrice = s.Price, TaxRate = taxRate } }, 0,
+            new[] { new PromoLine(line.Kind, s.ProductId, categoryId) }, new PromoRequest(null, 0, s.CustomerId, null));
         // Paid is rounded and then held between 0 and the total. A negative or overpaid amount
         // never reaches the invoice.
         paid = Math.Clamp(PricingEngine.Money(paid), 0, preview.Total);

@@ -187,6 +187,8 @@ public partial class ProductsViewModel : ObservableObject
         string? batchNo = null;
         DateTime? expiry = null;
         int? batchId = null;
+        // Damage and internal use take stock out whatever sign was typed (InventoryService.Adjust).
+        var incoming = qty > 0 && reason is not (MovementReason.Damaged or MovementReason.Consumption);
 
         // التكلفة بتتسأل لما الكمية بتدخل المخزن (افتتاحي أو تسوية موجبة)
         if (qty > 0 && reason is MovementReason.OpeningBalance or MovementReason.Adjustment && ShowCost)
@@ -196,7 +198,7 @@ public partial class ProductsViewModel : ObservableObject
         {
             // Incoming stock on an expiry-tracked item needs an expiry date, and a missing or
             // unparsable date cancels the whole adjustment.
-            if (qty > 0)
+            if (incoming)
             {
                 // إدخال بضاعة → تشغيلة جديدة بتاريخ صلاحيتها
                 batchNo = Dialogs.Prompt(p.Name, L.T("رقم التشغيلة (اختياري)")) ;
