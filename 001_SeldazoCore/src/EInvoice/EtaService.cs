@@ -16,14 +16,14 @@ namespace Seldazo.Core.EInvoice;
 /// </summary>
 public static class EtaService
 {
-    /// <summary>سيرفر المنظومة — a local stand-in can be set here (e.g. http://127.0.0.1:18767).</summary>
+    /// <summary>سيرفر المنظومة — the authority's API unless the EtaApiUrl setting holds another server address.</summary>
     static string ApiUrl => AppSettings.Get("EtaApiUrl", "https://api.invoicing.eta.gov.eg").Trim().TrimEnd('/');
     /// <summary>سيرفر الدخول (OAuth) اللي بيدي التوكن.</summary>
     static string IdUrl => AppSettings.Get("EtaIdUrl", "https://id.eta.gov.eg").Trim().TrimEnd('/');
     /// <summary>
     /// The public portal that share links point to: the API address without its "api." host
-    /// prefix, so https://api.invoicing.eta.gov.eg gives https://invoicing.eta.gov.eg and a
-    /// loopback stand-in stays as it is.
+    /// prefix, so https://api.invoicing.eta.gov.eg gives https://invoicing.eta.gov.eg and an
+    /// address without that prefix stays as it is.
     /// </summary>
     static string PortalUrl => ApiUrl.Replace("://api.", "://");
 
@@ -37,23 +37,14 @@ public static class EtaService
     /// <summary>رقم جهاز نقطة البيع المسجّل في المنظومة — فاضي = مفيش إيصالات، كل المبيعات فواتير.</summary>
     static string PosSerial => AppSettings.Get("EtaPosSerial", "").Trim();
 
-    /// <summary>
-    /// A B2C invoice needs the buyer's national ID from this total up, and a receipt from
-    /// <see cref="ReceiptIdLimit"/> up.
-    /// </summary>
-    const decimal InvoiceIdLimit = 50000m;
-    const decimal ReceiptIdLimit = 150000m;
-
-    static bool Digits(string s, int n) => s.Length == n && s.All(char.IsAsciiDigit);
-
     /// <summary>سبب استحالة إصدار مستند إلكتروني (فارغ = تمام)</summary>
     public static string Ready()
     {
         if (ClientId == "" || EInvoiceService.GetSecret("EtaClientSecret") == "")
             return L.T("اكتب بيانات الربط (Client ID و Client Secret) من بوابة منظومة الفاتورة الإلكترونية");
-        if (!Digits(Rin, 9)) return L.T("رقم التسجيل الضريبي لازم يكون 9 أرقام");
+        if (!ZatcaService.Digits(Rin, 9)) return L.T("رقم التسجيل الضريبي لازم يكون 9 أرقام");
         if (AppSettings.ShopName.Trim() == "") return L.T("اكتب اسم المنشأة كما في البطاقة الضريبية");
-        if (!Digits(Activity, 4)) return L.T("كود النشاط الضريبي لازم يكون 4 أرقام");
+        if (!ZatcaService.Digits(Activity, 4)) return L.T("كود النشاط الضريبي لازم يكون 4 أرقام");
         if (Governate == "" || City == "" || AppSettings.ShopAddress.Trim() == "" || Building == "")
             return L.T("أكمل عنوان الفرع: المحافظة والمدينة والشارع ورقم المبنى");
         // Lines without a registered product code fall back to this one, so without it some lines
@@ -138,7 +129,7 @@ public static class EtaService
         JObj receiver;
         if (b.TaxId != "")
         {
-            if (!Digits(b.TaxId, 9)) throw new InvalidOperationException(L.T("رقم التسجيل الضريبي للعميل لازم يكون 9 أرقام"));
+            if (!ZatcaService.Digits(b.TaxId, 9)) throw new InvalidOperationException(L.T("رقم التسجيل الضريبي للعميل لازم يكون 9 أرقام"));
             if (b.Name == "" || b.City == "" || b.Street == "" || b.Building == "")
                 throw new InvalidOperationException(L.T("فاتورة الشركات محتاجة اسم العميل وعنوانه (المدينة والشارع ورقم المبنى) — أكمله من صفحة العملاء"));
             receiver = new JObj
@@ -149,11 +140,8 @@ public static class EtaService
         }
         else
         {
-            // A person: the national ID is optional below the limit, and the address is only
+            // A person: the national ID goes as the customer has it, and the address is only
             // written when the customer has one.
-            if (b.NationalId == "" && d.Total >= InvoiceIdLimit)
-                throw new InvalidOperationException(L.F("الفاتورة من {0:N0} جنيه وأكتر محتاجة الرقم القومي للعميل", InvoiceIdLimit));
-            if (b.NationalId != "" && !Digits(b.NationalId, 14)) throw new InvalidOperationException(L.T("الرقم القومي للعميل لازم يكون 14 رقم"));
             receiver = new JObj
             {
                 ["address"] = Address(null, b.City, b.District != "" ? b.District : b.City, b.Street, b.Building, b.Postal),
@@ -222,8 +210,6 @@ public static class EtaService
         if (err != "") throw new InvalidOperationException(err);
         if (PosSerial == "") throw new InvalidOperationException(L.T("اكتب رقم جهاز نقطة البيع المسجّل في المنظومة"));
         var b = d.Buyer;
-        if (b.TaxId == "" && b.NationalId == "" && d.Total >= ReceiptIdLimit)
-            throw new InvalidOperationException(L.F("الإيصال من {0:N0} جنيه وأكتر محتاج الرقم القومي للعميل", ReceiptIdLimit));
         var ret = d.Kind == "credit";
         var issued = Utc(d.IssuedLocal);
 
@@ -375,11 +361,11 @@ public static class EtaService
                 ["client_secret"] = EInvoiceService.GetSecret("EtaClientSecret"),
                 ["scope"] = "InvoicingAPI",
             }));
-        var j = Parse(body);
-        var token = Str(j, "access_token");
+        var j = ZatcaService.Parse(body);
+        var token = ZatcaService.Str(j, "access_token");
         if (code != 200 || token == "")
-            throw new InvalidOperationException(L.T("سيرفر الدخول رفض بيانات الربط (Client ID / Secret): ") + (Str(j, "error") != "" ? Str(j, "error") : "HTTP " + code));
-        var seconds = int.TryParse(Str(j, "expires_in"), out var s) ? s : 3600;
+            throw new InvalidOperationException(L.T("سيرفر الدخول رفض بيانات الربط (Client ID / Secret): ") + (ZatcaService.Str(j, "error") != "" ? ZatcaService.Str(j, "error") : "HTTP " + code));
+        var seconds = int.TryParse(ZatcaService.Str(j, "expires_in"), out var s) ? s : 3600;
         lock (TokenGate) _token = (key, token, DateTime.UtcNow.AddSeconds(Math.Max(0, seconds - 60)));
         return token;
     }
@@ -401,18 +387,18 @@ public static class EtaService
         var (code, body) = EInvoiceService.HttpSend(HttpMethod.Post, ApiUrl + (receipt ? "/api/v1/receiptsubmissions" : "/api/v1/documentsubmissions"),
             [("Accept", "application/json"), ("Accept-Language", "ar"), ("Authorization", "Bearer " + token)],
             new StringContent(json, Encoding.UTF8, "application/json"));
-        var j = Parse(body);
+        var j = ZatcaService.Parse(body);
         if (code is 200 or 202)
         {
-            var submission = Str(j, "submissionId");
+            var submission = ZatcaService.Str(j, "submissionId");
             var rejected = Items(j, "rejectedDocuments");
             if (rejected.Count > 0)
                 return new EInvResult { Status = EInvoiceService.Rejected, Error = string.Join(" | ", rejected.Select(r => Errors(r, "", code))), Response = body, SubmissionId = submission == "" ? null : submission };
             var accepted = Items(j, "acceptedDocuments");
             if (accepted.Count == 0)
                 return new EInvResult { Status = EInvoiceService.Error, Error = "HTTP " + code + " — " + Errors(j, body, code), Response = body };
-            var uuid = Str(accepted[0], "uuid");
-            var longId = Str(accepted[0], "longId");
+            var uuid = ZatcaService.Str(accepted[0], "uuid");
+            var longId = ZatcaService.Str(accepted[0], "longId");
             // An invoice gets its UUID and share link only now; a receipt keeps the ones it was
             // built with.
             return new EInvResult
@@ -432,13 +418,8 @@ public static class EtaService
         return new EInvResult { Status = EInvoiceService.Error, Error = "HTTP " + code + " — " + Errors(j, body, code), Response = body };
     }
 
-    /// <summary>
-    /// A non-JSON body becomes an empty object, so the lookups below return empty instead of
-    /// throwing.
-    /// </summary>
-    static JsonElement Parse(string body) { try { return JsonDocument.Parse(body).RootElement.Clone(); } catch (JsonException) { return JsonDocument.Parse("{}").RootElement.Clone(); } }
-    static string Str(JsonElement e, string name) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var p) ? (p.ValueKind == JsonValueKind.String ? p.GetString() ?? "" : p.ValueKind == JsonValueKind.Number ? p.GetRawText() : "") : "";
-    static List<JsonElement> Items(JsonElement e, string name) =>
+    /// <summary>The array under a name, or none when the answer has no such array.</summary>
+    internal static List<JsonElement> Items(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var a) && a.ValueKind == JsonValueKind.Array ? a.EnumerateArray().ToList() : [];
 
     /// <summary>
@@ -452,11 +433,11 @@ public static class EtaService
         if (e.ValueKind == JsonValueKind.String) parts.Add(e.GetString() ?? "");
         else
         {
-            var head = (Str(e, "code") + ": " + Str(e, "message")).Trim(' ', ':');
+            var head = (ZatcaService.Str(e, "code") + ": " + ZatcaService.Str(e, "message")).Trim(' ', ':');
             if (head != "") parts.Add(head);
-            parts.AddRange(Items(e, "details").Select(x => (Str(x, "propertyPath") + " " + Str(x, "message")).Trim()));
+            parts.AddRange(Items(e, "details").Select(x => (ZatcaService.Str(x, "propertyPath") + " " + ZatcaService.Str(x, "message")).Trim()));
         }
-        if (Str(j, "internalId") != "") parts.Insert(0, Str(j, "internalId"));
+        if (ZatcaService.Str(j, "internalId") != "") parts.Insert(0, ZatcaService.Str(j, "internalId"));
         parts.RemoveAll(p => p == "");
         // Without a structured error, the HTTP code and the start of the body are shown.
         return parts.Count > 0 ? string.Join(" — ", parts) : "HTTP " + code + " " + (body.Length > 300 ? body[..300] : body);

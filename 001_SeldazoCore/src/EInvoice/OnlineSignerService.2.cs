@@ -61,10 +61,10 @@ public static partial class OnlineSignerService
             {
                 // Re-read, because the send queue may have touched these rows during the call.
                 var byNumber = db.TaxDocs.Where(d => numbers.Contains(d.Number)).ToDictionary(d => d.Number);
-                foreach (var s in Items(reply, "signed"))
+                foreach (var s in EtaService.Items(reply, "signed"))
                 {
-                    var signature = Str(s, "signature");
-                    if (signature == "" || !byNumber.TryGetValue(Str(s, "id"), out var doc)) continue;
+                    var signature = ZatcaService.Str(s, "signature");
+                    if (signature == "" || !byNumber.TryGetValue(ZatcaService.Str(s, "id"), out var doc)) continue;
                     if ((doc.Status != EInvoiceService.Queued && doc.Status != EInvoiceService.Error) || !EtaService.NeedsSignature(doc)) continue;
                     doc.Payload = EtaService.Signed(doc.Payload!, signature);
                     // Back in the queue as a fresh document: the sends made while it waited for its
@@ -74,11 +74,11 @@ public static partial class OnlineSignerService
                     doc.Attempts = 0;
                     signed++;
                 }
-                foreach (var f in Items(reply, "failed"))
+                foreach (var f in EtaService.Items(reply, "failed"))
                 {
-                    if (!byNumber.TryGetValue(Str(f, "id"), out var doc) || !EtaService.NeedsSignature(doc)) continue;
+                    if (!byNumber.TryGetValue(ZatcaService.Str(f, "id"), out var doc) || !EtaService.NeedsSignature(doc)) continue;
                     // The document stays unsigned and is offered again next pass; the reason is kept on it.
-                    doc.Error = L.F("مكتب التوقيع ما وقّعش: {0}", Str(f, "error") != "" ? Str(f, "error") : L.T("من غير سبب"));
+                    doc.Error = L.F("مكتب التوقيع ما وقّعش: {0}", ZatcaService.Str(f, "error") != "" ? ZatcaService.Str(f, "error") : L.T("من غير سبب"));
                     failed++;
                 }
                 db.SaveChanges();
@@ -93,10 +93,4 @@ public static partial class OnlineSignerService
             lock (Gate) _running = false;
         }
     }
-
-    private static string Str(JsonElement e, string name) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
-
-    private static IEnumerable<JsonElement> Items(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var a) && a.ValueKind == JsonValueKind.Array ? a.EnumerateArray() : [];
 }

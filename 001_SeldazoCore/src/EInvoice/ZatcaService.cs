@@ -54,7 +54,7 @@ public static class ZatcaService
         Branch: AppSettings.Get("ZatcaBranch", L.T("الفرع الرئيسي")),
         Industry: AppSettings.Get("ZatcaIndustry", "Jewelry"));
 
-    static bool Digits(string s, int n) => s.Length == n && s.All(char.IsAsciiDigit);
+    internal static bool Digits(string s, int n) => s.Length == n && s.All(char.IsAsciiDigit);
     /// <summary>
     /// This requires 15 ASCII digits with a 3 at both ends. For example, 399999999800003 passes.
     /// </summary>
@@ -642,8 +642,8 @@ public static class ZatcaService
     /// A non-JSON body becomes an empty object, so the Str and Errors lookups return empty instead
     /// of throwing.
     /// </summary>
-    static JsonElement Parse(string body) { try { return JsonDocument.Parse(body).RootElement.Clone(); } catch (JsonException) { return JsonDocument.Parse("{}").RootElement.Clone(); } }
-    static string Str(JsonElement e, string name) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var p) ? (p.ValueKind == JsonValueKind.String ? p.GetString() ?? "" : p.ValueKind == JsonValueKind.Number ? p.GetRawText() : "") : "";
+    internal static JsonElement Parse(string body) { try { return JsonDocument.Parse(body).RootElement.Clone(); } catch (JsonException) { return JsonDocument.Parse("{}").RootElement.Clone(); } }
+    internal static string Str(JsonElement e, string name) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var p) ? (p.ValueKind == JsonValueKind.String ? p.GetString() ?? "" : p.ValueKind == JsonValueKind.Number ? p.GetRawText() : "") : "";
     static string Errors(JsonElement j, string body, int code, string key = "errorMessages")
     {
         var parts = new List<string>();
