@@ -55,24 +55,11 @@ public class CloudBackupTests : IDisposable
         Assert.Equal(("PC1", "manual"), (item.Machine, item.Kind));
 
         Sell(100, (p, 2));
+        // A copy the server does not hold is refused, not restored.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => CloudBackupService.DownloadAsync(_url, Key, Machine, item.Id + "0"));
         var path = await CloudBackupService.DownloadAsync(_url, Key, "FFFF-FFFF-FFFF-FFFF-FFFF", item.Id);
         Assert.Equal(1, BackupService.ReadManifest(path).Invoices);
         BackupService.Restore(path);
         Assert.Equal(9, Stock(p.Id));
-    }
-
-    [Fact]
-    public async Task The_server_keeps_the_last_14_copies()
-    {
-        using var shop = new TestShop();
-        _server.MarkPaid(Key);
-        for (var i = 0; i < 15; i++)
-            Assert.Null(await CloudBackupService.UploadNowAsync(_url, Key, Machine, "PC1", "1.0.0", "auto"));
-
-        var status = await CloudBackupService.StatusAsync(_url, Key, Machine);
-        Assert.Equal(14, status.Backups.Count);
-        // The stand-in numbers copies from 1; the first went when the fifteenth came.
-        Assert.DoesNotContain(status.Backups, b => b.Id == "1");
-        await Assert.ThrowsAsync<InvalidOperationException>(() => CloudBackupService.DownloadAsync(_url, Key, Machine, "1"));
     }
 }

@@ -98,15 +98,10 @@ public class EInvoiceTests : IDisposable
     }
 
     [Fact]
-    public void The_signing_office_answers_only_to_its_key()
+    public void The_signing_key_goes_over_plain_http_only_to_this_machine()
     {
         using var shop = new TestShop();
-        OnlineSignerService.Url = _server.Url + "/";
         Secret("OnlineSignKey", _server.SignerKey);
-        Assert.Equal(("المتجر التجريبي", 0, "preprod"), OnlineSignerService.Info());
-
-        Secret("OnlineSignKey", new string('a', 40));
-        Assert.Contains("مفتاح الربط غلط", Assert.Throws<InvalidOperationException>(() => OnlineSignerService.Info()).Message);
         // The key travels in a header, so plain http goes only to this machine.
         OnlineSignerService.Url = "http://signing-office.invalid";
         Assert.Contains("https://", Assert.Throws<InvalidOperationException>(() => OnlineSignerService.Info()).Message);

@@ -60,6 +60,52 @@ public class PosTests
         AppSettings.AllowCreditSales = false;
         Assert.Throws<InvalidOperationException>(() => SalesService.CreateInvoice(Request(90)));
         Assert.Equal(10m, SalesService.CreateInvoice(Request(90, allow: true)).CreditAmount);
+
+        // A return with no money handed back comes off what the customer owes: 70 − 50.
+        var ret = SalesService.CreateInvoice(new InvoiceRequest
+        {
+            Type = InvoiceType.SaleReturn, RefInvoiceId = inv.Id, CustomerId = customer.Id,
+            Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = 1, UnitPrice = 50 }],
+        });
+        Assert.Equal(-50m, ret.CreditAmount);
+        Assert.Equal(20m, CustomerService.GetBalance(customer.Id));
+    }
+
+    [Fact]
+    public void A_carton_sale_takes_qty_times_the_pack_size_from_stock()
+    {
+        using var shop = new TestShop();
+        var p = InventoryService.SaveProduct(new Product
+        {
+            Name = "عصير", Unit = "علبة", SellPrice = 10, CostPrice = 6, PackUnit = "كرتونة", PackQty = 12, PackPrice = 100,
+        }, 30, 6);
+
+        var inv = SalesService.CreateInvoice(new InvoiceRequest
+        {
+            Type = InvoiceType.Sale, PaidCash = 200,
+            Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = 2, UnitPrice = 100, IsPack = true }],
+        });
+
+        Assert.Equal(6m, Stock(p.Id));
+        Assert.Equal(144m, inv.CostTotal);
+    }
+
+    [Fact]
+    public void An_invoice_discount_spread_over_lines_keeps_its_rounding_remainder()
+    {
+        using var shop = new TestShop();
+        AppSettings.TaxEnabled = false;
+        var p = Product("قلم", 10, 10, 5);
+
+        // 10 over three lines of 10: 3.33 each, and the 0.01 left goes to the first.
+        var inv = SalesService.CreateInvoice(new InvoiceRequest
+        {
+            Type = InvoiceType.Sale, PaidCash = 20, InvoiceDiscount = 10,
+            Lines = [.. Enumerable.Range(0, 3).Select(_ => new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = 1, UnitPrice = 10 })],
+        });
+
+        Assert.Equal((20m, 10m), (inv.NetTotal, inv.InvoiceDiscount));
+        Assert.Equal([3.34m, 3.33m, 3.33m], inv.Lines.Select(l => l.InvoiceDiscount));
     }
 
     [Fact]
@@ -113,9 +159,12 @@ public class PosTests
             Type = InvoiceType.SaleReturn, RefInvoiceId = sale.Id, PaidCash = qty * 50,
             Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = qty, UnitPrice = 50 }],
         };
+        // 7 more at 50 lift today's average to (7 × 20 + 7 × 50) / 14 = 35.
+        InventoryService.Adjust(p.Id, 7, MovementReason.Adjustment, "توريد", 50);
 
         var ret = SalesService.CreateInvoice(Return(2));
-        Assert.Equal(9m, Stock(p.Id));
+        Assert.Equal(16m, Stock(p.Id));
+        Assert.Equal(40m, ret.CostTotal);   // at the sale's cost of 20 each, not today's 35
         Assert.Equal(-100m, Assert.Single(SalesService.AccountMovesFor(ret.Id)).Amount);
         Assert.Equal(1m, Assert.Single(SalesService.Returnable(sale.Id)).Remaining);
         Assert.Throws<InvalidOperationException>(() => SalesService.CreateInvoice(Return(2)));
@@ -125,6 +174,10 @@ public class PosTests
             Type = InvoiceType.SaleReturn, RefInvoiceId = ret.Id,
             Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = 1, UnitPrice = 50 }],
         }));
+
+        // A voided return no longer counts against what is left.
+        SalesService.VoidInvoice(ret.Id, "خطأ", null);
+        Assert.Equal(3m, Assert.Single(SalesService.Returnable(sale.Id)).Remaining);
     }
 
     [Fact]

@@ -56,10 +56,21 @@ public class PurchaseTests
         });
         Assert.Equal(7m, Stock(p.Id));
         Assert.Equal(280m, SupplierService.Balance(supplier.Id));
+
+        // Refunded in cash, the return is money in: the cash account rises and the debt stays.
+        var cash = AccountService.Default(PaymentMethod.Cash)!.Value;
+        var before = AccountService.Balance(cash);
+        SalesService.CreateInvoice(new InvoiceRequest
+        {
+            Type = InvoiceType.PurchaseReturn, RefInvoiceId = inv.Id, PaidCash = 80,
+            Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = 2, UnitPrice = 40 }],
+        });
+        Assert.Equal(80m, AccountService.Balance(cash) - before);
+        Assert.Equal((5m, 280m), (Stock(p.Id), SupplierService.Balance(supplier.Id)));
         Assert.Throws<InvalidOperationException>(() => SalesService.CreateInvoice(new InvoiceRequest
         {
             Type = InvoiceType.PurchaseReturn, RefInvoiceId = inv.Id, AllowCredit = true,
-            Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = 8, UnitPrice = 40 }],
+            Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = 6, UnitPrice = 40 }],
         }));
     }
 }

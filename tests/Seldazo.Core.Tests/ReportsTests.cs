@@ -94,4 +94,20 @@ public class ReportsTests
         Assert.Equal(100m, row[4]);
         Assert.Equal("100.00", customers.Summary[0].Value);
     }
+
+    [Fact]
+    public void The_daily_discount_column_holds_line_and_invoice_discounts()
+    {
+        using var shop = new TestShop();
+        AppSettings.TaxEnabled = false;
+        var p = Product("قلم", 50, 10, 20);
+        SalesService.CreateInvoice(new InvoiceRequest
+        {
+            Type = InvoiceType.Sale, PaidCash = 80, InvoiceDiscount = 15,
+            Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = 2, UnitPrice = 50, Discount = 5 }],
+        });
+
+        var day = ReportService.Run(ReportKind.DailySales, DateTime.Today, DateTime.Today).Table.Rows[0];
+        Assert.Equal((80m, 20m), (day[2], day[3]));   // 100 less 5 on the line and 15 on the invoice
+    }
 }

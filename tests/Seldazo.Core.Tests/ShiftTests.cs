@@ -35,17 +35,25 @@ public class ShiftTests
             Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = 1, UnitPrice = 50 }],
         });
 
+        ExpenseService.AddExpense(new Expense
+        {
+            CategoryId = ExpenseService.GetCategories().First().Id, Amount = 30, Date = DateTime.Today, Method = PaymentMethod.Cash,
+        });
+
         var t = Shifts.Totals(Shifts.OpenFor()!);
         Assert.Equal(2, t.SalesCount);
         Assert.Equal(150m, t.SalesTotal);
         Assert.Equal(100m, t.PayCash);
         Assert.Equal(50m, t.PayCard);
-        Assert.Equal(200m, t.Expected);
+        Assert.Equal(170m, t.Expected);   // 100 float + 100 cash sales − 30 paid from the drawer
 
-        // The denominations replace the typed amount: 100 + 2 × 45 = 190, ten short.
-        var closed = Shifts.Close(shift.Id, 500, new Dictionary<decimal, int> { [100] = 1, [45] = 2 }, postDiff: true, null);
-        Assert.Equal(190m, closed.CountedCash);
+        // The denominations replace the typed amount: 100 + 3 × 20 = 160, ten short, and the
+        // shortage comes off the drawer's account.
+        var drawer = AccountService.Balance(shift.AccountId!.Value);
+        var closed = Shifts.Close(shift.Id, 500, new Dictionary<decimal, int> { [100] = 1, [20] = 3 }, postDiff: true, null);
+        Assert.Equal(160m, closed.CountedCash);
         Assert.Equal(-10m, closed.CashDiff);
+        Assert.Equal(-10m, AccountService.Balance(shift.AccountId!.Value) - drawer);
         Assert.False(closed.IsOpen);
         Assert.Throws<InvalidOperationException>(() => Shifts.Close(shift.Id, 200, null, false, null));
 
