@@ -1,4 +1,5 @@
 using Seldazo.Core.Entities;
+using Seldazo.Core.Localization;
 using Seldazo.Core.Services;
 using Xunit;
 using static Seldazo.Core.Tests.TestShop;
@@ -36,13 +37,7 @@ public class PriceListsTests
     public void Serials_are_bought_sold_and_looked_up()
     {
         using var shop = new TestShop();
-        var phone = InventoryService.SaveProduct(new Product { Name = "موبايل", Unit = "جهاز", SellPrice = 5000, TrackSerial = true });
-        var supplier = SupplierService.Save(new Supplier { Name = "الموزع" });
-        SalesService.CreateInvoice(new InvoiceRequest
-        {
-            Type = InvoiceType.Purchase, SupplierId = supplier.Id, AllowCredit = true,
-            Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = phone.Id, Qty = 2, UnitPrice = 4000, Serials = ["SN-1", "SN-2"] }],
-        });
+        var phone = Phones("SN-1", "SN-2");
         Assert.Equal(["SN-1", "SN-2"], SerialService.InStock(phone.Id).Order().ToList());
 
         // A sale must name one serial per piece, from stock.
@@ -61,5 +56,44 @@ public class PriceListsTests
         Assert.Equal(["SN-2"], SerialService.InStock(phone.Id));
         SalesService.VoidInvoice(sale.Id, "رجوع", null);
         Assert.Equal(2, SerialService.InStock(phone.Id).Count);
+    }
+
+    [Fact]
+    public void A_sale_return_hands_the_sold_serial_back_to_stock()
+    {
+        using var shop = new TestShop();
+        var phone = Phones("IMEI-A1", "IMEI-A2");
+        InvoiceRequest Sale() => new()
+        {
+            Type = InvoiceType.Sale, PaidCash = 5000,
+            Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = phone.Id, Qty = 1, UnitPrice = 5000,
+                Description = L.F("{0} — SN {1}", phone.Name, "IMEI-A1"), Serials = ["IMEI-A1"] }],
+        };
+        var sale = SalesService.CreateInvoice(Sale());
+
+        // The point of sale loads the sale for return and finds the serial its line names.
+        var line = Assert.Single(SalesService.Returnable(sale.Id)).Line;
+        var serial = SerialService.SoldOn(sale.Id, phone.Id, line.Description);
+        Assert.Equal("IMEI-A1", serial);
+        SalesService.CreateInvoice(new InvoiceRequest
+        {
+            Type = InvoiceType.SaleReturn, RefInvoiceId = sale.Id, PaidCash = 5000,
+            Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = phone.Id, Qty = 1, UnitPrice = 5000, Serials = [serial] }],
+        });
+        Assert.Equal(["IMEI-A1", "IMEI-A2"], SerialService.InStock(phone.Id));
+        SalesService.CreateInvoice(Sale());
+    }
+
+    /// <summary>A serial-tracked phone, bought with these serials.</summary>
+    static Product Phones(params string[] serials)
+    {
+        var phone = InventoryService.SaveProduct(new Product { Name = "موبايل", Unit = "جهاز", SellPrice = 5000, TrackSerial = true });
+        var supplier = SupplierService.Save(new Supplier { Name = "الموزع" });
+        SalesService.CreateInvoice(new InvoiceRequest
+        {
+            Type = InvoiceType.Purchase, SupplierId = supplier.Id, AllowCredit = true,
+            Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = phone.Id, Qty = serials.Length, UnitPrice = 4000, Serials = serials.ToList() }],
+        });
+        return phone;
     }
 }

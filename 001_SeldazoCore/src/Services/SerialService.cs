@@ -140,6 +140,16 @@ public static class SerialService
         return db.Products.Any(p => p.TrackSerial);
     }
 
+    /// <summary>The serial still sold on a sale invoice for a product whose line description
+    /// names it ("… — SN serial"); a return line hands it back to stock.</summary>
+    public static string? SoldOn(int invoiceId, int productId, string description)
+    {
+        using var db = Db.Create();
+        return db.ProductSerials.AsNoTracking()
+            .Where(s => s.ProductId == productId && s.SaleInvoiceId == invoiceId && s.Status == "sold")
+            .Select(s => s.Serial).AsEnumerable().FirstOrDefault(s => description.EndsWith(" " + s));
+    }
+
     public static List<string> InStock(int productId)
     {
         using var db = Db.Create();

@@ -939,7 +939,8 @@ public partial class PosViewModel : ObservableObject
             var unitPrice = r.Line.Qty > 0
                 ? PricingEngine.Money((r.Line.Gross - r.Line.Discount - r.Line.InvoiceDiscount) / r.Line.Qty)
                 : r.Line.UnitPrice;
-            var line = new CartLine { Product = product, Description = r.Line.Description, MaxQty = r.Remaining, TaxRate = r.Line.TaxRate };
+            var line = new CartLine { Product = product, Description = r.Line.Description, MaxQty = r.Remaining, TaxRate = r.Line.TaxRate,
+                Serial = product.TrackSerial ? SerialService.SoldOn(invoice.Id, product.Id, r.Line.Description) : null };
             line.IsPack = r.Line.UnitFactor > 1 && product.HasPack;
             line.UnitPrice = unitPrice;
             line.Qty = r.Remaining;
