@@ -47,18 +47,21 @@ public class CloudBackupTests : IDisposable
         Sell(50, (p, 1));
         _server.MarkPaid(Key);
 
-        Assert.Null(await CloudBackupService.UploadNowAsync(_url, Key, Machine, "PC1", "1.0.0", "manual"));
+        // The daily upload, as the start sends it.
+        Assert.Null(await CloudBackupService.UploadNowAsync(_url, Key, Machine, "PC1", "1.0.0", "auto"));
         Assert.NotNull(CloudBackupService.LastUploadAt);
         var status = await CloudBackupService.StatusAsync(_url, Key, Machine);
         Assert.True(status.Allowed);
         var item = Assert.Single(status.Backups);
-        Assert.Equal(("PC1", "manual"), (item.Machine, item.Kind));
+        Assert.Equal(("PC1", "auto"), (item.Machine, item.Kind));
 
         Sell(100, (p, 2));
         // A copy the server does not hold is refused, not restored.
         await Assert.ThrowsAsync<InvalidOperationException>(() => CloudBackupService.DownloadAsync(_url, Key, Machine, item.Id + "0"));
         var path = await CloudBackupService.DownloadAsync(_url, Key, "FFFF-FFFF-FFFF-FFFF-FFFF", item.Id);
-        Assert.Equal(1, BackupService.ReadManifest(path).Invoices);
+        // The local list names the copy's kind.
+        var manifest = BackupService.ReadManifest(path);
+        Assert.Equal((1, "auto-daily"), (manifest.Invoices, manifest.Kind));
         BackupService.Restore(path);
         Assert.Equal(9, Stock(p.Id));
     }

@@ -196,6 +196,8 @@ public class PosTests
         SalesService.VoidInvoice(inv.Id, "خطأ في الإدخال", null);
 
         Assert.Equal(10m, Stock(p.Id));
+        // The goods a void brings back stand in the stock report's adjustments column.
+        Assert.Equal(2m, ReportService.Run(ReportKind.StockMovements, DateTime.Today, DateTime.Today).Table.Rows[0][5]);
         Assert.Empty(SalesService.AccountMovesFor(inv.Id));
         Assert.Equal(0m, CustomerService.GetBalance(customer.Id));
         Assert.Equal(InvoiceStatus.Voided, SalesService.GetInvoice(inv.Id)!.Status);

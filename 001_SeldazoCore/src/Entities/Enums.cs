@@ -6,11 +6,11 @@ public enum BusinessType { Retail, Supermarket, Pharmacy, Restaurant, Services }
 /// <summary>نوع حساب دليل الحسابات.</summary>
 public enum GlType { Asset, Liability, Equity, Revenue, Expense }
 
-/// <summary>سبب حركة المخزن.</summary>
+/// <summary>سبب حركة المخزن. Return هو نفسه Void: عكس الحركة عند الإلغاء.</summary>
 public enum MovementReason
 {
     OpeningBalance, Purchase, Sale, SaleReturn, PurchaseReturn, Adjustment, StockCount, Damaged,
-    Void, Consumption, ProduceOut, ProduceIn, LandedCost, Return,
+    Void, Consumption, ProduceOut, ProduceIn, LandedCost, Return = Void,
 }
 
 /// <summary>نوع الفاتورة — كل أنواع المرتجع تنتهي بـ Return.</summary>

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Seldazo.Core.Localization;
 
 namespace Seldazo.Core.Entities;
 
@@ -8,7 +7,7 @@ public static class Units
 {
     /// <summary>كمية بلا أصفار زائدة: 2 → «2»، 1.5 → «1.5»، 0.125 → «0.125».</summary>
     public static string Qty(decimal v) =>
-        Math.Round(v, 3, MidpointRounding.AwayFromZero).ToString("0.###", CultureInfo.InvariantCulture);
+        Pricing.PricingEngine.Qty(v).ToString("0.###", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// الرصيد بالعبوات ثم الباقي بالوحدة: 50 قطعة وكرتونة 24 → «2 كرتونة + 2 قطعة».
@@ -21,6 +20,6 @@ public static class Units
         var packs = Math.Floor(qty / packQty);
         var rest = qty - packs * packQty;
         var text = Qty(packs) + " " + packUnit;
-        return rest == 0 ? text : L.F("{0} + {1}", text, (Qty(rest) + " " + unit).Trim());
+        return rest == 0 ? text : text + " + " + (Qty(rest) + " " + unit).Trim();
     }
 }

@@ -163,7 +163,8 @@ public static class CloudBackupService
     private static string Unreadable => L.T("رد غير مفهوم من سيرفر النسخ الاحتياطي");
     private static string Refused => L.T("السيرفر رفض طلب النسخ الاحتياطي");
 
-    /// <summary>A normal backup file made in a temporary folder and read back.</summary>
+    /// <summary>A normal backup file made in a temporary folder and read back; the daily upload
+    /// ("auto") is marked "auto-daily", a kind the local backup list names.</summary>
     private static byte[] MakeBackup(string kind)
     {
         var dir = Path.Combine(Path.GetTempPath(), "Seldazo", Guid.NewGuid().ToString("N"));
@@ -173,7 +174,7 @@ public static class CloudBackupService
         var lastLocal = AppSettings.LastBackupAt;
         try
         {
-            BackupService.CreateBackup(file, kind);
+            BackupService.CreateBackup(file, kind == "auto" ? "auto-daily" : kind);
             AppSettings.LastBackupAt = lastLocal;
             return File.ReadAllBytes(file);
         }
