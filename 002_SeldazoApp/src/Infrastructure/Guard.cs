@@ -1,4 +1,3 @@
-using System.Windows;
 using Seldazo.Core.Data;
 
 namespace Seldazo.App.Infrastructure;

@@ -1,4 +1,3 @@
-using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Seldazo.App.Infrastructure;
@@ -262,7 +261,7 @@ public partial class EInvoiceViewModel : ObservableObject
     [RelayCommand]
     private async Task Onboard()
     {
-        var otp = Otp ?? "";
+        var otp = Otp;
         var checks = "";
         var ok = await RunAsync(() => checks = ZatcaService.Onboard(otp));
         RefreshStatus();

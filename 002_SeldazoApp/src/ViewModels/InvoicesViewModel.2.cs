@@ -91,6 +91,9 @@ public partial class InvoicesViewModel : ObservableObject
     [ObservableProperty] private Invoice? _selected;
     [ObservableProperty] private string _summary;
     [ObservableProperty] private List<TaxDoc> _taxDocs;
+    /// <summary>TaxDocs with their kind and status named, for the grid.</summary>
+    public List<TaxDocRow> TaxRows => TaxDocs.Select(d => new TaxDocRow(d)).ToList();
+    partial void OnTaxDocsChanged(List<TaxDoc> value) => OnPropertyChanged(nameof(TaxRows));
     [ObservableProperty] private bool _canIssueTax;
     [ObservableProperty] private string _accountsLine;
     [ObservableProperty] private Option<InvoiceType?> _type = null!;

@@ -195,7 +195,7 @@ public partial class ProductEditViewModel : ObservableObject
     public string? VariantOf { get; }
     public bool IsVariant => VariantOf != null;
     public bool CanVariants => !IsVariant && !IsPortion;
-    public List<Category> Categories { get; } = InventoryService.GetCategories();
+    public List<Category> Categories { get; } = InventoryService.GetCategories(false);
     public List<Supplier> Suppliers { get; } = SupplierService.GetActive();
     public string[] UnitsList { get; } = SeedService.UnitsFor(AppSettings.BusinessType).Select(u => L.T(u)).ToArray();
     public bool ShowPacks { get; } = Features.PackUnits;
