@@ -47,17 +47,9 @@ public readonly record struct Fraction(int Numerator, int Denominator)
     public override string ToString() => Denominator == 1 ? $"{Numerator}" : $"{Numerator}/{Denominator}";
 }
 
-/// <summary>The pixel formats a camera mode can have; <see cref="Unknown"/> is one it cannot decode.</summary>
-public enum PixelFormats
-{
-    Unknown,
-    RGB24,
-    RGB32,
-    ARGB32,
-    UYVY,
-    YUYV,
-    JPEG,
-}
+/// <summary>A camera mode's pixel format: only <see cref="Unknown"/>, the one the program names; this
+/// stand-in lists no camera, so no mode and no other format ever appears.</summary>
+public enum PixelFormats { Unknown }
 
 /// <summary>A frame handed to the frame callback, valid only while the callback runs.</summary>
 public abstract class PixelBufferScope

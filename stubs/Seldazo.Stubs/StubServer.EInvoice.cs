@@ -25,8 +25,8 @@ public sealed partial class StubServer
     /// <summary>The office's e-Token.</summary>
     private readonly RSA _eToken = RSA.Create(2048);
 
+    /// <summary>The name the office has the shop registered under.</summary>
     private const string Shop = "المتجر التجريبي";
-    private const string Env = "preprod";
 
     private (int, JsonNode) Signer(HttpListenerRequest req, string body)
     {
@@ -34,7 +34,7 @@ public sealed partial class StubServer
         // The stand-in e-Token is always plugged in, so nothing waits on the office's table.
         return (req.HttpMethod, req.QueryString["do"]) switch
         {
-            ("GET", "info") => (200, new JsonObject { ["ok"] = true, ["shop"] = Shop, ["pending"] = 0, ["env"] = Env }),
+            ("GET", "info") => (200, new JsonObject { ["ok"] = true, ["shop"] = Shop, ["pending"] = 0 }),
             ("POST", "sign") => Sign(body),
             _ => (400, Refusal("bad_request", "unknown action")),
         };
@@ -104,7 +104,7 @@ public sealed partial class StubServer
         if (string.IsNullOrEmpty(form["client_id"]) || string.IsNullOrEmpty(form["client_secret"])) return (400, new JsonObject { ["error"] = "invalid_client" });
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
         lock (_gate) _tokens[token] = req.Headers["posserial"] ?? "";
-        return (200, new JsonObject { ["access_token"] = token, ["token_type"] = "Bearer", ["expires_in"] = 3600, ["scope"] = form["scope"] });
+        return (200, new JsonObject { ["access_token"] = token, ["expires_in"] = 3600 });
     }
 
     private static JsonObject EtaError(string code, string message) =>
@@ -135,7 +135,7 @@ public sealed partial class StubServer
             else
             {
                 var uuid = receipts ? Str(doc, "header.uuid") : Convert.ToHexString(RandomNumberGenerator.GetBytes(13));
-                accepted.Add(new JsonObject { ["uuid"] = uuid, ["longId"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)), ["internalId"] = number });
+                accepted.Add(new JsonObject { ["uuid"] = uuid, ["longId"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)) });
             }
         }
         return (202, new JsonObject

@@ -171,8 +171,8 @@ public sealed partial class StubServer : IDisposable
     /// </summary>
     private const string AppVersion = "1.0.0";
 
-    private static JsonObject Update() =>
-        new() { ["version"] = AppVersion, ["notes"] = "", ["url"] = "", ["size"] = 0, ["sha256"] = "", ["sig"] = "" };
+    /// <summary>Only the version: UpdateService reads nothing else of a version that is not newer.</summary>
+    private static JsonObject Update() => new() { ["version"] = AppVersion };
 
     // ---------------------------------------------------------------------------
     // Cloud backup

@@ -132,6 +132,26 @@ public class EInvoiceTests : IDisposable
     }
 
     [Fact]
+    public void A_company_buyer_gets_an_invoice_under_its_tax_number_even_with_a_device()
+    {
+        using var shop = new TestShop();
+        ReadyForEta(_server.Url, posSerial: "POS-1");
+        var company = CustomerService.Save(new Customer
+        {
+            Name = "شركة النيل", Phone = "01000000009", TaxId = "987654321", Address = "شارع الهرم", AddrBuilding = "5", AddrCity = "الجيزة",
+        });
+        var inv = SalesService.CreateInvoice(new InvoiceRequest
+        {
+            Type = InvoiceType.Sale, PaidCash = 114, CustomerId = company.Id,
+            Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = Product("قلم", 114, 5).Id, Qty = 1, UnitPrice = 114 }],
+        });
+
+        var doc = Settled(inv.Id);
+        var receiver = JsonDocument.Parse(doc.Payload!).RootElement.GetProperty("receiver");
+        Assert.Equal(("invoice:I", "B", "987654321"), (doc.DocType, receiver.GetProperty("type").GetString(), receiver.GetProperty("id").GetString()));
+    }
+
+    [Fact]
     public void Saudi_invoices_are_built_signed_and_chained_on_this_machine()
     {
         using var shop = new TestShop(market: "SA");

@@ -8,10 +8,10 @@ namespace Seldazo.Core.Tests;
 /// <summary>The HR page: employees, punches, leaves, moves and the monthly payroll, through HrViewModel's calls.</summary>
 public class HrTests
 {
-    private static Employee Hire(string name, decimal basic = 2600, int? userId = null, decimal commission = 0, decimal leave = 0) =>
+    private static Employee Hire(string name, int? userId = null, decimal commission = 0, decimal leave = 0) =>
         HrService.SaveEmployee(new Employee
         {
-            Name = name, JobTitle = "بائع", ContractType = "full", BasicSalary = basic, Allowances = 400, Insurance = 100,
+            Name = name, JobTitle = "بائع", ContractType = "full", BasicSalary = 2600, Allowances = 400, Insurance = 100,
             CommissionPct = commission, WorkDays = 26, LeaveBalance = leave, UserId = userId, IsActive = true,
         });
 

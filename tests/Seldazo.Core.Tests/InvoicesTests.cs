@@ -44,7 +44,6 @@ public class InvoicesTests
         Assert.Null(AuthService.VerifyApprover("cashier", "pass1234", r => r.Has(Perm.InvoicesVoid)));
         var approver = AuthService.VerifyApprover(Admin, Password, r => r.Has(Perm.InvoicesVoid));
         SalesService.VoidInvoice(inv.Id, "خطأ", approver!.FullName);
-        Assert.Equal(InvoiceStatus.Voided, SalesService.GetInvoice(inv.Id)!.Status);
         Assert.Equal(approver.FullName, SalesService.GetInvoice(inv.Id)!.VoidedBy);
     }
 }

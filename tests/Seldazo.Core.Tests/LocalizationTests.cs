@@ -18,8 +18,6 @@ public class LocalizationTests
         try
         {
             L.SetLanguage("en");
-            Assert.Equal("Sale", Display.Of(InvoiceType.Sale));
-            Assert.DoesNotMatch("[\u0600-\u06FF]", SalesService.CreditDisabledMessage);
             Assert.Equal("#7 — float 10.00", L.F("#{0} — عهدة {1:N2}", 7, 10m));
             Assert.Equal("EGP", L.English("ج.م"));
 

@@ -35,11 +35,11 @@ public class LoyaltyTests
         var on = Preview(new PromoRequest(null, 0, null, null), (juice, 4), (pen, 1));
         Assert.Equal(110m, on.Total);
         Assert.Equal(20m, on.Promo!.Offers["خصم المشروبات"]);
-        Assert.Equal(110m, SalesService.CreateInvoice(Sale(110, null, [(juice, 4), (pen, 1)])).NetTotal);
+        Assert.Equal(110m, Sell(110, (juice, 4), (pen, 1)).NetTotal);
         Modules.Loyalty = false;
         var off = Preview(new PromoRequest(null, 0, null, null), (juice, 4), (pen, 1));
         Assert.Equal((130m, (PromoResult?)null), (off.Total, off.Promo));
-        Assert.Equal(130m, SalesService.CreateInvoice(Sale(130, null, [(juice, 4), (pen, 1)])).NetTotal);
+        Assert.Equal(130m, Sell(130, (juice, 4), (pen, 1)).NetTotal);
         Modules.Loyalty = true;
 
         var (offer, text, live) = Assert.Single(PromoService.OfferList());

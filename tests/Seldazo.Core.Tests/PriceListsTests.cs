@@ -85,7 +85,7 @@ public class PriceListsTests
     }
 
     /// <summary>A serial-tracked phone, bought with these serials.</summary>
-    static Product Phones(params string[] serials)
+    private static Product Phones(params string[] serials)
     {
         var phone = InventoryService.SaveProduct(new Product { Name = "موبايل", Unit = "جهاز", SellPrice = 5000, TrackSerial = true });
         var supplier = SupplierService.Save(new Supplier { Name = "الموزع" });

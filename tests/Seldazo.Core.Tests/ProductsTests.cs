@@ -30,7 +30,7 @@ public class ProductsTests
         Assert.Equal(1.25m, scale.Qty);
         Assert.Null(InventoryService.Scan("999"));
         Assert.Equal(soap.Id, Assert.Single(InventoryService.Search(new ProductFilter { Search = "صابون" })).Id);
-        Assert.Equal("2 كرتونة + 2 قطعة", InventoryService.GetProduct(soap.Id) is { } p ? Units.Format(50, p.Unit, p.PackUnit, p.PackQty) : "");
+        Assert.Equal("2 كرتونة + 2 قطعة", Units.Format(50, soap.Unit, soap.PackUnit, soap.PackQty));
     }
 
     [Fact]
@@ -73,7 +73,7 @@ public class ProductsTests
     {
         using var shop = new TestShop();
         var sold = Product("مباع", 10, 5, 4);
-        var fresh = InventoryService.SaveProduct(new Product { Name = "جديد", Unit = "قطعة", SellPrice = 5 });
+        var fresh = Product("جديد", 5);
         Sell(10, (sold, 1));
         var (_, cost, retail) = InventoryService.Valuation();
         Assert.Equal(16m, cost);
@@ -102,7 +102,7 @@ public class ProductsTests
     public void Variants_are_generated_from_the_masters_options()
     {
         using var shop = new TestShop();
-        var shirt = InventoryService.SaveProduct(new Product { Name = "قميص", Unit = "قطعة", SellPrice = 100 });
+        var shirt = Product("قميص", 100);
         var made = VariantService.Generate(shirt.Id, [new VariantOption("المقاس", ["S", "M"]), new VariantOption("اللون", ["أحمر"])]);
         Assert.Equal(2, made);
         var variants = VariantService.Variants(shirt.Id, activeOnly: true);

@@ -8,9 +8,9 @@ namespace Seldazo.Core.Tests;
 /// <summary>The purchases page, through the requests PurchaseViewModel builds.</summary>
 public class PurchaseTests
 {
-    private static InvoiceRequest Purchase(int supplierId, Product p, decimal qty, decimal cost, decimal paid = 0, decimal landed = 0, decimal? newPrice = null) => new()
+    private static InvoiceRequest Purchase(int supplierId, Product p, decimal qty, decimal cost, decimal landed = 0, decimal? newPrice = null) => new()
     {
-        Type = InvoiceType.Purchase, SupplierId = supplierId, PaidCash = paid, AllowCredit = true, LandedCost = landed,
+        Type = InvoiceType.Purchase, SupplierId = supplierId, AllowCredit = true, LandedCost = landed,
         Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = qty, UnitPrice = cost, NewSellPrice = newPrice }],
     };
 

@@ -14,7 +14,7 @@ public class RecipesTests
         using var shop = new TestShop(BusinessType.Restaurant);
         var flour = Product("دقيق", 20, 10, 8);
         var sugar = Product("سكر", 30, 4, 12);
-        var cake = InventoryService.SaveProduct(new Product { Name = "كيكة", Unit = "قطعة", SellPrice = 50 });
+        var cake = Product("كيكة", 50);
         RecipeService.Save(cake.Id, [(flour.Id, 0.5m), (sugar.Id, 0.25m), (flour.Id, 0.5m)]);
 
         var lines = RecipeService.Lines(cake.Id);

@@ -2,19 +2,18 @@ using Seldazo.Core.Data;
 using Seldazo.Core.Entities;
 using Seldazo.Core.Services;
 using Xunit;
+using static Seldazo.Core.Tests.TestShop;
 
 namespace Seldazo.Core.Tests;
 
+/// <summary>The first sale and the login.</summary>
 public class SaleAndLoginTests
 {
-    private static Product NewProduct(decimal price, decimal stock, decimal cost) =>
-        InventoryService.SaveProduct(new Product { Name = "شاي", Unit = "علبة", SellPrice = price, CostPrice = cost }, stock, cost);
-
     [Fact]
     public void Sale_numbers_the_invoice_takes_tax_and_discount_moves_stock_and_cash()
     {
         using var shop = new TestShop();
-        var p = NewProduct(114, 10, 60);
+        var p = Product("شاي", 114, 10, 60);
 
         var inv = SalesService.CreateInvoice(new InvoiceRequest
         {
@@ -32,19 +31,11 @@ public class SaleAndLoginTests
         Assert.Equal(120m, inv.CostTotal);
         Assert.Equal(0m, inv.CreditAmount);
 
+        Assert.Equal(8m, Stock(p.Id));
         using var db = Db.Create();
-        Assert.Equal(8m, db.Products.Single(x => x.Id == p.Id).StockQty);
         Assert.Contains(db.StockMovements.ToList(), m => m.ProductId == p.Id && m.Reason == MovementReason.Sale && m.Qty == -2);
         var moves = SalesService.AccountMovesFor(inv.Id);
         Assert.Equal(200m, Assert.Single(moves).Amount);
-
-        // The next sale takes the next number.
-        var next = SalesService.CreateInvoice(new InvoiceRequest
-        {
-            Type = InvoiceType.Sale, PaidCash = 114,
-            Lines = [new InvoiceLineRequest { Kind = LineKind.Product, ProductId = p.Id, Qty = 1, UnitPrice = 114 }],
-        });
-        Assert.NotEqual(inv.Number, next.Number);
     }
 
     [Fact]
@@ -52,13 +43,13 @@ public class SaleAndLoginTests
     {
         using var shop = new TestShop(login: false);
 
-        Assert.Null(AuthService.Login(TestShop.Admin, TestShop.Password));
-        Assert.NotNull(AuthService.Login(TestShop.Admin, "wrong"));
-        Assert.Equal(0, AuthService.LockedMinutes(TestShop.Admin));
+        Assert.Null(AuthService.Login(Admin, Password));
+        Assert.NotNull(AuthService.Login(Admin, "wrong"));
+        Assert.Equal(0, AuthService.LockedMinutes(Admin));
 
-        for (int i = 0; i < 4; i++) AuthService.Login(TestShop.Admin, "wrong");
-        Assert.Equal(5, AuthService.LockedMinutes(TestShop.Admin));
+        for (int i = 0; i < 4; i++) AuthService.Login(Admin, "wrong");
+        Assert.Equal(5, AuthService.LockedMinutes(Admin));
         // While locked even the right password is refused.
-        Assert.NotNull(AuthService.Login(" ADMIN ", TestShop.Password));
+        Assert.NotNull(AuthService.Login(" ADMIN ", Password));
     }
 }

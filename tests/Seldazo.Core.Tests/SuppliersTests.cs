@@ -23,7 +23,6 @@ public class SuppliersTests
         Assert.Equal(300m, SupplierService.Balance(supplier.Id));
 
         // Paying from the drawer needs money in it.
-        AppSettings.Set("AccAllowNegative", "False");
         Assert.Throws<InvalidOperationException>(() => SupplierService.Pay(supplier.Id, 120, false, PaymentMethod.Cash, null, null));
         Sell(500, (Product("قلم", 500, 1, 100), 1));
         SupplierService.Pay(supplier.Id, 120, false, PaymentMethod.Cash, null, "دفعة");

@@ -40,7 +40,7 @@ public sealed class EInvDoc
 /// </summary>
 /// <param name="Type">نوع البند ("item").</param>
 /// <param name="ItemKey">الكود الداخلي: "P" + رقم الصنف، أو نوع السطر.</param>
-/// <param name="EgsCode">كود الصنف في منظومة الضرايب المصرية (EGS أو GS1) — فاضي للسعودية.</param>
+/// <param name="EgsCode">كود الصنف في منظومة الضرايب المصرية (EGS أو GS1): كود الصنف أو الكود الافتراضي.</param>
 public sealed record EInvLine(string Type, string ItemKey, string Name, decimal Amount, decimal Rate, decimal Tax, string EgsCode = "");
 
 /// <summary>المشتري — every member is "" when unknown, so builders test with != "".</summary>
@@ -61,7 +61,7 @@ public sealed class EInvBuyer
 
 /// <summary>
 /// المستند بعد البناء: Payload is the text sent to the authority; Hash, Uuid and Qr may be ""
-/// when the format has none yet (Issue stores "" as null); DocType is "kind:code", and ETA
+/// when the format has none yet (Issue stores "" Hash and Uuid as null); DocType is "kind:code", and ETA
 /// receipts start with "receipt".
 /// </summary>
 public sealed record EInvBuilt(string Payload, string Hash, string Uuid, string Qr, string DocType);

@@ -70,8 +70,7 @@ public static class EtaService
     // ---------------------------------------------------------------------------
     static EtaNum N(decimal v) => EtaNum.Of(v);
     static string Utc(DateTime local) => local.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
-    static string Hex(byte[] b) => Convert.ToHexString(b).ToLowerInvariant();
-    static string Digest(string canonical) => Hex(SHA256.HashData(Encoding.UTF8.GetBytes(canonical)));
+    static string Digest(string canonical) => ZatcaService.Hex(SHA256.HashData(Encoding.UTF8.GetBytes(canonical)));
 
     /// <summary>
     /// Tax T1 is VAT: V009 is general sales at the standard rate, V010 another rate, V003 an
@@ -92,8 +91,6 @@ public static class EtaService
 
     /// <summary>Product codes starting "EG-" are the authority's EGS codes; any other code is a GS1 barcode.</summary>
     static string ItemType(string code) => code.StartsWith("EG-", StringComparison.OrdinalIgnoreCase) ? "EGS" : "GS1";
-
-    static string ItemCode(EInvLine l) => l.EgsCode != "" ? l.EgsCode : AppSettings.Get("EtaItemCode", "").Trim();
 
     /// <summary>Only the issuer's address names a branch; a receiver's and a receipt's have no branchID.</summary>
     static JObj Address(string? branch, string governate, string city, string street, string building, string postal)
@@ -126,28 +123,19 @@ public static class EtaService
         if (err != "") throw new InvalidOperationException(err);
         var b = d.Buyer;
         var type = d.Kind switch { "credit" => "C", "debit" => "D", _ => "I" };
-        JObj receiver;
+        // A company (B) needs its 9-digit tax number, name and address; a person (P) goes with the
+        // national ID as the customer has it.
         if (b.TaxId != "")
         {
             if (!ZatcaService.Digits(b.TaxId, 9)) throw new InvalidOperationException(L.T("رقم التسجيل الضريبي للعميل لازم يكون 9 أرقام"));
             if (b.Name == "" || b.City == "" || b.Street == "" || b.Building == "")
                 throw new InvalidOperationException(L.T("فاتورة الشركات محتاجة اسم العميل وعنوانه (المدينة والشارع ورقم المبنى) — أكمله من صفحة العملاء"));
-            receiver = new JObj
-            {
-                ["address"] = Address(null, b.City, b.District != "" ? b.District : b.City, b.Street, b.Building, b.Postal),
-                ["type"] = "B", ["id"] = b.TaxId, ["name"] = Cut(b.Name, 200),
-            };
         }
-        else
+        var receiver = new JObj
         {
-            // A person: the national ID goes as the customer has it, and the address is only
-            // written when the customer has one.
-            receiver = new JObj
-            {
-                ["address"] = Address(null, b.City, b.District != "" ? b.District : b.City, b.Street, b.Building, b.Postal),
-                ["type"] = "P", ["id"] = b.NationalId, ["name"] = Cut(b.Name, 200),
-            };
-        }
+            ["address"] = Address(null, b.City, b.District != "" ? b.District : b.City, b.Street, b.Building, b.Postal),
+            ["type"] = b.TaxId != "" ? "B" : "P", ["id"] = b.TaxId != "" ? b.TaxId : b.NationalId, ["name"] = Cut(b.Name, 200),
+        };
 
         var doc = new JObj
         {
@@ -174,8 +162,8 @@ public static class EtaService
         doc["invoiceLines"] = d.Lines.Select(l => (object?)new JObj
         {
             ["description"] = Cut(l.Name, 500),
-            ["itemType"] = ItemType(ItemCode(l)),
-            ["itemCode"] = ItemCode(l),
+            ["itemType"] = ItemType(l.EgsCode),
+            ["itemCode"] = l.EgsCode,
             ["unitType"] = "EA",
             ["quantity"] = N(1),
             ["internalCode"] = l.ItemKey,
@@ -255,8 +243,8 @@ public static class EtaService
             {
                 ["internalCode"] = l.ItemKey,
                 ["description"] = Cut(l.Name, 500),
-                ["itemType"] = ItemType(ItemCode(l)),
-                ["itemCode"] = ItemCode(l),
+                ["itemType"] = ItemType(l.EgsCode),
+                ["itemCode"] = l.EgsCode,
                 ["unitType"] = "EA",
                 ["quantity"] = N(1),
                 ["unitPrice"] = N(l.Amount),
@@ -373,13 +361,13 @@ public static class EtaService
     /// <summary>
     /// إرسال مستند من الطابور: invoices to /api/v1/documentsubmissions, receipts to
     /// /api/v1/receiptsubmissions, each as a submission of one. An invoice still waiting for its
-    /// signature stays queued without a call.
+    /// signature stays queued without a call, keeping the reason the signing office gave.
     /// </summary>
     public static EInvResult Send(TaxDoc doc)
     {
         var receipt = doc.DocType.StartsWith("receipt");
         if (NeedsSignature(doc))
-            return new EInvResult { Status = EInvoiceService.Queued, Error = L.T("الفاتورة مستنية توقيع التوكن من مكتب التوقيع") };
+            return new EInvResult { Status = EInvoiceService.Queued, Error = doc.Error ?? L.T("الفاتورة مستنية توقيع التوكن من مكتب التوقيع") };
         var token = Token(receipt);
         // The stored text is sent as it is: re-serializing could change how numbers are written
         // and break the signature over the canonical text.

@@ -521,7 +521,7 @@ public static class ZatcaService
         return tpl;
     }
 
-    static string Hex(byte[] b) => Convert.ToHexString(b).ToLowerInvariant();
+    internal static string Hex(byte[] b) => Convert.ToHexString(b).ToLowerInvariant();
 
     static byte[] Canonical(string xml)
     {

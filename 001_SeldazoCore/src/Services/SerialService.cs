@@ -140,8 +140,8 @@ public static class SerialService
         return db.Products.Any(p => p.TrackSerial);
     }
 
-    /// <summary>The serial still sold on a sale invoice for a product whose line description
-    /// names it ("… — SN serial"); a return line hands it back to stock.</summary>
+    /// <summary>السيريال اللي لسه «اتباع» على فاتورة البيع دي للصنف، واللي وصف البند بيسمّيه
+    /// («… — SN سيريال») — بند المرتجع بيرجّعه للمخزن.</summary>
     public static string? SoldOn(int invoiceId, int productId, string description)
     {
         using var db = Db.Create();
