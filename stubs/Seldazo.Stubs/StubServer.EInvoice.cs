@@ -27,6 +27,7 @@ public sealed partial class StubServer
 
     /// <summary>The name the office has the shop registered under.</summary>
     private const string Shop = "المتجر التجريبي";
+    private const string Env = "preprod";
 
     private (int, JsonNode) Signer(HttpListenerRequest req, string body)
     {
@@ -34,7 +35,7 @@ public sealed partial class StubServer
         // The stand-in e-Token is always plugged in, so nothing waits on the office's table.
         return (req.HttpMethod, req.QueryString["do"]) switch
         {
-            ("GET", "info") => (200, new JsonObject { ["ok"] = true, ["shop"] = Shop, ["pending"] = 0 }),
+            ("GET", "info") => (200, new JsonObject { ["ok"] = true, ["shop"] = Shop, ["pending"] = 0, ["env"] = Env }),
             ("POST", "sign") => Sign(body),
             _ => (400, Refusal("bad_request", "unknown action")),
         };
