@@ -27,6 +27,7 @@ public sealed partial class StubServer
 
     /// <summary>The name the office has the shop registered under.</summary>
     private const string Shop = "المتجر التجريبي";
+    /// <summary>The office's environment, which the e-invoice page shows after the shop.</summary>
     private const string Env = "preprod";
 
     private (int, JsonNode) Signer(HttpListenerRequest req, string body)
