@@ -235,14 +235,15 @@ public class AppDbContext : DbContext
         // كل FK تبقى RESTRICT إلا مفاتيح سطور الفاتورة والقيد (عدا ربط السطر بالحساب)
         foreach (var fk in b.Model.GetEntityTypes().SelectMany(e => e.GetForeignKeys()))
         {
-            // Skips only foreign keys declared on InvoiceLine or JournalLine whose principal is
-            // not GlAccount, so the two cascades configured above survive. Every other key on
+            // Skips only the InvoiceLine-to-Invoice and JournalLine-to-JournalEntry keys, so the
+            // two cascades configured above survive. Every other key on
             // those line types, such as InvoiceLine to Product or JournalLine to GlAccount, still
             // falls through to Restrict. A line can vanish with its header, but a product or
             // ledger account in use can never be deleted.
-            if ((fk.DeclaringEntityType.ClrType == typeof(InvoiceLine) ||
-                 fk.DeclaringEntityType.ClrType == typeof(JournalLine))
-                && fk.PrincipalEntityType.ClrType != typeof(GlAccount))
+            if ((fk.DeclaringEntityType.ClrType == typeof(InvoiceLine) &&
+                 fk.PrincipalEntityType.ClrType == typeof(Invoice)) ||
+                (fk.DeclaringEntityType.ClrType == typeof(JournalLine) &&
+                 fk.PrincipalEntityType.ClrType == typeof(JournalEntry)))
                 continue;
             // Runs after every explicit relationship in this method, so it overrides any cascade
             // declared earlier unless the skip above matches it. A new cascade added elsewhere
