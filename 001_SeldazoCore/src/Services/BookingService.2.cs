@@ -661,6 +661,7 @@ public static class BookingService
 
     public static PatientProfile Profile(int customerId)
     {
+        RequireMedical();
         using var db = Db.Create();
         return db.PatientProfiles.AsNoTracking().FirstOrDefault(p => p.CustomerId == customerId)
             ?? new PatientProfile { CustomerId = customerId };
@@ -736,6 +737,7 @@ public static class BookingService
 
     public static List<RxItem> RxOf(int visitId)
     {
+        RequireMedical();
         using var db = Db.Create();
         return db.RxItems.AsNoTracking().Where(r => r.VisitId == visitId)
                  .OrderBy(r => r.SortOrder).ThenBy(r => r.Id).ToList();
@@ -744,6 +746,7 @@ public static class BookingService
     /// <summary>زيارة مفتوحة للحجز ده (أحدث واحدة).</summary>
     public static Visit? VisitOfBooking(int bookingId)
     {
+        RequireMedical();
         using var db = Db.Create();
         return db.Visits.AsNoTracking().Where(v => v.BookingId == bookingId)
                  .OrderByDescending(v => v.Id).FirstOrDefault();
@@ -849,6 +852,7 @@ public static class BookingService
     /// <summary>روشتة آخر زيارة ليها روشتة — عشان تتنسخ للزيارة الجديدة.</summary>
     public static List<RxItem> LastRx(int customerId, int exceptVisit = 0)
     {
+        RequireMedical();
         using var db = Db.Create();
         foreach (var id in db.Visits.AsNoTracking().Where(v => v.CustomerId == customerId && v.Id != exceptVisit)
                              .OrderByDescending(v => v.VisitAt).ThenByDescending(v => v.Id).Select(v => v.Id).Take(30).ToList())
