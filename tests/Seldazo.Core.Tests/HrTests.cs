@@ -111,6 +111,12 @@ public class HrTests
         Assert.Equal(300m, line.Advances);
         Assert.Equal(2600m + 400 + 150 + 50 - 50 - 300 - 100, line.Net);
 
+        // A bonus added after the build is not in the net, so paying waits for a rebuild.
+        HrService.AddMove(e.Id, "bonus", 100, DateTime.Today);
+        Assert.Throws<InvalidOperationException>(() => HrService.Pay(payroll.Id, null));
+        line = HrService.Lines(HrService.Build(period).Id).Single().Line;
+        Assert.Equal(250m, line.Bonus);
+
         HrService.Pay(payroll.Id, null);
         Assert.Equal(200m - line.Net, AccountService.Balance(cash));
         Assert.Equal("paid", HrService.GetPayroll(period)!.Status);

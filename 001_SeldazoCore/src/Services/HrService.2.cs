@@ -497,10 +497,18 @@ public static class HrService
 
         var (start, end) = Month(p.Period);
         var ids = lines.Select(l => l.EmployeeId).ToList();
-        // Moves are closed with the same date windows Calc used for the lines being paid. Moves
-        // added after Build are closed here even though Net does not include them.
-        foreach (var m in db.HrMoves.Where(m => ids.Contains(m.EmployeeId) && m.PayrollId == null
-                 && (m.Kind == "advance" ? m.Date < end : m.Date >= start && m.Date < end)).ToList())
+        // Moves are closed with the same date windows Calc used for the lines being paid. If the
+        // moves no longer match the lines' totals, the draft must be rebuilt before paying.
+        var moves = db.HrMoves.Where(m => ids.Contains(m.EmployeeId) && m.PayrollId == null
+                 && (m.Kind == "advance" ? m.Date < end : m.Date >= start && m.Date < end)).ToList();
+        foreach (var l in lines)
+        {
+            var mine = moves.Where(m => m.EmployeeId == l.EmployeeId).ToList();
+            decimal sum(string k) => PricingEngine.Money(mine.Where(m => m.Kind == k).Sum(m => m.Amount));
+            if (sum("bonus") != l.Bonus || sum("deduction") != l.Deductions || sum("advance") != l.Advances)
+                throw new InvalidOperationException(Localization.L.T("الحركات اتغيرت بعد حساب المسير، أعد حساب المسير قبل الصرف"));
+        }
+        foreach (var m in moves)
             m.PayrollId = p.Id;
 
         // Negative nets are counted as zero. The cash paid out can therefore exceed the draft
