@@ -93,6 +93,7 @@ public static class PriceListService
     /// <summary>يربط العميل بقايمة (أو يشيلها بـ null).</summary>
     public static void SetCustomerList(int customerId, int? listId)
     {
+        if (!Session.Can(Perm.ProductsManage)) throw new InvalidOperationException(L.T("ليس لديك صلاحية هذه العملية"));
         using var db = Db.Create();
         var c = db.Customers.First(x => x.Id == customerId);
         c.PriceListId = listId is int l && db.PriceLists.Any(x => x.Id == l) ? l : null;
