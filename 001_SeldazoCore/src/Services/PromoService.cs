@@ -96,7 +96,7 @@ public static class PromoService
                         // product, so the free units are computed once for the group and charged
                         // against the first such line only; the later lines skip.
                         var same = Enumerable.Range(0, Math.Min(lines.Count, outp.Count))
-                            .Where(k => lines[k].ProductId == l.ProductId && !lines[k].IsPack).ToList();
+                            .Where(k => lines[k].Kind == 0 && lines[k].ProductId == l.ProductId && !lines[k].IsPack).ToList();
                         if (same[0] != i) continue;
                         var cycle = o.BuyQty + o.FreeQty;
                         // Free units = floor(total qty / (BuyQty + FreeQty)) * FreeQty, capped at
