@@ -52,7 +52,8 @@ public static class RecipeService
     /// <summary>تكلفة الوحدة الحالية للمكوّن — لو هو صنف مش متتبَّع وليه وصفة بتتحسب تكلفته
     /// من وصفته (مستويات التصنيع).</summary>
     static decimal ComponentCost(AppDbContext db, Product c, int depth)
-        => (c.TrackStock || depth >= 6 || !db.Recipes.Any(r => r.ProductId == c.Id)) ? c.AverageCost : UnitCost(db, c.Id, depth + 1);
+        => c.TrackStock ? c.AverageCost
+            : (depth >= 6 || !db.Recipes.Any(r => r.ProductId == c.Id)) ? c.CostPrice : UnitCost(db, c.Id, depth + 1);
 
     /// <summary>تكلفة الوحدة = مجموع (نسبة المكوّن × تكلفة المكوّن).</summary>
     public static decimal UnitCost(AppDbContext db, int productId, int depth = 0)
