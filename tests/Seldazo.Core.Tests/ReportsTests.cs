@@ -93,6 +93,13 @@ public class ReportsTests
         Assert.Equal("هالة", row[0]);
         Assert.Equal(100m, row[4]);
         Assert.Equal("100.00", customers.Summary[0].Value);
+
+        // A service line sold (50 + 7 tax) and returned comes off net sales once, not twice.
+        InvoiceLineRequest[] service = [new() { Kind = LineKind.Service, Description = "تغليف", Qty = 1, UnitPrice = 57 }];
+        var wrapped = SalesService.CreateInvoice(new InvoiceRequest { Type = InvoiceType.Sale, PaidCash = 57, Lines = [.. service] });
+        SalesService.CreateInvoice(new InvoiceRequest { Type = InvoiceType.SaleReturn, RefInvoiceId = wrapped.Id, PaidCash = 57, Lines = [.. service] });
+        pl = ReportService.CalculateProfitAndLoss(DateTime.Today, DateTime.Today);
+        Assert.Equal((100m, 0m, 200m), (pl.Returns, pl.ServiceAndDelivery, pl.NetSales));
     }
 
     [Fact]

@@ -25,7 +25,8 @@ public static partial class ReportService
         decimal grossSales      = headerLines.Sum(l => l.NetAmount + l.Discount + l.InvoiceDiscount);
         decimal lineDiscounts   = headerLines.Sum(l => l.Discount + l.InvoiceDiscount);
         // Returns are measured without tax so they are comparable with the pre-tax gross sales.
-        decimal returnsNet      = returns.Sum(i => i.NetTotal - i.TaxTotal);
+        decimal returnsNet      = returns.Sum(i => i.NetTotal - i.TaxTotal
+            - i.Lines.Where(l => l.Kind is LineKind.Service or LineKind.Delivery).Sum(l => l.NetAmount));
         decimal serviceDelivery = saleInvoices.SelectMany(i => i.Lines)
             .Where(l => l.Kind is LineKind.Service or LineKind.Delivery).Sum(l => l.NetAmount)
             - returns.SelectMany(i => i.Lines).Where(l => l.Kind is LineKind.Service or LineKind.Delivery).Sum(l => l.NetAmount);
