@@ -136,6 +136,7 @@ internal sealed class FrameRecorder
     {
         // Every window and the cursor are placed relative to the main content's screen origin.
         var origin = ContentOrigin(_main);
+        var dpi = VisualTreeHelper.GetDpi(_main);
         var vis = new DrawingVisual();
         using (var ctx = vis.RenderOpen())
         {
@@ -149,7 +150,7 @@ internal sealed class FrameRecorder
             {
                 var el = (FrameworkElement)win.Content;
                 var lt = ContentOrigin(win);
-                var rect = new Rect(lt.X - origin.X, lt.Y - origin.Y, el.ActualWidth, el.ActualHeight);
+                var rect = new Rect((lt.X - origin.X) / dpi.DpiScaleX, (lt.Y - origin.Y) / dpi.DpiScaleY, el.ActualWidth, el.ActualHeight);
                 // Other visible windows are drawn on top with a fake shadow and title bar, since
                 // their own chrome is not part of their content.
                 ctx.DrawRectangle(Shadow, null, new Rect(rect.X - 4, rect.Y - 30, rect.Width + 16, rect.Height + 42));
@@ -166,7 +167,7 @@ internal sealed class FrameRecorder
 
             // Cursor is set from outside in screen pixels and is moved into frame coordinates
             // here.
-            ctx.PushTransform(new TranslateTransform(Cursor.X - origin.X, Cursor.Y - origin.Y));
+            ctx.PushTransform(new TranslateTransform((Cursor.X - origin.X) / dpi.DpiScaleX, (Cursor.Y - origin.Y) / dpi.DpiScaleY));
             ctx.DrawGeometry(Brushes.White, new Pen(Brushes.Black, 1.4), Arrow);
             ctx.Pop();
         }
