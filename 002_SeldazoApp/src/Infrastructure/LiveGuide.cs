@@ -1084,7 +1084,7 @@ internal static class LiveGuide
 
     /// <summary>Seconds left of the step's timed length, never less than half a second.</summary>
     private static double StepLeft(string id) =>
-        Math.Max(0.5, _timing.GetValueOrDefault(id, 4) + 0.5 - (Now() - _stepStart) / 1000.0);
+        Math.Max(0.5, _timing.GetValueOrDefault(id, 4) - (Now() - _stepStart) / 1000.0);
 
     private static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
@@ -1099,8 +1099,8 @@ internal static class LiveGuide
         _log!.WriteLine($"{id} {_stepStart}");
         try
         {
-            // Every body starts after half a second, which StepLeft adds back so the total length
-            // still matches the timing file.
+            // Every body starts after half a second, which StepLeft counts as part of the step, so
+            // the total length still matches the timing file.
             Pause(0.5);
             body();
         }
