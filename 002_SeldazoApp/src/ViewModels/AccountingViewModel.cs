@@ -145,6 +145,7 @@ public partial class AccountingViewModel : ObservableObject
         // Two empty lines are the minimum for a debit side and a credit side.
         AddLine();
         AddLine();
+        UpdateTotals();
     }
 
     [RelayCommand]
