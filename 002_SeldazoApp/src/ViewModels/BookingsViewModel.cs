@@ -106,7 +106,7 @@ public partial class BookingsViewModel : ObservableObject
     [ObservableProperty] private string _newInfo = "";
 
     public bool IsNewCustomer => NewCustomer == null;
-    public List<Customer> Customers { get; } = CustomerService.GetSummaries()
+    public List<Customer> Customers { get; private set; } = CustomerService.GetSummaries()
         .Select(s => s.Customer).OrderBy(c => c.Name).ToList();
     public ObservableCollection<BookingProvider> Providers { get; } = new();
     public ObservableCollection<BookingSlot> NewSlots { get; } = new();
@@ -351,8 +351,11 @@ public partial class BookingsViewModel : ObservableObject
         }))) return;
 
         // The form is cleared only after a successful create; on failure it keeps what was typed.
-        // Slots are reloaded below so the new booking shows as taken.
+        // Slots are reloaded below so the new booking shows as taken, and the customers so a
+        // customer the booking added can be picked.
         NewCustomer = null;
+        Customers = CustomerService.GetSummaries().Select(s => s.Customer).OrderBy(c => c.Name).ToList();
+        OnPropertyChanged(nameof(Customers));
         NewName = NewPhone = NewFee = NewService = NewNotes = NewPaid = "";
         NewArrived = false;
         NewKind = Kinds[0];
@@ -655,8 +658,7 @@ public partial class BookingsViewModel : ObservableObject
     {
         var v = BookingService.GetVisit(visitId);          // من الداتابيز، مش من الشاشة
         var pr = BookingService.Profile(v.CustomerId);
-        // Customers is loaded once when the screen is built, so a customer added later falls back
-        // to the selected patient's name.
+        // A customer missing from Customers falls back to the selected patient's name.
         var name = Customers.FirstOrDefault(c => c.Id == v.CustomerId)?.Name ?? SelectedPatient?.Customer.Name ?? "";
         var prov = v.ProviderId is int pid ? AllProviders.FirstOrDefault(p => p.Id == pid) : null;
         Guard.Run(() => PrintService.PrintPrescription(v, BookingService.RxOf(v.Id), name,
