@@ -314,6 +314,8 @@ public partial class MainViewModel : ObservableObject,
         {
             // Assigning the same item to SelectedNav raises no change, so without this line a
             // repeat visit would keep the stale page.
+            if (CurrentPage is PosViewModel old)
+                old.Detach();
             Guard.Run(() => CurrentPage = item.Create!());
             return;
         }
