@@ -1280,7 +1280,8 @@ public partial class PosViewModel : ObservableObject
         var text = value.Trim();
         // Two or more letters start a live search. Text of 6+ digits is treated as a barcode and
         // waits for Enter, so a search does not run on every digit.
-        if (text.Length < 2 || text.All(char.IsDigit) && text.Length >= 6) return;   // باركود: يستنى الإنتر
+        if (text.Length < 2) return;
+        if (text.All(char.IsDigit) && text.Length >= 6) { SearchResults.Clear(); return; }   // باركود: يستنى الإنتر
         var found = InventoryService.Search(new ProductFilter { Search = value, Take = 40 });
         SearchResults.Clear();
         foreach (var p in found) SearchResults.Add(p);
