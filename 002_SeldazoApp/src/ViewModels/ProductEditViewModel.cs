@@ -17,7 +17,7 @@ namespace Seldazo.App.ViewModels;
 /// <summary>تعديل الصنف + تعديل الرصيد السريع لما نفتحها من قايمة الأصناف</summary>
 public partial class ProductEditViewModel : ObservableObject
 {
-    private readonly int _id;
+    private int _id;
 
     public bool IsNew => _id == 0;
     public string Title => IsNew ? L.T("صنف جديد") : L.T("تعديل صنف");
@@ -383,6 +383,10 @@ public partial class ProductEditViewModel : ObservableObject
             CostPrice, BatchNo, Expiry)))
         {
             return;
+        }
+        if (saved != null)
+        {
+            _id = saved.Id;
         }
         // الصورة بعد ما الصنف يتحفظ (لازم الـ id) — ولو ما اتغيرتش الصورة ما نلمسش التخزين أصلاً
         if (_imageChanged && saved != null
