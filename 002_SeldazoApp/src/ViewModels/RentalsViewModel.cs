@@ -55,7 +55,7 @@ public partial class RentalsViewModel : ObservableObject
     };
     public List<Option<string>> MaintStatusOptions { get; } = RentalService.MaintStatuses.Select(s => new Option<string>(s, RentalService.MaintStatusName(s))).ToList();
     public List<Option<PaymentMethod>> Methods { get; } = Options.PaymentMethods;
-    public List<Customer> Customers { get; } = CustomerService.GetSummaries().Select(s => s.Customer).OrderBy(c => c.Name).ToList();
+    public List<Customer> Customers { get; private set; } = CustomerService.GetSummaries().Select(s => s.Customer).OrderBy(c => c.Name).ToList();
     public ObservableCollection<RentUnit> UnitChoices { get; } = new();
 
     [ObservableProperty] private int _tabIndex;
@@ -490,6 +490,8 @@ public partial class RentalsViewModel : ObservableObject
         // rent or deposit, because OnNUnitChanged returns early on null, so they are blanked here.
         NUnit = null; NCustomer = null; NName = NPhone = NNationalId = NRent = NDeposit = NDepositPaid = NFirstPaid = NCheckin = NNotes = "";
         NEnd = null; NCount = "12";
+        Customers = CustomerService.GetSummaries().Select(s => s.Customer).OrderBy(x => x.Name).ToList();
+        OnPropertyChanged(nameof(Customers));
         // Switches back to the first filter (active contracts) so the new contract shows up in the
         // list.
         ContractStatus = ContractFilter[0];
