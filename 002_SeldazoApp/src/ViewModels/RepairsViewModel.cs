@@ -184,8 +184,9 @@ public partial class RepairsViewModel : ObservableObject
         NewName = NewPhone = NewType = NewBrand = NewModel = NewSerial = "";
         NewProblem = NewAccessories = NewCondition = NewEstimate = NewTechnician = NewDeposit = "";
         NewDue = null;
-        // Resetting to the first filter makes the new open order visible. It also triggers a
-        // Refresh of its own.
+        // Clearing the search and resetting to the first filter makes the new open order visible.
+        // Each also triggers a Refresh of its own.
+        Search = "";
         Filter = Filters[0];
         // order is non-null here because Guard.Run succeeded. Passing its id selects the new
         // order, which PrintReceipt then prints.
