@@ -231,9 +231,10 @@ public partial class SettingsViewModel : ObservableObject
         AppSettings.Set("InvNumDigits", Math.Clamp(NumberDigits, 3, 9).ToString());
         foreach (var row in NumberRows)
         {
-            // The sequence is written only when the user edited it, or when the stored counter has
-            // moved since the screen loaded. Values below 1 are never written.
-            if (row.Next >= 1 && (row.Next != row.LoadedNext || row.Next != SalesService.NextSeq(row.Type)))
+            // The sequence is written only when the user edited it, or when the stored counter is
+            // behind it, as after a prefix change; a counter that invoices moved past it is kept.
+            // Values below 1 are never written.
+            if (row.Next >= 1 && (row.Next != row.LoadedNext || row.Next > SalesService.NextSeq(row.Type)))
                 SalesService.SetNextSeq(row.Type, row.Next);
         }
         // Reloading resets LoadedNext to the stored counters, so a second save does not rewrite
