@@ -45,40 +45,40 @@ public class AppDbContext : DbContext
     public DbSet<JournalLine> JournalLines => Set<JournalLine>();
     public DbSet<Recipe> Recipes => Set<Recipe>();
     public DbSet<Production> Productions => Set<Production>();
-    public DbSet<Offer> Offers => Set<Offer>();               // Wave 26
-    public DbSet<Coupon> Coupons => Set<Coupon>();            // Wave 27
+    public DbSet<Offer> Offers => Set<Offer>();
+    public DbSet<Coupon> Coupons => Set<Coupon>();
     public DbSet<LoyaltyEntry> LoyaltyEntries => Set<LoyaltyEntry>();
-    public DbSet<InstallmentPlan> InstallmentPlans => Set<InstallmentPlan>(); // Wave 28
+    public DbSet<InstallmentPlan> InstallmentPlans => Set<InstallmentPlan>();
     public DbSet<Installment> Installments => Set<Installment>();
-    public DbSet<CustomerAddress> CustomerAddresses => Set<CustomerAddress>(); // Wave 30
-    public DbSet<ProductImage> ProductImages => Set<ProductImage>();            // Wave 30
-    public DbSet<Subscription> Subscriptions => Set<Subscription>();            // Wave 32
-    public DbSet<SubscriptionBill> SubscriptionBills => Set<SubscriptionBill>(); // Wave 32
-    public DbSet<RepairOrder> RepairOrders => Set<RepairOrder>();               // Wave 35
-    public DbSet<RepairPart> RepairParts => Set<RepairPart>();                   // Wave 35
-    public DbSet<RepairEvent> RepairEvents => Set<RepairEvent>();                // Wave 35
-    public DbSet<Employee> Employees => Set<Employee>();                         // Wave 36
-    public DbSet<Attendance> Attendances => Set<Attendance>();                   // Wave 36
-    public DbSet<EmployeeLeave> EmployeeLeaves => Set<EmployeeLeave>();          // Wave 36
-    public DbSet<HrMove> HrMoves => Set<HrMove>();                               // Wave 36
-    public DbSet<Payroll> Payrolls => Set<Payroll>();                            // Wave 36
-    public DbSet<PayrollLine> PayrollLines => Set<PayrollLine>();                // Wave 36
-    public DbSet<FixedAsset> FixedAssets => Set<FixedAsset>();                   // Wave 37
+    public DbSet<CustomerAddress> CustomerAddresses => Set<CustomerAddress>();
+    public DbSet<ProductImage> ProductImages => Set<ProductImage>();
+    public DbSet<Subscription> Subscriptions => Set<Subscription>();
+    public DbSet<SubscriptionBill> SubscriptionBills => Set<SubscriptionBill>();
+    public DbSet<RepairOrder> RepairOrders => Set<RepairOrder>();
+    public DbSet<RepairPart> RepairParts => Set<RepairPart>();
+    public DbSet<RepairEvent> RepairEvents => Set<RepairEvent>();
+    public DbSet<Employee> Employees => Set<Employee>();
+    public DbSet<Attendance> Attendances => Set<Attendance>();
+    public DbSet<EmployeeLeave> EmployeeLeaves => Set<EmployeeLeave>();
+    public DbSet<HrMove> HrMoves => Set<HrMove>();
+    public DbSet<Payroll> Payrolls => Set<Payroll>();
+    public DbSet<PayrollLine> PayrollLines => Set<PayrollLine>();
+    public DbSet<FixedAsset> FixedAssets => Set<FixedAsset>();
     public DbSet<AssetDepreciation> AssetDepreciations => Set<AssetDepreciation>();
-    public DbSet<BookingProvider> BookingProviders => Set<BookingProvider>();    // Wave 31
+    public DbSet<BookingProvider> BookingProviders => Set<BookingProvider>();
     public DbSet<Booking> Bookings => Set<Booking>();
-    public DbSet<PatientProfile> PatientProfiles => Set<PatientProfile>();      // Wave 38
+    public DbSet<PatientProfile> PatientProfiles => Set<PatientProfile>();
     public DbSet<Visit> Visits => Set<Visit>();
     public DbSet<RxItem> RxItems => Set<RxItem>();
-    public DbSet<RentUnit> RentUnits => Set<RentUnit>();                          // Wave 39
+    public DbSet<RentUnit> RentUnits => Set<RentUnit>();
     public DbSet<RentContract> RentContracts => Set<RentContract>();
     public DbSet<RentBill> RentBills => Set<RentBill>();
     public DbSet<RentMaint> RentMaints => Set<RentMaint>();
     public DbSet<RentCost> RentCosts => Set<RentCost>();
-    public DbSet<PriceList> PriceLists => Set<PriceList>();                       // Wave 40
+    public DbSet<PriceList> PriceLists => Set<PriceList>();
     public DbSet<PriceListItem> PriceListItems => Set<PriceListItem>();
-    public DbSet<ProductSerial> ProductSerials => Set<ProductSerial>();          // Wave 41
-    public DbSet<OpticalRx> OpticalRxs => Set<OpticalRx>();                       // Wave 42
+    public DbSet<ProductSerial> ProductSerials => Set<ProductSerial>();
+    public DbSet<OpticalRx> OpticalRxs => Set<OpticalRx>();
     public DbSet<OpticalOrder> OpticalOrders => Set<OpticalOrder>();
 
 
@@ -107,19 +107,18 @@ public class AppDbContext : DbContext
         // image row.
         b.Entity<ProductImage>().HasKey(x => x.ProductId);
 
-        // Wave 32
         b.Entity<Subscription>().HasIndex(x => new { x.Status, x.NextDue });
         b.Entity<Subscription>().HasIndex(x => x.CustomerId);
         b.Entity<SubscriptionBill>().HasIndex(x => x.SubscriptionId);
 
-        // Wave 35 — ORDERS + PARTS + EVENTS لمركز الصيانة
+        // ORDERS + PARTS + EVENTS لمركز الصيانة
         b.Entity<RepairOrder>().HasIndex(x => x.Status);
         b.Entity<RepairOrder>().HasIndex(x => x.CustomerId);
         b.Entity<RepairOrder>().HasIndex(x => x.Serial);
         b.Entity<RepairPart>().HasIndex(x => x.RepairId);
         b.Entity<RepairEvent>().HasIndex(x => x.RepairId);
 
-        // Wave 36 — الموظفين + الحضور + الإجازات + حركات الموظف + الرواتب
+        // الموظفين + الحضور + الإجازات + حركات الموظف + الرواتب
         b.Entity<Attendance>().HasIndex(x => new { x.EmployeeId, x.Day });
         b.Entity<EmployeeLeave>().HasIndex(x => x.EmployeeId);
         b.Entity<HrMove>().HasIndex(x => new { x.EmployeeId, x.Date });
@@ -128,23 +127,23 @@ public class AppDbContext : DbContext
         b.Entity<Payroll>().HasIndex(x => x.Period).IsUnique();   // الشهر المدفوع لا ينصرف مرتين
         b.Entity<PayrollLine>().HasIndex(x => x.PayrollId);
 
-        // Wave 37 — الأصول الثابتة
+        // الأصول الثابتة
         b.Entity<FixedAsset>().HasIndex(x => x.Status);
         // One depreciation row per asset per period; posting the same period twice for one asset
         // is rejected by the database.
         b.Entity<AssetDepreciation>().HasIndex(x => new { x.AssetId, x.Period }).IsUnique();
 
-        // Wave 31 — الحجوزات
+        // الحجوزات
         b.Entity<Booking>().HasIndex(x => new { x.Day, x.ProviderId });   // كشف التعارض
         b.Entity<Booking>().HasIndex(x => x.CustomerId);
 
-        // Wave 38 — الملفات الطبية + الزيارات + الروشتات
+        // الملفات الطبية + الزيارات + الروشتات
         b.Entity<PatientProfile>().HasIndex(x => x.CustomerId).IsUnique();   // ملف واحد لكل عميل
         b.Entity<Visit>().HasIndex(x => new { x.CustomerId, x.VisitAt });
         b.Entity<Visit>().HasIndex(x => x.BookingId);
         b.Entity<RxItem>().HasIndex(x => x.VisitId);
 
-        // Wave 39 — إيجار الوحدات
+        // إيجار الوحدات
         b.Entity<RentUnit>().HasIndex(x => x.Status);
         b.Entity<RentContract>().HasIndex(x => new { x.Status, x.EndDate });
         b.Entity<RentContract>().HasIndex(x => x.UnitId);
@@ -156,14 +155,14 @@ public class AppDbContext : DbContext
         b.Entity<RentMaint>().HasIndex(x => x.Status);
         b.Entity<RentCost>().HasIndex(x => new { x.UnitId, x.Date });
 
-        // Wave 40 — قوائم الأسعار
+        // قوائم الأسعار
         b.Entity<PriceListItem>().HasIndex(x => new { x.ListId, x.ProductId }).IsUnique();   // منتج مرة واحدة لكل قائمة
 
-        // Wave 41 — التتبع التسلسلي للمنتجات
+        // التتبع التسلسلي للمنتجات
         b.Entity<ProductSerial>().HasIndex(x => new { x.ProductId, x.Serial }).IsUnique();   // SN فريد داخل المنتج
         b.Entity<ProductSerial>().HasIndex(x => x.Serial);
 
-        // Wave 42 — البصريات
+        // البصريات
         b.Entity<OpticalRx>().HasIndex(x => x.CustomerId);
         b.Entity<OpticalOrder>().HasIndex(x => x.Status);
 
@@ -211,7 +210,7 @@ public class AppDbContext : DbContext
         b.Entity<JournalEntry>().HasIndex(e => e.AutoKey);
         b.Entity<JournalLine>().HasIndex(l => l.GlAccountId);
         b.Entity<Recipe>().HasIndex(r => r.ProductId);
-        // Wave 27: كوبون خصم (كود فريد) + نقاط الولاء
+        // كوبون خصم (كود فريد) + نقاط الولاء
         b.Entity<Coupon>().HasIndex(c => c.Code).IsUnique();
         b.Entity<LoyaltyEntry>().HasIndex(e => e.CustomerId);
         b.Entity<Installment>().HasIndex(i => i.PlanId);

@@ -23,7 +23,7 @@ internal static class Migrator
     /// fresh database.</summary>
     internal static (int Version, string Sql)[] Steps =
     [
-        // ---- Phase 7: offers, coupons, loyalty, installments ----
+        // ---- offers, coupons, loyalty, installments ----
         (2, """
             CREATE TABLE IF NOT EXISTS "Recipes" ("Id" INTEGER NOT NULL CONSTRAINT "PK_Recipes" PRIMARY KEY AUTOINCREMENT, "ProductId" INTEGER NOT NULL, "ComponentId" INTEGER NOT NULL, "Qty" TEXT NOT NULL, "Notes" TEXT NULL);
             CREATE INDEX IF NOT EXISTS "IX_Recipes_ProductId" ON "Recipes" ("ProductId");
@@ -62,7 +62,7 @@ internal static class Migrator
             CREATE TABLE IF NOT EXISTS "ProductImages" ("ProductId" INTEGER NOT NULL CONSTRAINT "PK_ProductImages" PRIMARY KEY, "Data" BLOB NOT NULL, "UpdatedAt" TEXT NOT NULL)
             """),
 
-        // ---- Phase 10: subscriptions & service contracts ----
+        // ---- subscriptions & service contracts ----
         (6, """
             CREATE TABLE IF NOT EXISTS "Subscriptions" ("Id" INTEGER NOT NULL CONSTRAINT "PK_Subscriptions" PRIMARY KEY AUTOINCREMENT, "CustomerId" INTEGER NOT NULL, "ProductId" INTEGER NULL, "Number" TEXT NOT NULL, "Title" TEXT NOT NULL, "Price" TEXT NOT NULL, "PeriodMonths" INTEGER NOT NULL, "StartDate" TEXT NOT NULL, "NextDue" TEXT NOT NULL, "EndDate" TEXT NULL, "Status" TEXT NOT NULL, "Renewals" INTEGER NOT NULL, "LastInvoiceId" INTEGER NULL, "Notes" TEXT NULL, "CreatedAt" TEXT NOT NULL, "UserName" TEXT NOT NULL);
             CREATE INDEX IF NOT EXISTS "IX_Subscriptions_Status_NextDue" ON "Subscriptions" ("Status", "NextDue");
@@ -72,7 +72,7 @@ internal static class Migrator
             UPDATE "Roles" SET "Permissions" = "Permissions" || ',subscriptions.manage' WHERE ',' || "Permissions" || ',' LIKE '%,installments.manage,%' AND ',' || "Permissions" || ',' NOT LIKE '%,subscriptions.manage,%'
             """),
 
-        // ---- Phase 11: after-sales service / repair tickets ----
+        // ---- after-sales service / repair tickets ----
         (7, """
             CREATE TABLE IF NOT EXISTS "RepairOrders" ("Id" INTEGER NOT NULL CONSTRAINT "PK_RepairOrders" PRIMARY KEY AUTOINCREMENT, "CustomerId" INTEGER NOT NULL, "Number" TEXT NOT NULL, "DeviceType" TEXT NOT NULL, "Brand" TEXT NULL, "Model" TEXT NULL, "Serial" TEXT NULL, "Problem" TEXT NOT NULL, "Accessories" TEXT NULL, "ConditionNotes" TEXT NULL, "Diagnosis" TEXT NULL, "Estimate" TEXT NOT NULL, "Deposit" TEXT NOT NULL, "Labor" TEXT NOT NULL, "Technician" TEXT NULL, "Status" TEXT NOT NULL, "DueDate" TEXT NULL, "WarrantyDays" INTEGER NOT NULL, "WarrantyUntil" TEXT NULL, "InvoiceId" INTEGER NULL, "Notes" TEXT NULL, "ReceivedAt" TEXT NOT NULL, "ReadyAt" TEXT NULL, "DeliveredAt" TEXT NULL, "UpdatedAt" TEXT NULL, "UserName" TEXT NOT NULL);
             CREATE INDEX IF NOT EXISTS "IX_RepairOrders_Status" ON "RepairOrders" ("Status");
@@ -85,7 +85,7 @@ internal static class Migrator
             UPDATE "Roles" SET "Permissions" = "Permissions" || ',repairs.manage' WHERE ',' || "Permissions" || ',' LIKE '%,pos.sell,%' AND ',' || "Permissions" || ',' NOT LIKE '%,repairs.manage,%'
             """),
 
-        // ---- Phase 12: HR & payroll + fixed assets ----
+        // ---- HR & payroll + fixed assets ----
         (8, """
             CREATE TABLE IF NOT EXISTS "Employees" ("Id" INTEGER NOT NULL CONSTRAINT "PK_Employees" PRIMARY KEY AUTOINCREMENT, "UserId" INTEGER NULL, "Name" TEXT NOT NULL, "Phone" TEXT NULL, "NationalId" TEXT NULL, "JobTitle" TEXT NULL, "HireDate" TEXT NULL, "ContractType" TEXT NOT NULL, "ContractEnd" TEXT NULL, "BasicSalary" TEXT NOT NULL, "Allowances" TEXT NOT NULL, "Insurance" TEXT NOT NULL, "CommissionPct" TEXT NOT NULL, "WorkDays" INTEGER NOT NULL, "LeaveBalance" TEXT NOT NULL, "Notes" TEXT NULL, "IsActive" INTEGER NOT NULL, "CreatedAt" TEXT NOT NULL);
             CREATE TABLE IF NOT EXISTS "Attendances" ("Id" INTEGER NOT NULL CONSTRAINT "PK_Attendances" PRIMARY KEY AUTOINCREMENT, "EmployeeId" INTEGER NOT NULL, "Day" TEXT NOT NULL, "CheckIn" TEXT NULL, "CheckOut" TEXT NULL, "Source" TEXT NOT NULL, "Notes" TEXT NULL);
@@ -106,7 +106,7 @@ internal static class Migrator
             UPDATE "Roles" SET "Permissions" = "Permissions" || ',hr.view' WHERE ',' || "Permissions" || ',' LIKE '%,products.manage,%' AND ',' || "Permissions" || ',' NOT LIKE '%,hr.view,%'
             """),
 
-        // ---- Phase 13 medical v2: booking queues + consultation history ----
+        // ---- medical: booking queues + consultation history ----
         (9, """
             CREATE TABLE IF NOT EXISTS "BookingProviders" ("Id" INTEGER NOT NULL CONSTRAINT "PK_BookingProviders" PRIMARY KEY AUTOINCREMENT, "Name" TEXT NOT NULL, "Title" TEXT NULL, "Fee" TEXT NOT NULL, "FollowupFee" TEXT NOT NULL, "FollowupDays" INTEGER NOT NULL, "SlotMinutes" INTEGER NOT NULL, "Days" TEXT NOT NULL, "StartTime" TEXT NOT NULL, "EndTime" TEXT NOT NULL, "MaxPerDay" INTEGER NOT NULL, "IsActive" INTEGER NOT NULL, "SortOrder" INTEGER NOT NULL, "CreatedAt" TEXT NOT NULL);
             CREATE TABLE IF NOT EXISTS "Bookings" ("Id" INTEGER NOT NULL CONSTRAINT "PK_Bookings" PRIMARY KEY AUTOINCREMENT, "CustomerId" INTEGER NOT NULL, "ProviderId" INTEGER NOT NULL, "Number" TEXT NOT NULL, "Day" TEXT NOT NULL, "StartTime" TEXT NOT NULL, "Duration" INTEGER NOT NULL, "QueueNo" INTEGER NOT NULL, "Kind" TEXT NOT NULL, "Service" TEXT NULL, "Fee" TEXT NOT NULL, "Status" TEXT NOT NULL, "InvoiceId" INTEGER NULL, "Paid" TEXT NOT NULL, "Notes" TEXT NULL, "ArrivedAt" TEXT NULL, "StartedAt" TEXT NULL, "FinishedAt" TEXT NULL, "CreatedAt" TEXT NOT NULL, "UpdatedAt" TEXT NULL, "UserName" TEXT NOT NULL);
@@ -122,7 +122,7 @@ internal static class Migrator
             UPDATE "Roles" SET "Permissions" = "Permissions" || ',bookings.manage' WHERE ',' || "Permissions" || ',' LIKE '%,pos.sell,%' AND ',' || "Permissions" || ',' NOT LIKE '%,bookings.manage,%'
             """),
 
-        // ---- Phase 14: properties & rentals ----
+        // ---- properties & rentals ----
         (10, """
             CREATE TABLE IF NOT EXISTS "RentUnits" ("Id" INTEGER NOT NULL CONSTRAINT "PK_RentUnits" PRIMARY KEY AUTOINCREMENT, "Code" TEXT NULL, "Name" TEXT NOT NULL, "Kind" TEXT NOT NULL, "Location" TEXT NULL, "Description" TEXT NULL, "Rate" TEXT NOT NULL, "RatePeriod" TEXT NOT NULL, "Deposit" TEXT NOT NULL, "Status" TEXT NOT NULL, "Notes" TEXT NULL, "CreatedAt" TEXT NOT NULL, "UpdatedAt" TEXT NULL);
             CREATE INDEX IF NOT EXISTS "IX_RentUnits_Status" ON "RentUnits" ("Status");
@@ -140,7 +140,7 @@ internal static class Migrator
             UPDATE "Roles" SET "Permissions" = "Permissions" || ',rentals.manage' WHERE (',' || "Permissions" || ',' LIKE '%,accounts.manage,%' OR ',' || "Permissions" || ',' LIKE '%,products.manage,%') AND ',' || "Permissions" || ',' NOT LIKE '%,rentals.manage,%'
             """),
 
-        // ---- Phase 16: price lists + serial numbers + landed cost ----
+        // ---- price lists + serial numbers + landed cost ----
         (11, """
             CREATE TABLE IF NOT EXISTS "PriceLists" ("Id" INTEGER NOT NULL CONSTRAINT "PK_PriceLists" PRIMARY KEY AUTOINCREMENT, "Name" TEXT NOT NULL, "Percent" TEXT NOT NULL, "IsActive" INTEGER NOT NULL, "CreatedAt" TEXT NOT NULL);
             CREATE TABLE IF NOT EXISTS "PriceListItems" ("Id" INTEGER NOT NULL CONSTRAINT "PK_PriceListItems" PRIMARY KEY AUTOINCREMENT, "ListId" INTEGER NOT NULL, "ProductId" INTEGER NOT NULL, "Price" TEXT NOT NULL, "PackPrice" TEXT NOT NULL);
@@ -153,7 +153,7 @@ internal static class Migrator
             ALTER TABLE "Invoices" ADD COLUMN "LandedCost" TEXT NOT NULL DEFAULT '0'
             """),
 
-        // ---- Phase 15: optical (prescription + frame orders) ----
+        // ---- optical (prescription + frame orders) ----
         (12, """
             CREATE TABLE IF NOT EXISTS "OpticalRxs" ("Id" INTEGER NOT NULL CONSTRAINT "PK_OpticalRxs" PRIMARY KEY AUTOINCREMENT, "CustomerId" INTEGER NOT NULL, "Date" TEXT NOT NULL, "Doctor" TEXT NULL, "OdSph" TEXT NULL, "OdCyl" TEXT NULL, "OdAxis" TEXT NULL, "OdAdd" TEXT NULL, "OsSph" TEXT NULL, "OsCyl" TEXT NULL, "OsAxis" TEXT NULL, "OsAdd" TEXT NULL, "Pd" TEXT NULL, "Notes" TEXT NULL, "CreatedAt" TEXT NOT NULL, "UserName" TEXT NOT NULL);
             CREATE INDEX IF NOT EXISTS "IX_OpticalRxs_CustomerId" ON "OpticalRxs" ("CustomerId");
@@ -162,7 +162,7 @@ internal static class Migrator
             UPDATE "Roles" SET "Permissions" = "Permissions" || ',optical.manage' WHERE ',' || "Permissions" || ',' LIKE '%,pos.sell,%' AND ',' || "Permissions" || ',' NOT LIKE '%,optical.manage,%'
             """),
 
-        // ---- Phase 17: cashier shifts ----
+        // ---- cashier shifts ----
         (13, """
             CREATE TABLE IF NOT EXISTS "Shifts" ("Id" INTEGER NOT NULL CONSTRAINT "PK_Shifts" PRIMARY KEY AUTOINCREMENT, "Number" INTEGER NOT NULL, "UserId" INTEGER NOT NULL, "UserName" TEXT NOT NULL, "AccountId" INTEGER NULL, "Status" INTEGER NOT NULL, "OpenedAt" TEXT NOT NULL, "OpeningFloat" TEXT NOT NULL, "OpenNotes" TEXT NULL, "ClosedAt" TEXT NULL, "ClosedById" INTEGER NULL, "ClosedBy" TEXT NULL, "ExpectedCash" TEXT NOT NULL, "CountedCash" TEXT NOT NULL, "CashDiff" TEXT NOT NULL, "SalesTotal" TEXT NOT NULL, "InvoiceCount" INTEGER NOT NULL, "TotalsJson" TEXT NULL, "DenomsJson" TEXT NULL, "CloseNotes" TEXT NULL);
             CREATE INDEX IF NOT EXISTS "IX_Shifts_UserId_Status" ON "Shifts" ("UserId", "Status");
