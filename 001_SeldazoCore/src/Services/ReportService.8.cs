@@ -1,5 +1,0 @@
-namespace Seldazo.Core.Services;
-
-public static partial class ReportService
-{
-}
