@@ -1,5 +1,5 @@
 // Stand-ins for the outside servers Seldazo talks to, in one small HTTP server on 127.0.0.1,
-// written from the callers in 001_SeldazoCore and 002_SeldazoApp:
+// written from the callers in Seldazo.Core and Seldazo.App:
 //   POST /api.php          the licence server (LicenseClient): it refuses every action and never
 //                          returns a token, so the program stays on its local 14-day trial;
 //   POST /backup.php       cloud backup (CloudBackupService, protocol in its header): "not on this

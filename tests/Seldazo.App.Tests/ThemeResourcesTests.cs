@@ -18,7 +18,7 @@ public class ThemeResourcesTests
 
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "Seldazo.sln"))) root = root.Parent!;
-        var src = Path.Combine(root.FullName, "002_SeldazoApp", "src");
+        var src = Path.Combine(root.FullName, "Seldazo.App", "src");
         var paths = new[] { "App.xaml", "Infrastructure/AppTheme.cs" }
             .SelectMany(f => Regex.Matches(File.ReadAllText(Path.Combine(src, f)), @"/Seldazo;component/([^""]+)"))
             .Select(m => Regex.Replace(m.Groups[1].Value.ToLowerInvariant(), @"\.xaml$", ".baml"))

@@ -41,12 +41,12 @@ public class LocalizationTests
     public void Every_text_the_source_translates_has_an_entry()
     {
         var root = SourceFile();
-        while (!Directory.Exists(Path.Combine(root, "001_SeldazoCore"))) root = Path.GetDirectoryName(root)!;
+        while (!Directory.Exists(Path.Combine(root, "Seldazo.Core"))) root = Path.GetDirectoryName(root)!;
         using var stream = typeof(L).Assembly.GetManifestResourceStream("Seldazo.Core.Localization.en.json")!;
         var en = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
 
         var missing = new List<string>();
-        foreach (var dir in new[] { "001_SeldazoCore/src", "002_SeldazoApp/src" })
+        foreach (var dir in new[] { "Seldazo.Core/src", "Seldazo.App/src" })
             foreach (var file in Directory.EnumerateFiles(Path.Combine(root, dir), "*.*", SearchOption.AllDirectories))
             {
                 var text = File.ReadAllText(file);
