@@ -81,7 +81,7 @@ public static partial class OnlineSignerService
         var r = Call(HttpMethod.Get, "info");
         return (r.GetProperty("shop").GetString() ?? "",
                 r.GetProperty("pending").GetInt32(),
-                r.TryGetProperty("env", out var evt) ? evt.GetString() ?? "" : "");
+                r.TryGetProperty("env", out var env) ? env.GetString() ?? "" : "");
     }
 
     private static readonly object Gate = new();

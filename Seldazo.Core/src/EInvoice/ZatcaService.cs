@@ -99,13 +99,13 @@ public static class ZatcaService
         // The curve must be secp256k1. Sign imports this key from PEM without stating a curve.
         using var key = ECDsa.Create(ECCurve.CreateFromFriendlyName("secP256k1"));
         var id = Guid.NewGuid().ToString();
-        var sol = "EGS-Seldazo-" + id[..8];
+        var commonName = "EGS-Seldazo-" + id[..8];
 
         var dn = new X500DistinguishedNameBuilder();
         dn.AddCountryOrRegion("SA");
         dn.AddOrganizationalUnitName(s.Branch);
         dn.AddOrganizationName(s.Name);
-        dn.AddCommonName(sol);
+        dn.AddCommonName(commonName);
 
         var req = new CertificateRequest(dn.Build(), key, HashAlgorithmName.SHA256);
         var template = new AsnWriter(AsnEncodingRules.DER);
@@ -263,8 +263,8 @@ public static class ZatcaService
     /// <summary>
     /// Escape returns null only for null input, so this maps null to empty.
     /// </summary>
-    static string X(string v) => System.Security.SecurityElement.Escape(v) ?? "";
-    static string A(string tag, decimal v) => $"<cbc:{tag} currencyID=\"SAR\">{Amt(v)}</cbc:{tag}>";
+    static string XmlEscape(string v) => System.Security.SecurityElement.Escape(v) ?? "";
+    static string AmountElement(string tag, decimal v) => $"<cbc:{tag} currencyID=\"SAR\">{Amt(v)}</cbc:{tag}>";
 
     internal static EInvBuilt Sign(EInvDoc d, int icv, string pih, string certToken, string keyPem)
     {
@@ -285,15 +285,15 @@ public static class ZatcaService
         xml.Append("<Invoice xmlns=\"" + NsInv + "\" xmlns:cac=\"" + NsCac + "\" xmlns:cbc=\"" + NsCbc + "\" xmlns:ext=\"" + NsExt + "\">");
         xml.Append("<ext:UBLExtensions>SET_UBL_EXTENSIONS</ext:UBLExtensions>");
         xml.Append("<cbc:ProfileID>reporting:1.0</cbc:ProfileID>");
-        xml.Append($"<cbc:ID>{X(d.Number)}</cbc:ID><cbc:UUID>{uuid}</cbc:UUID><cbc:IssueDate>{date}</cbc:IssueDate><cbc:IssueTime>{time}</cbc:IssueTime>");
+        xml.Append($"<cbc:ID>{XmlEscape(d.Number)}</cbc:ID><cbc:UUID>{uuid}</cbc:UUID><cbc:IssueDate>{date}</cbc:IssueDate><cbc:IssueTime>{time}</cbc:IssueTime>");
         // 0100000 marks a standard invoice and 0200000 a simplified one. The code is 388 for an
         // invoice, 381 for a credit note and 383 for a debit note.
         xml.Append($"<cbc:InvoiceTypeCode name=\"{(standard ? "0100000" : "0200000")}\">{code}</cbc:InvoiceTypeCode>");
         if (d.InvoiceNumber != "" && d.InvoiceNumber != d.Number)
-            xml.Append($"<cbc:Note languageID=\"ar\">{X(L.F("مرجع داخلي {0}", d.InvoiceNumber))}</cbc:Note>");
+            xml.Append($"<cbc:Note languageID=\"ar\">{XmlEscape(L.F("مرجع داخلي {0}", d.InvoiceNumber))}</cbc:Note>");
         xml.Append("<cbc:DocumentCurrencyCode>SAR</cbc:DocumentCurrencyCode><cbc:TaxCurrencyCode>SAR</cbc:TaxCurrencyCode>");
         if (d.Ref != null)
-            xml.Append($"<cac:BillingReference><cac:InvoiceDocumentReference><cbc:ID>{X(d.Ref.Number)}</cbc:ID></cac:InvoiceDocumentReference></cac:BillingReference>");
+            xml.Append($"<cac:BillingReference><cac:InvoiceDocumentReference><cbc:ID>{XmlEscape(d.Ref.Number)}</cbc:ID></cac:InvoiceDocumentReference></cac:BillingReference>");
         // ICV is the running counter and PIH is the hash of the previous invoice. Both are inside
         // the hashed content, so submissions must follow chain order.
         xml.Append($"<cac:AdditionalDocumentReference><cbc:ID>ICV</cbc:ID><cbc:UUID>{icv}</cbc:UUID></cac:AdditionalDocumentReference>");
@@ -303,10 +303,10 @@ public static class ZatcaService
 
         // البائع
         xml.Append("<cac:AccountingSupplierParty><cac:Party>");
-        xml.Append($"<cac:PartyIdentification><cbc:ID schemeID=\"CRN\">{X(s.Crn)}</cbc:ID></cac:PartyIdentification>");
+        xml.Append($"<cac:PartyIdentification><cbc:ID schemeID=\"CRN\">{XmlEscape(s.Crn)}</cbc:ID></cac:PartyIdentification>");
         xml.Append(Address(s.Street, s.Building, s.District, s.City, s.Postal));
-        xml.Append($"<cac:PartyTaxScheme><cbc:CompanyID>{X(s.Vat)}</cbc:CompanyID><cac:TaxScheme><cbc:ID>VAT</cbc:ID></cac:TaxScheme></cac:PartyTaxScheme>");
-        xml.Append($"<cac:PartyLegalEntity><cbc:RegistrationName>{X(s.Name)}</cbc:RegistrationName></cac:PartyLegalEntity>");
+        xml.Append($"<cac:PartyTaxScheme><cbc:CompanyID>{XmlEscape(s.Vat)}</cbc:CompanyID><cac:TaxScheme><cbc:ID>VAT</cbc:ID></cac:TaxScheme></cac:PartyTaxScheme>");
+        xml.Append($"<cac:PartyLegalEntity><cbc:RegistrationName>{XmlEscape(s.Name)}</cbc:RegistrationName></cac:PartyLegalEntity>");
         xml.Append("</cac:Party></cac:AccountingSupplierParty>");
 
         var b = d.Buyer;
@@ -314,13 +314,13 @@ public static class ZatcaService
         if (standard)
         {
             xml.Append(Address(b.Street, b.Building, b.District, b.City, b.Postal));
-            xml.Append($"<cac:PartyTaxScheme><cbc:CompanyID>{X(b.TaxId)}</cbc:CompanyID><cac:TaxScheme><cbc:ID>VAT</cbc:ID></cac:TaxScheme></cac:PartyTaxScheme>");
-            xml.Append($"<cac:PartyLegalEntity><cbc:RegistrationName>{X(b.Name)}</cbc:RegistrationName></cac:PartyLegalEntity>");
+            xml.Append($"<cac:PartyTaxScheme><cbc:CompanyID>{XmlEscape(b.TaxId)}</cbc:CompanyID><cac:TaxScheme><cbc:ID>VAT</cbc:ID></cac:TaxScheme></cac:PartyTaxScheme>");
+            xml.Append($"<cac:PartyLegalEntity><cbc:RegistrationName>{XmlEscape(b.Name)}</cbc:RegistrationName></cac:PartyLegalEntity>");
         }
         else if (b.Name != "")
         {
             // المبسطة بدون رقم ضريبي للعميل: الاسم اختياري، لو اتكتب يتابع للفاتورة; عنوان العميل غير لازم فمفيش عنوان بلا بيانات
-            xml.Append($"<cac:PartyLegalEntity><cbc:RegistrationName>{X(b.Name.Length > 100 ? b.Name[..100] : b.Name)}</cbc:RegistrationName></cac:PartyLegalEntity>");
+            xml.Append($"<cac:PartyLegalEntity><cbc:RegistrationName>{XmlEscape(b.Name.Length > 100 ? b.Name[..100] : b.Name)}</cbc:RegistrationName></cac:PartyLegalEntity>");
         }
         xml.Append("</cac:Party></cac:AccountingCustomerParty>");
 
@@ -329,7 +329,7 @@ public static class ZatcaService
         var paymentCode = d.Payment switch { "cash" => "10", "card" => "48", "transfer" => "42", "credit" => "30", _ => "10" };
         xml.Append($"<cac:PaymentMeans><cbc:PaymentMeansCode>{paymentCode}</cbc:PaymentMeansCode>");
         if (d.Kind != "invoice")
-            xml.Append($"<cbc:InstructionNote>{X(d.Reason != "" ? d.Reason : L.T("إلغاء الفاتورة"))}</cbc:InstructionNote>");
+            xml.Append($"<cbc:InstructionNote>{XmlEscape(d.Reason != "" ? d.Reason : L.T("إلغاء الفاتورة"))}</cbc:InstructionNote>");
         xml.Append("</cac:PaymentMeans>");
 
         // Lines are grouped by category and rate, with S when the line has tax and Z when it does
@@ -340,24 +340,24 @@ public static class ZatcaService
 
         // Two TaxTotal elements are written: the first holds only the amount, the second adds the
         // subtotals, both carrying the same document tax.
-        xml.Append("<cac:TaxTotal>" + A("TaxAmount", d.Tax) + "</cac:TaxTotal>");
-        xml.Append("<cac:TaxTotal>" + A("TaxAmount", d.Tax));
+        xml.Append("<cac:TaxTotal>" + AmountElement("TaxAmount", d.Tax) + "</cac:TaxTotal>");
+        xml.Append("<cac:TaxTotal>" + AmountElement("TaxAmount", d.Tax));
         foreach (var g in groups)
-            xml.Append($"<cac:TaxSubtotal>{A("TaxableAmount", g.Net)}{A("TaxAmount", g.Tax)}{Category(g.Item1, g.Rate, "TaxCategory")}</cac:TaxSubtotal>");
+            xml.Append($"<cac:TaxSubtotal>{AmountElement("TaxableAmount", g.Net)}{AmountElement("TaxAmount", g.Tax)}{Category(g.Item1, g.Rate, "TaxCategory")}</cac:TaxSubtotal>");
         xml.Append("</cac:TaxTotal>");
 
-        xml.Append($"<cac:LegalMonetaryTotal>{A("LineExtensionAmount", d.Net)}{A("TaxExclusiveAmount", d.Net)}{A("TaxInclusiveAmount", d.Total)}{A("AllowanceTotalAmount", 0)}{A("PrepaidAmount", 0)}{A("PayableAmount", d.Total)}</cac:LegalMonetaryTotal>");
+        xml.Append($"<cac:LegalMonetaryTotal>{AmountElement("LineExtensionAmount", d.Net)}{AmountElement("TaxExclusiveAmount", d.Net)}{AmountElement("TaxInclusiveAmount", d.Total)}{AmountElement("AllowanceTotalAmount", 0)}{AmountElement("PrepaidAmount", 0)}{AmountElement("PayableAmount", d.Total)}</cac:LegalMonetaryTotal>");
 
         for (int i = 0; i < d.Lines.Count; i++)
         {
             var l = d.Lines[i];
             var nm = l.Name.Length > 250 ? l.Name[..250] : l.Name;
             // Quantity is always 1, so the price equals the line net amount.
-            xml.Append($"<cac:InvoiceLine><cbc:ID>{i + 1}</cbc:ID><cbc:InvoicedQuantity unitCode=\"PCE\">1.000000</cbc:InvoicedQuantity>" + A("LineExtensionAmount", l.Amount));
+            xml.Append($"<cac:InvoiceLine><cbc:ID>{i + 1}</cbc:ID><cbc:InvoicedQuantity unitCode=\"PCE\">1.000000</cbc:InvoicedQuantity>" + AmountElement("LineExtensionAmount", l.Amount));
             // RoundingAmount is the line total including tax. For example, 1000 + 150 = 1150.
-            xml.Append($"<cac:TaxTotal>{A("TaxAmount", l.Tax)}{A("RoundingAmount", l.Amount + l.Tax)}</cac:TaxTotal>");
-            xml.Append($"<cac:Item><cbc:Name>{X(nm)}</cbc:Name>{Category(l.Tax > 0 ? "S" : "Z", l.Rate, "ClassifiedTaxCategory")}</cac:Item>");
-            xml.Append($"<cac:Price>{A("PriceAmount", l.Amount)}</cac:Price></cac:InvoiceLine>");
+            xml.Append($"<cac:TaxTotal>{AmountElement("TaxAmount", l.Tax)}{AmountElement("RoundingAmount", l.Amount + l.Tax)}</cac:TaxTotal>");
+            xml.Append($"<cac:Item><cbc:Name>{XmlEscape(nm)}</cbc:Name>{Category(l.Tax > 0 ? "S" : "Z", l.Rate, "ClassifiedTaxCategory")}</cac:Item>");
+            xml.Append($"<cac:Price>{AmountElement("PriceAmount", l.Amount)}</cac:Price></cac:InvoiceLine>");
         }
         xml.Append("</Invoice>");
 
@@ -381,11 +381,11 @@ public static class ZatcaService
         var certBytes = Convert.FromBase64String(certB64);
         using var cert = X509CertificateLoader.LoadCertificate(certBytes);
         var serial = new BigInteger(cert.SerialNumberBytes.Span, isUnsigned: true, isBigEndian: true).ToString(CultureInfo.InvariantCulture);
-        var v = new Dictionary<string, string>
+        var placeholders = new Dictionary<string, string>
         {
             ["SET_SIGN_TIMESTAMP"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
             ["SET_CERTIFICATE_HASH"] = Convert.ToBase64String(Encoding.ASCII.GetBytes(Hex(SHA256.HashData(Encoding.ASCII.GetBytes(certB64))))),
-            ["SET_CERTIFICATE_ISSUER"] = X(cert.Issuer),
+            ["SET_CERTIFICATE_ISSUER"] = XmlEscape(cert.Issuer),
             ["SET_CERTIFICATE_SERIAL_NUMBER"] = serial
         };
         // The signed-properties digest is hex of SHA-256, lowercased, then Base64 of those ASCII
@@ -408,7 +408,7 @@ public static class ZatcaService
                                             </xades:Cert>
                                         </xades:SigningCertificate>
                                     </xades:SignedSignatureProperties>
-                                </xades:SignedProperties>", v))))));
+                                </xades:SignedProperties>", placeholders))))));
 
         var ext = Fill(@"
     <ext:UBLExtension>
@@ -494,7 +494,7 @@ public static class ZatcaService
                                         </xades:Cert>
                                     </xades:SigningCertificate>
                                 </xades:SignedSignatureProperties>
-                            </xades:SignedProperties>", v)
+                            </xades:SignedProperties>", placeholders)
         });
         // The QualifyingProperties content is shifted left four spaces so its whitespace lines up
         // with the standalone template that propsHash was computed from. Changing the indentation
@@ -562,9 +562,9 @@ public static class ZatcaService
     }
 
     static string Address(string street, string building, string district, string city, string postal) =>
-        $"<cac:PostalAddress><cbc:StreetName>{X(street)}</cbc:StreetName><cbc:BuildingNumber>{X(building)}</cbc:BuildingNumber>" +
-        $"<cbc:CitySubdivisionName>{X(district)}</cbc:CitySubdivisionName><cbc:CityName>{X(city)}</cbc:CityName>" +
-        $"<cbc:PostalZone>{X(postal)}</cbc:PostalZone><cac:Country><cbc:IdentificationCode>SA</cbc:IdentificationCode></cac:Country></cac:PostalAddress>";
+        $"<cac:PostalAddress><cbc:StreetName>{XmlEscape(street)}</cbc:StreetName><cbc:BuildingNumber>{XmlEscape(building)}</cbc:BuildingNumber>" +
+        $"<cbc:CitySubdivisionName>{XmlEscape(district)}</cbc:CitySubdivisionName><cbc:CityName>{XmlEscape(city)}</cbc:CityName>" +
+        $"<cbc:PostalZone>{XmlEscape(postal)}</cbc:PostalZone><cac:Country><cbc:IdentificationCode>SA</cbc:IdentificationCode></cac:Country></cac:PostalAddress>";
 
     /// <summary>التصنيف الضريبي مع سبب الإعفاء المطلوب مع صنف Z الأصفار — VATEX-SA-34-4 (معادن ثمينة بنقاوة 99% فأكثر)</summary>
     static string Category(string cat, decimal rate, string tag)

@@ -18,15 +18,15 @@ public static class ScaleBarcode
         if (code.Length < 12 || !code.All(char.IsDigit)) return null;
 
         // الأطول أولاً لكي لا تبتلع بادئة قصيرة بادئة أخرى
-        var kept = prefixes.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        var prefix = prefixes.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .OrderByDescending(p => p.Length).FirstOrDefault(p => code.StartsWith(p));
-        if (kept == null) return null;
-        if (kept.Length + codeLength + valueLength > code.Length) return null;
+        if (prefix == null) return null;
+        if (prefix.Length + codeLength + valueLength > code.Length) return null;
 
         // Leading zeros are removed from the item code, and an all-zero code becomes "0" so the
         // result is never empty.
-        var itemCode = code.Substring(kept.Length, codeLength).TrimStart('0');
-        var raw = code.Substring(kept.Length + codeLength, valueLength);
+        var itemCode = code.Substring(prefix.Length, codeLength).TrimStart('0');
+        var raw = code.Substring(prefix.Length + codeLength, valueLength);
         // Value 01250 with divisor 1000 gives 1.25; a divisor of zero or less yields null instead
         // of dividing.
         if (!decimal.TryParse(raw, out var value) || divisor <= 0) return null;

@@ -71,7 +71,7 @@ public static class BookingService
         _ => L.T("الجمعة"),
     };
 
-    public static int Min(string hhmm)
+    public static int ToMinutes(string hhmm)
     {
         var p = hhmm.Split(':');
         return int.Parse(p[0], CultureInfo.InvariantCulture) * 60 + int.Parse(p[1], CultureInfo.InvariantCulture);
@@ -85,7 +85,7 @@ public static class BookingService
     public static string TimeLabel(string hhmm)
     {
         if (string.IsNullOrWhiteSpace(hhmm)) return "—";
-        var m = Min(hhmm);  var h = m / 60;
+        var m = ToMinutes(hhmm);  var h = m / 60;
         // Converts to a 12-hour clock, where 0 and 12 show as 12. Example: 13:05 becomes 1:05 م.
         return $"{(h % 12 == 0 ? 12 : h % 12)}:{m % 60:00} " + (h < 12 ? L.T("ص") : L.T("م"));
     }
@@ -153,7 +153,7 @@ public static class BookingService
         var name = Clean(input.Name, 100) ?? throw new InvalidOperationException(L.T("اكتب الاسم"));
         var start = CleanTime(input.StartTime) ?? "10:00";
         var end   = CleanTime(input.EndTime) ?? "18:00";
-        if (Min(end) <= Min(start)) throw new InvalidOperationException(L.T("ساعة النهاية لازم تبقى بعد ساعة البداية"));
+        if (ToMinutes(end) <= ToMinutes(start)) throw new InvalidOperationException(L.T("ساعة النهاية لازم تبقى بعد ساعة البداية"));
         // SlotMinutes 0 means queue mode. Any other value must be between 5 and 240.
         if (input.SlotMinutes != 0 && (input.SlotMinutes < 5 || input.SlotMinutes > 240))
             throw new InvalidOperationException(L.T("مدة الموعد من 5 لـ 240 دقيقة (أو 0 = بالدور)"));
@@ -230,11 +230,11 @@ public static class BookingService
         // Slots are laid from StartTime in steps of SlotMinutes, and the last one must end by
         // EndTime. Example: 10:00–18:00 with 45-minute slots gives 10 slots, the last at 16:45.
         // 17:30 is dropped because it would end at 18:15.
-        for (int m = Min(p.StartTime); m + slot <= Min(p.EndTime); m += slot)
+        for (int m = ToMinutes(p.StartTime); m + slot <= ToMinutes(p.EndTime); m += slot)
         {
             var free = !taken.Any(b =>
             {
-                var s = Min(b.StartTime);
+                var s = ToMinutes(b.StartTime);
                 // Two intervals overlap when each starts before the other ends. A queue booking
                 // stores Duration 0, so Math.Max(1, ...) counts it as one minute at its start
                 // time. That means a timed slot starting exactly there still shows as taken.
@@ -297,15 +297,15 @@ public static class BookingService
         if (p.SlotMinutes <= 0) return (time ?? p.StartTime, 0);
         if (time is null) throw new InvalidOperationException(L.T("اختار الميعاد"));
 
-        var m = Min(time);
+        var m = ToMinutes(time);
         // The whole slot must fit inside working hours, not just its start. Example: 10:00–18:00
         // with 30-minute slots rejects 17:45, because it would end at 18:15.
-        if (m < Min(p.StartTime) || m + p.SlotMinutes > Min(p.EndTime))
+        if (m < ToMinutes(p.StartTime) || m + p.SlotMinutes > ToMinutes(p.EndTime))
             throw new InvalidOperationException(L.F("الميعاد بره ساعات الشغل ({0} — {1})", TimeLabel(p.StartTime), TimeLabel(p.EndTime)));
 
         if (taken.Any(b =>
             {
-                var s = Min(b.StartTime);
+                var s = ToMinutes(b.StartTime);
                 // Same overlap test as Slots, so a time the picker offers as free also passes
                 // here. Queue bookings count as one minute long through Math.Max(1, ...). Example:
                 // existing 10:00 for 20 min, request 10:15 for 20 → 915 < 620 and 600 < 635, so it
@@ -528,15 +528,15 @@ public static class BookingService
         {
             Qty = 1, UnitPrice = b.Fee, TaxRate = AppSettings.EffectiveTaxRate, Discountable = true,
         }]).Total;
-        decimal p = Math.Clamp(PricingEngine.Money(paid ?? total), 0, total);
+        decimal amount = Math.Clamp(PricingEngine.Money(paid ?? total), 0, total);
 
         var inv = SalesService.CreateInvoice(new InvoiceRequest
         {
             Type = InvoiceType.Sale,
             CustomerId = b.CustomerId,
-            PaidCash     = method == PaymentMethod.Cash     ? p : 0,
-            PaidCard     = method == PaymentMethod.Card     ? p : 0,
-            PaidTransfer = method != PaymentMethod.Cash && method != PaymentMethod.Card ? p : 0,
+            PaidCash     = method == PaymentMethod.Cash     ? amount : 0,
+            PaidCard     = method == PaymentMethod.Card     ? amount : 0,
+            PaidTransfer = method != PaymentMethod.Cash && method != PaymentMethod.Card ? amount : 0,
             AccountCash = method == PaymentMethod.Cash ? accountId : null,
             AccountCard = method == PaymentMethod.Card ? accountId : null,
             AccountTransfer = method != PaymentMethod.Cash && method != PaymentMethod.Card ? accountId : null,
@@ -558,7 +558,7 @@ public static class BookingService
         using var db = Db.Create();
         var bk = db.Bookings.First(x => x.Id == id);
         bk.InvoiceId = inv.Id;
-        bk.Paid      = p;
+        bk.Paid      = amount;
         bk.UpdatedAt = DateTime.Now;
         db.SaveChanges();
         return inv;
@@ -773,11 +773,11 @@ public static class BookingService
 
         // Only known vital keys with a non-empty value are kept. Each value is trimmed and cut to
         // 20 characters.
-        var cat = vitals.Where(kv => VitalKeys.Any(k => k.Key == kv.Key) && !string.IsNullOrWhiteSpace(kv.Value))
+        var keptVitals = vitals.Where(kv => VitalKeys.Any(k => k.Key == kv.Key) && !string.IsNullOrWhiteSpace(kv.Value))
                         .ToDictionary(kv => kv.Key, kv => kv.Value.Trim().Length > 20 ? kv.Value.Trim()[..20] : kv.Value.Trim());
 
         // A visit with no text, vitals, prescription or follow-up date is refused.
-        if (items.Count == 0 && cat.Count == 0
+        if (items.Count == 0 && keptVitals.Count == 0
             && new[] { input.Complaint, input.Examination, input.Diagnosis, input.Tests, input.Advice }.All(string.IsNullOrWhiteSpace)
             && input.FollowupDate is null)
             throw new InvalidOperationException(L.T("اكتب الشكوى أو التشخيص أو الروشتة"));
@@ -817,7 +817,7 @@ public static class BookingService
         }
 
         v.Complaint    = Clean(input.Complaint, 3000);
-        v.Vitals       = cat.Count > 0 ? JsonSerializer.Serialize(cat, new JsonSerializerOptions
+        v.Vitals       = keptVitals.Count > 0 ? JsonSerializer.Serialize(keptVitals, new JsonSerializerOptions
                              { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }) : null;
         v.Examination  = Clean(input.Examination, 5000);
         v.Diagnosis    = Clean(input.Diagnosis, 3000);

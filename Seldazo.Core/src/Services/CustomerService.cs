@@ -261,7 +261,7 @@ namespace Seldazo.Core.Services
         public static List<StatementRow> GetStatement(int customerId)
         {
             using var db = Db.Create();
-            var temp = new List<(DateTime date, string desc, decimal debit, decimal credit)>();
+            var entries = new List<(DateTime date, string desc, decimal debit, decimal credit)>();
             var invs = db.Invoices.Where(i => i.CustomerId == customerId && i.Status == InvoiceStatus.Active
                                               && (i.Type == InvoiceType.Sale || i.Type == InvoiceType.SaleReturn)).ToList();
             foreach (var i in invs)
@@ -272,24 +272,24 @@ namespace Seldazo.Core.Services
                 var d = L.F("فاتورة {0} {1} — الإجمالي {2:N2} — مدفوع {3:N2}", i.TypeName, i.Number, i.NetTotal, paid);
                 // A positive credit amount is debt added to the customer; a negative one, such as
                 // from a return, is shown as a credit.
-                if (i.CreditAmount >= 0) temp.Add((i.CreatedAt, d, i.CreditAmount, 0));
-                else temp.Add((i.CreatedAt, d, 0, -i.CreditAmount));
+                if (i.CreditAmount >= 0) entries.Add((i.CreatedAt, d, i.CreditAmount, 0));
+                else entries.Add((i.CreatedAt, d, 0, -i.CreditAmount));
             }
             var pays = db.CustomerPayments.Where(p => p.CustomerId == customerId).ToList();
             foreach (var p in pays)
             {
                 if (p.Method == PaymentMethod.Adjust)
-                    temp.Add((p.Date, L.F("تسوية: {0}", p.Notes), Math.Max(0, -p.Amount), Math.Max(0, p.Amount)));
+                    entries.Add((p.Date, L.F("تسوية: {0}", p.Notes), Math.Max(0, -p.Amount), Math.Max(0, p.Amount)));
                 else if (p.Amount < 0)                           // قيد افتتاحي => على العميل
-                    temp.Add((p.Date, p.Method == PaymentMethod.Opening ? L.T("رصيد افتتاحي") : (p.Notes ?? ""), -p.Amount, 0m));
+                    entries.Add((p.Date, p.Method == PaymentMethod.Opening ? L.T("رصيد افتتاحي") : (p.Notes ?? ""), -p.Amount, 0m));
                 else
-                    temp.Add((p.Date, L.F("تحصيل {0} {1}", Display.Of(p.Method), p.Notes), 0, p.Amount));
+                    entries.Add((p.Date, L.F("تحصيل {0} {1}", Display.Of(p.Method), p.Notes), 0, p.Amount));
             }
             decimal balance = 0;
             // Rows are sorted by date only and the running balance accumulates in that order, so
             // the last row's balance equals GetBalance. Entries sharing the same timestamp keep no
             // guaranteed relative order.
-            return temp.OrderBy(r => r.date).Select(r => { balance += r.debit - r.credit;
+            return entries.OrderBy(r => r.date).Select(r => { balance += r.debit - r.credit;
                 return new StatementRow(r.date, r.desc, r.debit, r.credit, balance); }).ToList();
         }
     }

@@ -27,26 +27,26 @@ public static class DailySummary
             .Where(i => i.Status == InvoiceStatus.Active
                      && (i.Type == InvoiceType.Sale || i.Type == InvoiceType.SaleReturn)
                      && i.CreatedAt >= d && i.CreatedAt < d.AddDays(1)).ToList();
-        var c = invs.Where(i => i.Type == InvoiceType.Sale).ToList();
+        var sales = invs.Where(i => i.Type == InvoiceType.Sale).ToList();
         var ret = invs.Where(i => i.Type == InvoiceType.SaleReturn).ToList();
-        var netSales = c.Sum(i => i.NetTotal) - ret.Sum(i => i.NetTotal);
+        var netSales = sales.Sum(i => i.NetTotal) - ret.Sum(i => i.NetTotal);
         var exp = db.Expenses.AsNoTracking()
             .Where(e => e.Date >= d && e.Date < d.AddDays(1)).Select(e => e.Amount).ToList().Sum();
         // Returns subtract their profit, then the day's expenses come off. Example: sales profit
         // 500, returns profit 80, expenses 120 gives 300.
-        var profit = c.Sum(i => i.Profit) - ret.Sum(i => i.Profit) - exp;
+        var profit = sales.Sum(i => i.Profit) - ret.Sum(i => i.Profit) - exp;
         var cur = AppSettings.Currency;
 
         var lines = new List<string>();
         lines.Add("📊 " + L.F("ملخص يوم {0} — {1}", d.ToString("yyyy/MM/dd"), AppSettings.ShopName));
         lines.Add("");
-        lines.Add("🛒 " + L.F("المبيعات: {0} {1} ({2} فاتورة)", netSales.ToString("N2"), cur, c.Count));
+        lines.Add("🛒 " + L.F("المبيعات: {0} {1} ({2} فاتورة)", netSales.ToString("N2"), cur, sales.Count));
         if (ret.Count > 0) lines.Add("↩️ " + L.F("المرتجع: {0} فاتورة", ret.Count));
         lines.Add("💰 " + L.F("صافي الربح: {0} {1}", profit.ToString("N2"), cur));
         if (exp > 0) lines.Add("🧾 " + L.F("المصروفات: {0} {1}", exp.ToString("N2"), cur));
 
         // Top item of the day.
-        var top = c.SelectMany(i => i.Lines).Where(l => l.Kind == LineKind.Product)
+        var top = sales.SelectMany(i => i.Lines).Where(l => l.Kind == LineKind.Product)
             .GroupBy(l => l.Description).OrderByDescending(g => g.Sum(l => l.LineTotal)).FirstOrDefault();
         if (top != null) lines.Add("⭐ " + L.F("أكتر صنف: {0}", top.Key));
 

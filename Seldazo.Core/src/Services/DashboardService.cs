@@ -29,8 +29,8 @@ public static class DashboardService
         static decimal Profit(IEnumerable<Invoice> list) => list.Sum(i => i.Type == InvoiceType.Sale ? i.Profit : -i.Profit);
 
         var sales = invoices.Where(i => i.Type is InvoiceType.Sale or InvoiceType.SaleReturn).ToList();
-        var today0 = sales.Where(i => i.CreatedAt >= today).ToList();
-        var month0 = sales.Where(i => i.CreatedAt >= month).ToList();
+        var todaySales = sales.Where(i => i.CreatedAt >= today).ToList();
+        var monthSales = sales.Where(i => i.CreatedAt >= month).ToList();
 
         var expenses = db.Expenses.AsNoTracking().Where(e => e.Date >= month)
             .Select(e => new { e.Date, e.Amount }).ToList();
@@ -58,15 +58,15 @@ public static class DashboardService
 
         return new DashboardData
         {
-            TodaySales = Net(today0),
-            TodayCount = today0.Count(i => i.Type == InvoiceType.Sale),
-            TodayReturns = today0.Where(i => i.Type == InvoiceType.SaleReturn).Sum(i => i.NetTotal),
-            TodayProfit = Profit(today0),
+            TodaySales = Net(todaySales),
+            TodayCount = todaySales.Count(i => i.Type == InvoiceType.Sale),
+            TodayReturns = todaySales.Where(i => i.Type == InvoiceType.SaleReturn).Sum(i => i.NetTotal),
+            TodayProfit = Profit(todaySales),
             TodayExpenses = expenses.Where(e => e.Date >= today).Sum(e => e.Amount),
             TodayCash = invoices.Where(i => i.CreatedAt >= today).Sum(i => i.PaidCash),
             TodayPurchases = invoices.Where(i => i.CreatedAt >= today && i.Type == InvoiceType.Purchase).Sum(i => i.NetTotal),
-            MonthSales = Net(month0),
-            MonthProfit = Profit(month0),
+            MonthSales = Net(monthSales),
+            MonthProfit = Profit(monthSales),
             MonthExpenses = expenses.Sum(e => e.Amount),
             ProductsCount = pCount,
             StockCost = pCost,
@@ -84,8 +84,8 @@ public static class DashboardService
                 var day = sales.Where(i => i.CreatedAt.Date == d).ToList();
                 return new DayPoint(d, Net(day), day.Count(i => i.Type == InvoiceType.Sale));
             }).ToList(),
-            TopToday = Top(today0),
-            TopMonth = Top(month0),
+            TopToday = Top(todaySales),
+            TopMonth = Top(monthSales),
             Recent = db.Invoices.AsNoTracking().OrderByDescending(i => i.Id).Take(8).ToList(),
             Alerts = alerts,
         };

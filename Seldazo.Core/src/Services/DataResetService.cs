@@ -52,14 +52,14 @@ public static class DataResetService
 
         using var db = Db.Create();
         // Discover every table the model knows about, then delete everything NOT in the keep-list.
-        var model = db.Model.GetEntityTypes().Select(t => t.GetTableName()).Where(n => n != null && !Keep.Contains(n!)).Distinct().ToList();
+        var tables = db.Model.GetEntityTypes().Select(t => t.GetTableName()).Where(n => n != null && !Keep.Contains(n!)).Distinct().ToList();
 
         db.Database.OpenConnection();
         try
         {
             db.Database.ExecuteSqlRaw("PRAGMA foreign_keys = OFF;");   // wipe in any order; constraints re-enabled in the finally block.
             using var tx = db.Database.BeginTransaction();
-            foreach (var t in model)
+            foreach (var t in tables)
             {
                 // Table names cannot be bound as parameters and are spliced into the SQL text;
                 // only plain identifiers pass, and any other name aborts before anything is
@@ -70,15 +70,14 @@ public static class DataResetService
             // sqlite_sequence exists only once some table uses AUTOINCREMENT; when it is absent
             // this DELETE throws, so the catch lets the reset continue with nothing to restart.
             // The name is bound as a parameter, so no name check is needed here.
-            try { foreach (var t in model) db.Database.ExecuteSql($"DELETE FROM sqlite_sequence WHERE name = {t};"); }
+            try { foreach (var t in tables) db.Database.ExecuteSql($"DELETE FROM sqlite_sequence WHERE name = {t};"); }
             catch (SqliteException) { }                                 // no AUTOINCREMENT table → nothing to restart.
 
             // Accounts keep their codes/names (same chart, ready to use) but their opening balances restart at zero — old balances belonged to the cleared data.
             foreach (var a in db.Accounts.ToList()) a.OpeningBalance = 0m;
 
             // Re-seed the commerce categories for the WORKPLACE's BusinessType (a restaurant workplace → its restaurant categories).
-            var bt = AppSettings.BusinessType;
-            var seeds = SeedService.CategoriesFor(bt);
+            var seeds = SeedService.CategoriesFor(AppSettings.BusinessType);
             for (int i = 0; i < seeds.Length; i++)
             {
                 var (name, color, taxRated, kitchen) = seeds[i];

@@ -80,8 +80,8 @@ public static class ExpenseService
   // transaction makes both saves commit or fail together.
   db.SaveChanges();
   // With no account picked, no cash movement is posted.
-  if (e.AccountId is int akey)
-   AccountService.Move(db, akey, -e.Amount,
+  if (e.AccountId is int accountId)
+   AccountService.Move(db, accountId, -e.Amount,
     "expense", "expense", e.Id,
     string.IsNullOrEmpty(e.Description) ? cat.Name : cat.Name + " — " + e.Description, e.Date);
   db.SaveChanges();

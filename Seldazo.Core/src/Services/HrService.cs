@@ -270,9 +270,8 @@ public static class HrService
         int? acc = null;
         if (kind == "advance")   // السلفة بتطلع فلوس من الخزنة فورًا
         {
-            var pick = AccountService.Pick(db, accountId, PaymentMethod.Cash)
+            acc = AccountService.Pick(db, accountId, PaymentMethod.Cash)
                 ?? throw new InvalidOperationException(Localization.L.T("اختار الخزنة اللي هتطلع منها السلفة"));
-            acc = pick;
         }
 
         var m = new HrMove
@@ -349,7 +348,7 @@ public static class HrService
         // the month's end is counted. Bonuses and deductions count only when dated inside the
         // month. Pay closes moves with the same two date rules, so the two filters must stay in
         // step.
-        decimal open(string kind, bool openOnly) => db.HrMoves
+        decimal openMovesTotal(string kind, bool openOnly) => db.HrMoves
             .Where(m => m.EmployeeId == e.Id && m.Kind == kind && m.PayrollId == null
                      && (openOnly ? m.Date < end : m.Date >= start && m.Date < end))
             .ToList().Sum(m => m.Amount);
@@ -400,12 +399,12 @@ public static class HrService
             EmployeeId = e.Id,
             Basic = PricingEngine.Money(e.BasicSalary),
             Allowances = PricingEngine.Money(e.Allowances),
-            Bonus = PricingEngine.Money(open("bonus", false)),
+            Bonus = PricingEngine.Money(openMovesTotal("bonus", false)),
             Commission = commission,
-            Deductions = PricingEngine.Money(open("deduction", false)),
+            Deductions = PricingEngine.Money(openMovesTotal("deduction", false)),
             Absence = PricingEngine.Money(absence * dayRate),
             DaysAbsent = absence,
-            Advances = PricingEngine.Money(open("advance", true)),
+            Advances = PricingEngine.Money(openMovesTotal("advance", true)),
             Insurance = PricingEngine.Money(e.Insurance),
         };
         line.Net = PricingEngine.Money(

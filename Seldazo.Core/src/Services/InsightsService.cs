@@ -123,18 +123,18 @@ public static class InsightsService
         var denom = n * sxx - sx * sx;
         // The denominator is zero when there is at most one week, which gives a flat trend.
         var slope = denom != 0 ? (n * sxy - sx * sy) / denom : 0;
-        var icept = (sy - slope * sx) / Math.Max(1, n);
+        var intercept = (sy - slope * sx) / Math.Max(1, n);
 
         // Forecast week k sits at index n+k, continuing the history indices, and negative
         // forecasts are clamped to zero.
         var next = Enumerable.Range(0, 4)
-            .Select(k => (wk: DateTime.Today.AddDays(7 * k + 1), val: Math.Max(0m, PricingEngine.Money(icept + slope * (n + k)))))
+            .Select(k => (wk: DateTime.Today.AddDays(7 * k + 1), val: Math.Max(0m, PricingEngine.Money(intercept + slope * (n + k)))))
             .ToList();
 
         var byDow = new decimal[7];
         foreach (var (d, v) in daily.TakeLast(56)) byDow[(int)d.DayOfWeek] += v;
         var tot = byDow.Sum();
-        var fut = Enumerable.Range(1, 7)
+        var nextDays = Enumerable.Range(1, 7)
             .Select(k => DateTime.Today.AddDays(k))
             .Select(d => (day: d, val: PricingEngine.Money(next[0].val * (tot > 0 ? byDow[(int)d.DayOfWeek] / tot : 1 / 7m))))
             .ToList();
@@ -143,6 +143,6 @@ public static class InsightsService
         // This covers weeks 5 to 8 back. The growth figure is null when those weeks had no
         // positive revenue.
         var prior = history.SkipLast(4).TakeLast(4).Sum(w => w.val);
-        return new ForecastResult(history, next, fut, prior > 0 ? Math.Round((recent - prior) / prior * 100, 1) : null);
+        return new ForecastResult(history, next, nextDays, prior > 0 ? Math.Round((recent - prior) / prior * 100, 1) : null);
     }
 }

@@ -388,11 +388,11 @@ public static class InventoryService
                 if (batchId.HasValue)
                 {
                     var wanted = batchId.Value;
-                    var onB = db.Batches.First(b => b.Id == wanted && b.ProductId == product.Id);
+                    var requestedBatch = db.Batches.First(b => b.Id == wanted && b.ProductId == product.Id);
                     // A requested batch is moved to the front, and the rest keep expiry order. It
                     // is fetched without the Qty > 0 filter, so a batch with no stock can be
                     // named, and the loop then skips it on take <= 0.
-                    list = list.Where(b => b.Id != wanted).Prepend(onB).ToList();  // التشغيلة المطلوبة أولاً
+                    list = list.Where(b => b.Id != wanted).Prepend(requestedBatch).ToList();  // التشغيلة المطلوبة أولاً
                 }
                 if (sale && AppSettings.BlockExpired)
                 {
@@ -471,7 +471,7 @@ public static class InventoryService
                     decimal avgCost = m.Qty != 0 ? m.CostValue / -m.Qty : 0;
                     if (m.BatchId.HasValue && product.TrackExpiry)
                         AddMovement(db, product, -m.Qty, MovementReason.Return, avgCost, refType, refId, notes, batchId: m.BatchId.Value);
-                    else { bool pl = product.TrackExpiry; product.TrackExpiry = false; AddMovement(db, product, -m.Qty, MovementReason.Return, avgCost, refType, refId, notes); product.TrackExpiry = pl; }
+                    else { bool trackExpiry = product.TrackExpiry; product.TrackExpiry = false; AddMovement(db, product, -m.Qty, MovementReason.Return, avgCost, refType, refId, notes); product.TrackExpiry = trackExpiry; }
                 }
                 else
                 {

@@ -132,8 +132,8 @@ namespace Seldazo.Core.Services
                 UserName = Session.UserName,
             };
             // أسطوانة من غير محور = مقاس ناقص — الموظف لازم يكتب القياسين مع بعض.
-            if (rx.OdCyl is { } oc && oc != 0 && rx.OdAxis == null) throw new InvalidOperationException(L.F("{0}: اكتب الـ AXIS مع الـ CYL", "OD"));
-            if (rx.OsCyl is { } ac && ac != 0 && rx.OsAxis == null) throw new InvalidOperationException(L.F("{0}: اكتب الـ AXIS مع الـ CYL", "OS"));
+            if (rx.OdCyl is { } odCyl && odCyl != 0 && rx.OdAxis == null) throw new InvalidOperationException(L.F("{0}: اكتب الـ AXIS مع الـ CYL", "OD"));
+            if (rx.OsCyl is { } osCyl && osCyl != 0 && rx.OsAxis == null) throw new InvalidOperationException(L.F("{0}: اكتب الـ AXIS مع الـ CYL", "OS"));
             // ADD, AXIS or PD alone is not enough. At least one SPH or CYL must be entered.
             if (rx.OdSph == null && rx.OsSph == null && rx.OdCyl == null && rx.OsCyl == null)
                 throw new InvalidOperationException(L.T("اكتب مقاس عين واحدة على الأقل"));

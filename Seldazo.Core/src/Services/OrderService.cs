@@ -86,8 +86,8 @@ public static class OrderService
             && o.TableId == tid && o.Id != input.Id))
             throw new InvalidOperationException(L.T("الترابيزة عليها طلب مفتوح تاني"));
 
-        var is_new = input.Id <= 0;
-        var o = is_new ? new OpenOrder
+        var isNew = input.Id <= 0;
+        var o = isNew ? new OpenOrder
         {
             CreatedAt = DateTime.Now, UserName = Session.UserName, Status = OpenOrderStatus.Open,
             Number = NextNumber(db),

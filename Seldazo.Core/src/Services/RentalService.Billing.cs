@@ -71,8 +71,8 @@ public static partial class RentalService
         });
         // The bill is marked invoiced only after the invoice is created, in a separate context; a
         // failure between them leaves a due bill with an invoice.
-        using (var db = Db.Create()) { var bal = db.RentBills.First(x => x.Id == billId);
-            bal.Status = BillInvoiced; bal.InvoiceId = inv.Id; db.SaveChanges(); }
+        using (var db = Db.Create()) { var storedBill = db.RentBills.First(x => x.Id == billId);
+            storedBill.Status = BillInvoiced; storedBill.InvoiceId = inv.Id; db.SaveChanges(); }
         return inv;
     }
 

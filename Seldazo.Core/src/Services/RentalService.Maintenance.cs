@@ -94,7 +94,7 @@ public static partial class RentalService
             contractId = m?.ContractId ?? db.RentContracts.AsNoTracking()
                 .Where(c => c.UnitId == uid && c.Status == Active).OrderBy(c => c.StartDate).Select(c => (int?)c.Id).FirstOrDefault();
         }
-        var desc2 = Clean(desc, 250) ?? m?.Title ?? T("مصاريف الوحدة");
+        var description = Clean(desc, 250) ?? m?.Title ?? T("مصاريف الوحدة");
 
         // لو المستأجر هيتحمّل المصروف بيتعمل عليه مستحق إضافي (صيانة أو رسوم) على العقد الساري
         RentBill? bill = null;
@@ -103,7 +103,7 @@ public static partial class RentalService
             if (contractId == null) throw new InvalidOperationException(T("مفيش عقد ساري على الوحدة عشان المصروف يتحمّله المستأجر"));
             // The tenant charge is saved before and outside the expense transaction, so it stays
             // if the expense fails.
-            bill = AddCharge(contractId.Value, m != null ? Maintenance : "extra", amount, desc2);
+            bill = AddCharge(contractId.Value, m != null ? Maintenance : "extra", amount, description);
         }
 
         using var tdb = Db.Create();
@@ -116,7 +116,7 @@ public static partial class RentalService
             tdb.ExpenseCategories.Add(cat = new ExpenseCategory { Name = MaintCostCategory, Color = "#8D6E63", IsActive = true });
             tdb.SaveChanges();
         }
-        var title = unit.Name + ": " + desc2;
+        var title = unit.Name + ": " + description;
         var exp = new Expense
         {
             CategoryId = cat.Id, Amount = amount, Date = date.Date == DateTime.Today ? DateTime.Now : date.Date.AddHours(12),
@@ -130,7 +130,7 @@ public static partial class RentalService
         var cost = new RentCost
         {
             UnitId = unit.Id, MaintId = m?.Id, ContractId = contractId, Date = date.Date, Amount = amount,
-            Description = desc2, ExpenseId = exp.Id, BillId = bill?.Id, CreatedAt = DateTime.Now, UserName = Session.UserName,
+            Description = description, ExpenseId = exp.Id, BillId = bill?.Id, CreatedAt = DateTime.Now, UserName = Session.UserName,
         };
         tdb.RentCosts.Add(cost);
         AuditService.Add(tdb, T("مصروف وحدة إيجار"), $"{title} — {amount:N2}");

@@ -270,13 +270,13 @@ public static class RepairService
             ?? throw new InvalidOperationException(L.T("الصنف غير موجود"));
         // The price is fixed when the part is issued. Later changes to the product's SellPrice do
         // not touch rows already on the job.
-        var unit = price ?? p.SellPrice;
-        if (unit < 0)
+        var unitPrice = price ?? p.SellPrice;
+        if (unitPrice < 0)
             throw new InvalidOperationException(L.T("السعر غير صحيح"));
         db.RepairParts.Add(new RepairPart
         {
             RepairId = id, ProductId = p.Id,
-            Qty = qty, UnitPrice = PricingEngine.Money(unit),
+            Qty = qty, UnitPrice = PricingEngine.Money(unitPrice),
             CreatedAt = DateTime.Now
         });
         order.UpdatedAt = DateTime.Now;
@@ -452,9 +452,9 @@ public static class RepairService
             row.UpdatedAt = DateTime.Now;
             Log(db, id, row.Status,
                 invoice != null ? L.F("فاتورة {0}", invoice.Number) : null);
-            var by = db.Customers.AsNoTracking().FirstOrDefault(x => x.Id == row.CustomerId)?.Name ?? "";
+            var customerName = db.Customers.AsNoTracking().FirstOrDefault(x => x.Id == row.CustomerId)?.Name ?? "";
             AuditService.Add(db, returned ? L.T("رجوع جهاز من غير إصلاح") : L.T("تسليم جهاز صيانة"),
-                $"{row.Number} — {by}");
+                $"{row.Number} — {customerName}");
             db.SaveChanges();
         }
         return invoice;

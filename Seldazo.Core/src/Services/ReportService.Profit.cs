@@ -18,12 +18,12 @@ public static partial class ReportService
 
         // Only Product and Custom lines count as goods sales; service and delivery lines are
         // summed separately below.
-        var headerLines = saleInvoices.SelectMany(i => i.Lines)
+        var goodsLines = saleInvoices.SelectMany(i => i.Lines)
             .Where(l => l.Kind is LineKind.Product or LineKind.Custom).ToList();
         // Gross sales add the line and invoice discounts back onto the net amount. For example,
         // net 90 with a line discount of 5 and an invoice discount of 5 gives 100.
-        decimal grossSales      = headerLines.Sum(l => l.NetAmount + l.Discount + l.InvoiceDiscount);
-        decimal lineDiscounts   = headerLines.Sum(l => l.Discount + l.InvoiceDiscount);
+        decimal grossSales      = goodsLines.Sum(l => l.NetAmount + l.Discount + l.InvoiceDiscount);
+        decimal lineDiscounts   = goodsLines.Sum(l => l.Discount + l.InvoiceDiscount);
         // Returns are measured without tax so they are comparable with the pre-tax gross sales.
         decimal returnsNet      = returns.Sum(i => i.NetTotal - i.TaxTotal
             - i.Lines.Where(l => l.Kind is LineKind.Service or LineKind.Delivery).Sum(l => l.NetAmount));
@@ -39,7 +39,7 @@ public static partial class ReportService
         decimal cost = saleInvoices.Sum(i => i.CostTotal) - returns.Sum(i => i.CostTotal);
         // The range is half-open: start is included and end is excluded, as with the invoice and
         // expense queries.
-        var saleMovements = db.StockMovements.AsNoTracking()
+        var lossMovements = db.StockMovements.AsNoTracking()
             .Where(m => m.CreatedAt >= start && m.CreatedAt < end
                         && (m.Reason == MovementReason.Damaged
                             || m.Reason == MovementReason.Consumption
@@ -49,10 +49,10 @@ public static partial class ReportService
         // Outgoing movements (negative Qty) add their cost as a loss, while incoming ones, such as
         // a count surplus, reduce it. For example, -3 units costing 30 plus +1 unit costing 10
         // gives losses of 20.
-        decimal stockMoves = saleMovements.Sum(m => m.Qty < 0 ? m.CostValue : -m.CostValue);
+        decimal stockLosses = lossMovements.Sum(m => m.Qty < 0 ? m.CostValue : -m.CostValue);
         // Stock losses are subtracted after cost of goods, so damage, consumption and count
         // differences lower gross profit, not net sales.
-        decimal gross = netSales - cost - stockMoves;
+        decimal gross = netSales - cost - stockLosses;
 
         decimal totalExpenses = expenses.Sum(e => e.Amount);
         var expenseGroups = expenses
@@ -67,7 +67,7 @@ public static partial class ReportService
         return new ProfitAndLossData(
             grossSales, lineDiscounts, returnsNet, netSales,
             cost, gross, serviceDelivery,
-            stockMoves, totalExpenses,
+            stockLosses, totalExpenses,
             gross - totalExpenses,
             saleInvoices.Sum(i => i.TaxTotal) - returns.Sum(i => i.TaxTotal),
             purchases,
@@ -77,7 +77,7 @@ public static partial class ReportService
     static (DataTable Table, List<SummaryItem> Summary) ProfitAndLoss(
         AppDbContext db, DateTime start, DateTime end)
     {
-        var d = ReportService.CalculateProfitAndLoss(db, start, end);
+        var d = CalculateProfitAndLoss(db, start, end);
 
         var table = NewTable((L.T("البند"), typeof(string)), (L.T("المبلغ"), typeof(decimal)),
                              (L.T("ملاحظات"), typeof(string)));

@@ -23,10 +23,10 @@ public static partial class ReportService
         {
             // Count, service charge, delivery fee and average use only Sale invoices. The net
             // column sums the whole group, returns included, through Net.
-            var deliveries = g.Where(i => i.Type == InvoiceType.Sale).ToList();
-            table.Rows.Add(Display.Of(g.Key), deliveries.Count, g.Sum(Net),
-                deliveries.Sum(i => i.ServiceCharge), deliveries.Sum(i => i.DeliveryFee),
-                deliveries.Count > 0 ? Math.Round(deliveries.Sum(i => i.NetTotal) / deliveries.Count, 2) : 0m);
+            var saleInvoices = g.Where(i => i.Type == InvoiceType.Sale).ToList();
+            table.Rows.Add(Display.Of(g.Key), saleInvoices.Count, g.Sum(Net),
+                saleInvoices.Sum(i => i.ServiceCharge), saleInvoices.Sum(i => i.DeliveryFee),
+                saleInvoices.Count > 0 ? Math.Round(saleInvoices.Sum(i => i.NetTotal) / saleInvoices.Count, 2) : 0m);
         }
         return (table, new() { new SummaryItem(L.T("صافي المبيعات"), M(sales.Sum(Net)), true) });
     }
@@ -56,10 +56,10 @@ public static partial class ReportService
         foreach (var i in buys)
             table.Rows.Add(i.Number, i.CreatedAt.ToString("yyyy/MM/dd"), i.TypeName, i.DisplayParty, i.SupplierRef ?? "",
                 i.Lines.Count, i.NetTotal - i.TaxTotal, i.TaxTotal, i.NetTotal, Math.Abs(i.Paid), i.CreditAmount);
-        var brought = buys.Where(i => i.Type == InvoiceType.Purchase).ToList();
+        var purchaseInvoices = buys.Where(i => i.Type == InvoiceType.Purchase).ToList();
         var returned = buys.Where(i => i.Type == InvoiceType.PurchaseReturn).ToList();
         // Purchase tax is net of returns: tax on purchases minus tax on purchase returns.
-        return (table, new() { new SummaryItem(L.T("فواتير الشراء"), M(brought.Sum(i => i.NetTotal)), true), new SummaryItem(L.T("مرتجع المشتريات"), M(returned.Sum(i => i.NetTotal)), false), new SummaryItem(L.T("ضريبة المشتريات"), M(brought.Sum(i => i.TaxTotal) - returned.Sum(i => i.TaxTotal)), false) });
+        return (table, new() { new SummaryItem(L.T("فواتير الشراء"), M(purchaseInvoices.Sum(i => i.NetTotal)), true), new SummaryItem(L.T("مرتجع المشتريات"), M(returned.Sum(i => i.NetTotal)), false), new SummaryItem(L.T("ضريبة المشتريات"), M(purchaseInvoices.Sum(i => i.TaxTotal) - returned.Sum(i => i.TaxTotal)), false) });
     }
 
     private static (DataTable table, List<SummaryItem> summary) PurchasesBySupplier(AppDbContext db, DateTime start, DateTime end)

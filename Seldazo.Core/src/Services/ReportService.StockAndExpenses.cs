@@ -48,13 +48,13 @@ public static partial class ReportService
         {
             // The opening balance is the signed sum of all of the product's movements before the
             // start; a product with no earlier movements opens at zero.
-            var qty = before.TryGetValue(g.Key.Id, out var inner) ? inner : 0m;
-            decimal ago(params MovementReason[] r) => g.Where(m => r.Contains(m.Reason)).Sum(m => m.Qty);
+            var qty = before.TryGetValue(g.Key.Id, out var opening) ? opening : 0m;
+            decimal QtyFor(params MovementReason[] r) => g.Where(m => r.Contains(m.Reason)).Sum(m => m.Qty);
             // Quantities are signed, so sales, damage and consumption are negated to show as
             // positive outflows. The closing balance adds the raw signed sum of every movement in
             // the period, so it includes reasons outside these columns too.
-            dt.Rows.Add(g.Key.Name, qty, ago(MovementReason.Purchase, MovementReason.OpeningBalance), -ago(MovementReason.Sale), ago(MovementReason.SaleReturn, MovementReason.PurchaseReturn),
-                ago(MovementReason.Adjustment, MovementReason.StockCount, MovementReason.Void), -ago(MovementReason.Damaged, MovementReason.Consumption), qty + g.Sum(m => m.Qty));
+            dt.Rows.Add(g.Key.Name, qty, QtyFor(MovementReason.Purchase, MovementReason.OpeningBalance), -QtyFor(MovementReason.Sale), QtyFor(MovementReason.SaleReturn, MovementReason.PurchaseReturn),
+                QtyFor(MovementReason.Adjustment, MovementReason.StockCount, MovementReason.Void), -QtyFor(MovementReason.Damaged, MovementReason.Consumption), qty + g.Sum(m => m.Qty));
         }
         return (dt, [new SummaryItem(L.T("أصناف عليها حركة"), dt.Rows.Count.ToString(), true),
             new SummaryItem(L.T("قيمة الوارد"), M(movements.Where(m => m.Qty > 0).Sum(m => m.CostValue))),

@@ -15,10 +15,10 @@ public static partial class ReportService
         decimal outTax = 0, inTax = 0;
         (string label, bool sales)[] groups = [(L.T("مبيعات"), true), (L.T("مشتريات"), false)];
         foreach (var grp in groups)
-            foreach (var rateGroup in Signed(invs.Where(i => i.IsSaleSide == grp.sales)).ToList().GroupBy(x => x.Item1.TaxRate).OrderByDescending(g => g.Key))
+            foreach (var rateGroup in Signed(invs.Where(i => i.IsSaleSide == grp.sales)).ToList().GroupBy(x => x.Line.TaxRate).OrderByDescending(g => g.Key))
             {
-                var tax = rateGroup.Sum(x => x.Item1.TaxAmount * x.Item2);
-                t.Rows.Add(grp.label, rateGroup.Key, rateGroup.Sum(x => x.Item1.NetAmount * x.Item2), tax);
+                var tax = rateGroup.Sum(x => x.Line.TaxAmount * x.Sign);
+                t.Rows.Add(grp.label, rateGroup.Key, rateGroup.Sum(x => x.Line.NetAmount * x.Sign), tax);
                 if (grp.sales) outTax += tax; else inTax += tax;
             }
         // Net due is output tax minus input tax; for example 150 on sales and 90 on purchases
@@ -41,30 +41,30 @@ public static partial class ReportService
         var accTypes = db.Accounts.AsNoTracking().ToDictionary(a => a.Id, a => a.Type);
 
         var t = NewTable((L.T("البيان"), typeof(string)), (L.T("نقدي"), typeof(decimal)), (L.T("فيزا"), typeof(decimal)), (L.T("تحويل/محفظة"), typeof(decimal)), (L.T("الإجمالي"), typeof(decimal)));
-        decimal tc = 0, tk = 0, tt = 0;
-        // Every row goes through add so the column totals stay in step with the net row; calling
+        decimal cashTotal = 0, cardTotal = 0, transferTotal = 0;
+        // Every row goes through AddRow so the column totals stay in step with the net row; calling
         // t.Rows.Add directly would leave a row out of the net.
-        void add(string lbl, decimal c, decimal k, decimal o) { t.Rows.Add(lbl, c, k, o, c + k + o); tc += c; tk += k; tt += o; }
+        void AddRow(string label, decimal cash, decimal card, decimal transfer) { t.Rows.Add(label, cash, card, transfer, cash + card + transfer); cashTotal += cash; cardTotal += card; transferTotal += transfer; }
         foreach (var type in new[] { InvoiceType.Sale, InvoiceType.SaleReturn, InvoiceType.Purchase, InvoiceType.PurchaseReturn })
         {
             var g = invs.Where(i => i.Type == type).ToList();
             // The sign label is taken from the first invoice of the type, so a type with no
             // invoices in the range is always labelled (−).
-            add((g.Count > 0 && g[0].MoneyIn ? "(+) " : "(−) ") + Display.Of(type), g.Sum(i => i.PaidCash), g.Sum(i => i.PaidCard), g.Sum(i => i.PaidTransfer));
+            AddRow((g.Count > 0 && g[0].MoneyIn ? "(+) " : "(−) ") + Display.Of(type), g.Sum(i => i.PaidCash), g.Sum(i => i.PaidCard), g.Sum(i => i.PaidTransfer));
         }
-        decimal pm(PaymentMethod m) => pays.Where(p => p.Method == m).Sum(p => p.Amount);
-        add(L.T("(+) تحصيلات آجل العملاء"), pm(PaymentMethod.Cash), pm(PaymentMethod.Card), pm(PaymentMethod.Transfer));
+        decimal PaymentsBy(PaymentMethod m) => pays.Where(p => p.Method == m).Sum(p => p.Amount);
+        AddRow(L.T("(+) تحصيلات آجل العملاء"), PaymentsBy(PaymentMethod.Cash), PaymentsBy(PaymentMethod.Card), PaymentsBy(PaymentMethod.Transfer));
         // Expenses are negated so they reduce the column totals; an expense with any other method
         // appears in no column.
-        add(L.T("(−) المصروفات"), -exps.Where(e => e.Method == PaymentMethod.Cash).Sum(e => e.Amount), -exps.Where(e => e.Method == PaymentMethod.Card).Sum(e => e.Amount), -exps.Where(e => e.Method == PaymentMethod.Transfer).Sum(e => e.Amount));
+        AddRow(L.T("(−) المصروفات"), -exps.Where(e => e.Method == PaymentMethod.Cash).Sum(e => e.Amount), -exps.Where(e => e.Method == PaymentMethod.Card).Sum(e => e.Amount), -exps.Where(e => e.Method == PaymentMethod.Transfer).Sum(e => e.Amount));
         // A supplier move is placed in a column by the type of the account it was paid from; its
         // signed amount makes payments negative and refunds positive. A move whose account id is
         // missing from the dictionary falls to the default AccountType.
-        decimal sm(params AccountType[] types) => sup.Where(m => types.Contains(accTypes.GetValueOrDefault(m.AccountId))).Sum(m => m.Amount);
-        add(L.T("(−/+) دفعات الموردين"), sm(AccountType.Cash), sm(AccountType.Bank), sm(AccountType.Wallet));
-        t.Rows.Add(L.T("= الصافي"), tc, tk, tt, tc + tk + tt);
+        decimal SupplierMovesBy(params AccountType[] types) => sup.Where(m => types.Contains(accTypes.GetValueOrDefault(m.AccountId))).Sum(m => m.Amount);
+        AddRow(L.T("(−/+) دفعات الموردين"), SupplierMovesBy(AccountType.Cash), SupplierMovesBy(AccountType.Bank), SupplierMovesBy(AccountType.Wallet));
+        t.Rows.Add(L.T("= الصافي"), cashTotal, cardTotal, transferTotal, cashTotal + cardTotal + transferTotal);
 
-        return (t, [new(L.T("صافي النقدية في الدرج"), M(tc), true),
+        return (t, [new(L.T("صافي النقدية في الدرج"), M(cashTotal), true),
                     new(L.T("آجل جديد على العملاء"), M(invs.Where(i => i.Type == InvoiceType.Sale).Sum(i => i.CreditAmount)), false),
                     new(L.T("مبيعات تمارا (مستحقة من الشركة)"), M(invs.Sum(i => i.PaidTamara)), false),
                     new(L.T("مبيعات تابي (مستحقة من الشركة)"), M(invs.Sum(i => i.PaidTabby)), false),

@@ -179,12 +179,12 @@ public static class SalesService
                 // Return limits are compared in base units: each original line's remaining qty
                 // times its UnitFactor, summed per product. So a return can mix packs and singles,
                 // e.g. 2 packs of 12 sold leaves 24 base units, and 1 pack plus 12 singles fits.
-                var acc = returnable.Where(x => x.Line.ProductId == g.Key).Sum(x => x.Remaining * x.Line.UnitFactor);
+                var returnableQty = returnable.Where(x => x.Line.ProductId == g.Key).Sum(x => x.Remaining * x.Line.UnitFactor);
                 // The 0.0001 slack absorbs decimal rounding from dividing base quantities back
                 // into pack units in Returnable.
-                if (g.Sum(b => b.line.Qty * b.line.UnitFactor) > acc + 0.0001m)
+                if (g.Sum(b => b.line.Qty * b.line.UnitFactor) > returnableQty + 0.0001m)
                     throw new InvalidOperationException(L.F("«{0}»: الممكن إرجاعه {1} بس من الفاتورة {2}",
-                        g.First().prod!.Name, Units.Qty(acc), returned.Number));
+                        g.First().prod!.Name, Units.Qty(returnableQty), returned.Number));
             }
         }
 
@@ -225,12 +225,12 @@ public static class SalesService
             // The 0.01 is a percentage-point slack. With a 10% limit, up to 10.01% passes, so
             // rounded percentages do not reject an exact 10%.
             decimal cap = Security.Session.MaxDiscountPercent + 0.01m;
-            decimal cat = 0, cid = 0;
+            decimal grossTotal = 0, discountTotal = 0;
             for (int i = 0; i < inputs.Count; i++)
             {
                 if (inputs[i].line.Kind is not (LineKind.Product or LineKind.Custom)) continue;  // خدمة/توصيل مش من ميزانيته
                 decimal gross = totals.Lines[i].Gross, d = inputs[i].req.Discount;
-                cat += gross; cid += d;
+                grossTotal += gross; discountTotal += d;
                 if (d > 0 && PricingEngine.DiscountPercent(d, gross) > cap)
                     throw new InvalidOperationException(L.T("الخصم أكبر من الحد المسموح لك — محتاج موافقة المدير"));
             }
@@ -238,7 +238,7 @@ public static class SalesService
             // gross of discountable lines. Example: gross 200 with line discount 10 and invoice
             // discount 15 gives 12.5%. Promo discounts are not counted here because
             // r.InvoiceDiscount is used, not invDiscIn.
-            if (r.InvoiceDiscount > 0 && PricingEngine.DiscountPercent(cid + r.InvoiceDiscount, cat) > cap)
+            if (r.InvoiceDiscount > 0 && PricingEngine.DiscountPercent(discountTotal + r.InvoiceDiscount, grossTotal) > cap)
                 throw new InvalidOperationException(L.T("الخصم أكبر من الحد المسموح لك — محتاج موافقة المدير"));
         }
 
@@ -451,16 +451,16 @@ public static class SalesService
         db.SaveChanges();
 
         // الفاتورة الإلكترونية — فاتورة البيع أو إشعار دائن للمرتجع
-        bool taxResult = false;
+        bool eInvoiceIssued = false;
         if (autoEinv)
-            taxResult = EInvoiceService.Issue(db, inv, "invoice", inv.Number, "") != null;
+            eInvoiceIssued = EInvoiceService.Issue(db, inv, "invoice", inv.Number, "") != null;
         else if (inv.Type == InvoiceType.SaleReturn && EInvoiceService.On)
-            taxResult = EInvoiceService.Issue(db, inv, "credit", null, inv.Notes ?? L.T("مرتجع")) != null;
+            eInvoiceIssued = EInvoiceService.Issue(db, inv, "credit", null, inv.Notes ?? L.T("مرتجع")) != null;
 
         tx.Commit();
         // Background sending starts only after commit, so it never sees an invoice that could
         // still roll back.
-        if (taxResult) EInvoiceService.ProcessInBackground();
+        if (eInvoiceIssued) EInvoiceService.ProcessInBackground();
 
         return inv;
     }
@@ -613,12 +613,12 @@ public static class SalesService
         var list = new List<ReturnableLine>();
         foreach (var line in inv.Lines.Where(l => l.Kind == LineKind.Product && l.ProductId != null))
         {
-            decimal bought = returned.TryGetValue(line.ProductId!.Value, out var done) ? done : 0;
-            decimal full = line.BaseQty, inBase = Math.Min(bought, full);
+            decimal returnedLeft = returned.TryGetValue(line.ProductId!.Value, out var done) ? done : 0;
+            decimal full = line.BaseQty, inBase = Math.Min(returnedLeft, full);
             // The returned base quantity for a product is used up line by line. Each original line
             // absorbs what it can and the rest carries to the next line of the same product, so
             // the returned amount is never counted twice when a product appears on several lines.
-            returned[line.ProductId!.Value] = bought - inBase;
+            returned[line.ProductId!.Value] = returnedLeft - inBase;
             // Returned and remaining are given in the line's own unit. Example: full 24 base
             // units, 6 returned, factor 12 gives returned 0.5 and remaining 1.5.
             list.Add(new ReturnableLine(line, inBase / line.UnitFactor, (full - inBase) / line.UnitFactor));

@@ -269,7 +269,7 @@ public static class SeedService
         if (business == BusinessType.Services)
             Put(db, "ReceiptFooter", L.T("شكراً لثقتكم"));
 
-        var bi = business switch
+        var enabledModules = business switch
         {
             BusinessType.Restaurant => new[] { "Recipes", "Loyalty", "Bi" },
             BusinessType.Supermarket => new[] { "Loyalty", "Procurement", "Bi" },
@@ -281,7 +281,7 @@ public static class SeedService
         // modules outside the list are stored as disabled rather than left missing.
         foreach (var m in new[] { "Recipes", "Loyalty", "Installments", "Procurement",
             "Bi", "Subscriptions", "Repairs", "Hr", "Assets", "Bookings", "Rentals" })
-            Put(db, "Module" + m, bi.Contains(m).ToString());
+            Put(db, "Module" + m, enabledModules.Contains(m).ToString());
         AuditService.Add(db, L.T("إعداد أولي"),
             L.F("إنشاء المحل «{0}» ({1}) والمدير «{2}»", shopName, Display.Of(business), username), adminFullName);
         db.SaveChanges();

@@ -56,7 +56,7 @@ public static class ShiftService
         var cur = AppSettings.Currency;
         string Cur(decimal v) => $"{v:N2} {cur}";
         string F(DateTime d) => d.ToString("yyyy/MM/dd HH:mm");
-        var summary = new List<(string Item, string Value)>
+        var summary = new List<(string Label, string Value)>
         {
             (L.T("من"), F(from)),
             (L.T("إلى"), F(to)),

@@ -134,7 +134,7 @@ public static class Shifts
         // Move amounts are signed, so withdrawals, expenses and returns must already be negative
         // for DrawerNet to be a plain sum. Example: opening 500, cash sales 1,200, expense -150,
         // withdraw -300 gives Expected 1,250.
-        decimal D(params string[] kinds) => moves.Where(m => kinds.Contains(m.Kind)).Sum(m => m.Amount);
+        decimal DrawerSum(params string[] kinds) => moves.Where(m => kinds.Contains(m.Kind)).Sum(m => m.Amount);
         var t = new ShiftTotals
         {
             Opening = s.OpeningFloat,
@@ -154,10 +154,10 @@ public static class Shifts
             PayInstallment = sales.Sum(i => i.PaidTamara + i.PaidTabby),
             PayCredit = sales.Sum(i => i.CreditAmount),
             // تفصيل حركة الدرج: مبيعات+مرتجعات+قبض+مصروف+إيداع+سحب+إلغاء
-            DrawerSales = D("sale"), DrawerReturns = D("sale_return"),
-            DrawerPayments = D("payment", "installment"), DrawerExpenses = D("expense"),
-            DrawerDeposits = D("deposit", "transfer_in"), DrawerWithdrawals = D("withdraw", "transfer_out"),
-            DrawerVoids = D("void"),
+            DrawerSales = DrawerSum("sale"), DrawerReturns = DrawerSum("sale_return"),
+            DrawerPayments = DrawerSum("payment", "installment"), DrawerExpenses = DrawerSum("expense"),
+            DrawerDeposits = DrawerSum("deposit", "transfer_in"), DrawerWithdrawals = DrawerSum("withdraw", "transfer_out"),
+            DrawerVoids = DrawerSum("void"),
             DrawerOther = moves.Where(m => !known.Contains(m.Kind)).Sum(m => m.Amount),
             InvoiceCount = sales.Count + ret.Count,
         };

@@ -50,10 +50,10 @@ public static class StockAlertService
             .Select(p =>
             {
                 DateTime? lastSale = last.TryGetValue(p.Id, out var t) ? t : null;
-                var ref_ = lastSale ?? p.CreatedAt;
+                var since = lastSale ?? p.CreatedAt;
                 // Days counts whole calendar days from the reference date, e.g. last sale on the
                 // 1st and today the 31st gives 30.
-                return new SlowProduct(p, lastSale, (int)(DateTime.Today - ref_.Date).TotalDays);
+                return new SlowProduct(p, lastSale, (int)(DateTime.Today - since.Date).TotalDays);
             })
             .Where(x => x.LastSale is null ? x.Product.CreatedAt < before : x.LastSale < before)
             .OrderByDescending(x => x.Days)

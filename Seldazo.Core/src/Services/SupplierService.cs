@@ -45,14 +45,14 @@ public static class SupplierService {
             .Where(i => i.SupplierId != null && i.Type == InvoiceType.Purchase && i.Status == InvoiceStatus.Active)
             .Select(i => new { i.SupplierId, i.NetTotal, i.CreatedAt })
             .ToList().GroupBy(i => i.SupplierId!.Value)
-            .ToDictionary(g => g.Key, g => (Count: g.Count(), Outstanding: g.Sum(x => x.NetTotal), LastAt: g.Max(x => x.CreatedAt)));
+            .ToDictionary(g => g.Key, g => (Count: g.Count(), Purchases: g.Sum(x => x.NetTotal), LastAt: g.Max(x => x.CreatedAt)));
         var bal = Balances(db);
         return list
             .Select(x => {
                 // Suppliers without active purchase invoices get count 0, total 0 and no last
                 // date, not a missing entry.
-                var (Count, Outstanding, LastAt) = stats.TryGetValue(x.Id, out var v) ? (v.Count, v.Outstanding, (DateTime?)v.LastAt) : (0, 0m, null);
-                return new SupplierSummary(x, Count, Outstanding, LastAt, bal.TryGetValue(x.Id, out var b) ? b : 0m);
+                var (count, purchases, lastAt) = stats.TryGetValue(x.Id, out var v) ? (v.Count, v.Purchases, (DateTime?)v.LastAt) : (0, 0m, null);
+                return new SupplierSummary(x, count, purchases, lastAt, bal.TryGetValue(x.Id, out var b) ? b : 0m);
             })
             .OrderByDescending(x => x.Supplier.IsActive).ThenBy(x => x.Supplier.Name).ToList();
     }
