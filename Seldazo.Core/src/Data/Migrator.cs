@@ -206,10 +206,10 @@ internal static class Migrator
         // step SQL runs in that case.
         if (setting is null)
         {
-            // This literal must equal the Version of the last entry in Steps. If it is lower, a
+            // This value must equal the Version of the last entry in Steps. If it is lower, a
             // fresh database would later re-run steps it does not need. If it is higher, a fresh
             // database would skip steps it does need.
-            db.Settings.Add(new Setting { Key = "SchemaVersion", Value = 14.ToString() });
+            db.Settings.Add(new Setting { Key = "SchemaVersion", Value = Db.SchemaVersion.ToString() });
             // Saved through EF so the tracked entity and the row agree. The early return then
             // leaves nothing pending.
             db.SaveChanges();

@@ -33,7 +33,7 @@ namespace Seldazo.Core.Services
             (Inventory, L.T("مخزون البضاعة"), GlType.Asset, "12"),
             ("13", L.T("المدينون"), GlType.Asset, "1"),
             (Receivables, L.T("العملاء"), GlType.Asset, "13"),
-            ("1302", L.T("سلف الموظفين"), GlType.Asset, "13"),
+            (Advances, L.T("سلف الموظفين"), GlType.Asset, "13"),
             (Installments, L.T("مستحقات شركات التقسيط (تمارا/تابي)"), GlType.Asset, "13"),
             ("14", L.T("أرصدة مدينة أخرى"), GlType.Asset, "1"),
             (VatInput, L.T("ضريبة المشتريات (مدخلات)"), GlType.Asset, "14"),
@@ -43,7 +43,7 @@ namespace Seldazo.Core.Services
             ("1503", L.T("السيارات ووسائل النقل"), GlType.Asset, "15"),
             ("1504", L.T("المباني والتشطيبات"), GlType.Asset, "15"),
             ("1505", L.T("أصول ثابتة أخرى"), GlType.Asset, "15"),
-            ("1509", L.T("مجمع إهلاك الأصول الثابتة"), GlType.Asset, "15"),
+            (AccDepreciation, L.T("مجمع إهلاك الأصول الثابتة"), GlType.Asset, "15"),
 
             ("2", L.T("الخصوم"), GlType.Liability, null),
             ("21", L.T("الدائنون"), GlType.Liability, "2"),
@@ -51,9 +51,9 @@ namespace Seldazo.Core.Services
             ("22", L.T("الضرائب المستحقة"), GlType.Liability, "2"),
             (Vat, L.T("ضريبة القيمة المضافة (مخرجات)"), GlType.Liability, "22"),
             ("23", L.T("مستحقات أخرى"), GlType.Liability, "2"),
-            ("2301", L.T("مصروفات مستحقة"), GlType.Liability, "23"),
+            (Accrued, L.T("مصروفات مستحقة"), GlType.Liability, "23"),
             ("2302", L.T("قروض"), GlType.Liability, "23"),
-            ("2303", L.T("تأمينات المستأجرين"), GlType.Liability, "23"),
+            (RentDeposits, L.T("تأمينات المستأجرين"), GlType.Liability, "23"),
 
             ("3", L.T("حقوق الملكية"), GlType.Equity, null),
             ("31", L.T("رأس المال"), GlType.Equity, "3"),
@@ -70,7 +70,7 @@ namespace Seldazo.Core.Services
             ("42", L.T("إيرادات أخرى"), GlType.Revenue, "4"),
             (SupplierDiscounts, L.T("خصومات وتسويات الموردين"), GlType.Revenue, "42"),
             (OtherIncome, L.T("إيرادات متنوعة"), GlType.Revenue, "42"),
-            ("4203", L.T("أرباح بيع أصول ثابتة"), GlType.Revenue, "42"),
+            (AssetGain, L.T("أرباح بيع أصول ثابتة"), GlType.Revenue, "42"),
 
             ("5", L.T("المصروفات"), GlType.Expense, null),
             ("51", L.T("تكلفة المبيعات"), GlType.Expense, "5"),
@@ -80,15 +80,15 @@ namespace Seldazo.Core.Services
             (Salaries, L.T("المرتبات والأجور"), GlType.Expense, "52"),
             ("5203", L.T("الإيجار"), GlType.Expense, "52"),
             ("5204", L.T("الكهرباء والمياه"), GlType.Expense, "52"),
-            ("5205", L.T("إهلاك الأصول الثابتة"), GlType.Expense, "52"),
+            (Depreciation, L.T("إهلاك الأصول الثابتة"), GlType.Expense, "52"),
             ("53", L.T("الفروق"), GlType.Expense, "5"),
             (CashDiff, L.T("عجز وزيادة الخزنة"), GlType.Expense, "53"),
             (StockDiff, L.T("فروق الجرد والتالف والاستهلاك"), GlType.Expense, "53"),
-            ("5303", L.T("خسائر بيع واستبعاد أصول"), GlType.Expense, "53"),
+            (AssetLoss, L.T("خسائر بيع واستبعاد أصول"), GlType.Expense, "53"),
         ];
 
         /// <summary>أي حسابات جديدة اتضافت للدليل في تحديث — تتضاف لمن عنده دليل بالفعل (بالأب).</summary>
-        private static readonly string[] AddedCodes = ["1302", "1503", "1504", "1505", "1509", "5205", "4203", "5303", "2303"];
+        private static readonly string[] AddedCodes = [Advances, "1503", "1504", "1505", AccDepreciation, Depreciation, AssetGain, AssetLoss, RentDeposits];
 
         /// <summary>يضيف الحسابات الجديدة لمن عنده دليل بدونها.</summary>
         private static void AddMissing(AppDbContext db)
@@ -176,7 +176,7 @@ namespace Seldazo.Core.Services
         }
 
         /// <summary>يربط الحساب بأبوه — والحساب ميبقاش تحت نفسه أو تحت فرع من فروعه.</summary>
-        private static void SetLevel(AppDbContext db, GlAccount acc, GlAccount? parent)
+        private static void SetParent(AppDbContext db, GlAccount acc, GlAccount? parent)
         {
             acc.ParentId = parent?.Id;
             if (parent is null) return;
@@ -221,7 +221,7 @@ namespace Seldazo.Core.Services
             // A child always takes its parent's type, and the input type only applies at the top
             // level.
             acc.Type = parent?.Type ?? input.Type;
-            SetLevel(db, acc, parent);
+            SetParent(db, acc, parent);
             acc.IsActive = input.IsActive;
             acc.Notes = string.IsNullOrWhiteSpace(input.Notes) ? null : input.Notes.Trim();
             if (acc.Id == 0) db.GlAccounts.Add(acc);
@@ -433,7 +433,7 @@ namespace Seldazo.Core.Services
             // A move tied to a known financial account follows that account's type. Otherwise the
             // payment method decides, and any unknown or null account falls back to the method
             // mapping.
-            string Cash2(int? accountId, PaymentMethod m)
+            string CashAccountCode(int? accountId, PaymentMethod m)
                 => accountId is int a && accTypes.TryGetValue(a, out var t) ? CodeForAccountType(t) : CodeForMethod(m);
             var days = new SortedDictionary<DateTime, List<(string Code, decimal Debit, decimal Credit, string Memo)>>();
             void Add(DateTime at, string code, decimal amount, string memo)
@@ -479,32 +479,32 @@ namespace Seldazo.Core.Services
                 switch (inv.Type)
                 {
                     case InvoiceType.Sale:
-                        var m0 = L.T("مبيعات اليوم");
-                        Add(inv.CreatedAt, Receivables, inv.NetTotal, m0);
-                        Add(inv.CreatedAt, Sales, -net, m0);
+                        var saleMemo = L.T("مبيعات اليوم");
+                        Add(inv.CreatedAt, Receivables, inv.NetTotal, saleMemo);
+                        Add(inv.CreatedAt, Sales, -net, saleMemo);
                         Add(inv.CreatedAt, Vat, -inv.TaxTotal, L.T("ضريبة المبيعات"));
                         Add(inv.CreatedAt, Cogs, -cost, L.T("تكلفة المباع"));
                         Add(inv.CreatedAt, Inventory, cost, L.T("تكلفة المباع"));
                         break;
                     case InvoiceType.SaleReturn:
-                        var m1 = L.T("مرتجع المبيعات");
-                        Add(inv.CreatedAt, SalesReturns, net, m1);
-                        Add(inv.CreatedAt, Vat, inv.TaxTotal, m1);
-                        Add(inv.CreatedAt, Receivables, -inv.NetTotal, m1);
-                        Add(inv.CreatedAt, Inventory, cost, m1);
-                        Add(inv.CreatedAt, Cogs, -cost, m1);
+                        var returnMemo = L.T("مرتجع المبيعات");
+                        Add(inv.CreatedAt, SalesReturns, net, returnMemo);
+                        Add(inv.CreatedAt, Vat, inv.TaxTotal, returnMemo);
+                        Add(inv.CreatedAt, Receivables, -inv.NetTotal, returnMemo);
+                        Add(inv.CreatedAt, Inventory, cost, returnMemo);
+                        Add(inv.CreatedAt, Cogs, -cost, returnMemo);
                         break;
                     case InvoiceType.Purchase:
-                        var m2 = L.T("المشتريات");
-                        Add(inv.CreatedAt, Inventory, net, m2);
+                        var purchaseMemo = L.T("المشتريات");
+                        Add(inv.CreatedAt, Inventory, net, purchaseMemo);
                         Add(inv.CreatedAt, VatInput, inv.TaxTotal, L.T("ضريبة المشتريات"));
-                        Add(inv.CreatedAt, Suppliers, -inv.NetTotal, m2);
+                        Add(inv.CreatedAt, Suppliers, -inv.NetTotal, purchaseMemo);
                         break;
                     case InvoiceType.PurchaseReturn:
-                        var m3 = L.T("مرتجع المشتريات");
-                        Add(inv.CreatedAt, Suppliers, inv.NetTotal, m3);
-                        Add(inv.CreatedAt, Inventory, -net, m3);
-                        Add(inv.CreatedAt, VatInput, -inv.TaxTotal, m3);
+                        var purchaseReturnMemo = L.T("مرتجع المشتريات");
+                        Add(inv.CreatedAt, Suppliers, inv.NetTotal, purchaseReturnMemo);
+                        Add(inv.CreatedAt, Inventory, -net, purchaseReturnMemo);
+                        Add(inv.CreatedAt, VatInput, -inv.TaxTotal, purchaseReturnMemo);
                         break;
                 }
 
@@ -520,7 +520,7 @@ namespace Seldazo.Core.Services
                         // A move amount can be negative, such as a refund or a purchase payment.
                         // The sign flips debit and credit through Add, so the same two lines serve
                         // both directions.
-                        Add(inv.CreatedAt, Cash2(mv.AccountId, PaymentMethod.Cash), mv.Amount, memo);
+                        Add(inv.CreatedAt, CashAccountCode(mv.AccountId, PaymentMethod.Cash), mv.Amount, memo);
                         Add(inv.CreatedAt, party, -mv.Amount, memo);
                     }
                 else
@@ -551,7 +551,7 @@ namespace Seldazo.Core.Services
                 }
                 else
                 {
-                    Add(p.Date, Cash2(p.AccountId, p.Method), p.Amount, L.T("تحصيلات من العملاء"));
+                    Add(p.Date, CashAccountCode(p.AccountId, p.Method), p.Amount, L.T("تحصيلات من العملاء"));
                     Add(p.Date, Receivables, -p.Amount, L.T("تحصيلات من العملاء"));
                 }
             }
@@ -561,7 +561,7 @@ namespace Seldazo.Core.Services
                 Add(e.Date, Expenses, e.Amount, cats.GetValueOrDefault(e.CategoryId, L.T("مصروفات")));
                 // The expense category name is used only as the memo. The debit always goes to the
                 // one general expenses account.
-                Add(e.Date, Cash2(e.AccountId, e.Method), -e.Amount, L.T("مصروفات"));
+                Add(e.Date, CashAccountCode(e.AccountId, e.Method), -e.Amount, L.T("مصروفات"));
             }
 
             // فواتير عليها مصاريف شحن محسوبة في الفاتورة نفسها
@@ -572,8 +572,8 @@ namespace Seldazo.Core.Services
             // حركة الحسابات: تحويلات وإيداعات ومسحوبات وتسويات ودفعات موردين ومرتبات وسلف وتأمينات
             foreach (var m in db.AccountMoves.AsNoTracking().Where(m => m.CreatedAt >= start && m.CreatedAt < end).ToList())
             {
-                var acc = Cash2(m.AccountId, PaymentMethod.Cash);
-                string? other; string memo2;
+                var acc = CashAccountCode(m.AccountId, PaymentMethod.Cash);
+                string? other; string moveMemo;
                 // المرتجع (void) بيعكس الحركة الأصلية على نفس الطرف التاني
                 switch (m.Kind)
                 {
@@ -604,9 +604,9 @@ namespace Seldazo.Core.Services
                 }
                 if (other is not null)
                 {
-                    memo2 = AccountService.KindName(m.Kind);
-                    Add(m.CreatedAt, acc, m.Amount, memo2);
-                    if (other != "") Add(m.CreatedAt, other, -m.Amount, memo2);
+                    moveMemo = AccountService.KindName(m.Kind);
+                    Add(m.CreatedAt, acc, m.Amount, moveMemo);
+                    if (other != "") Add(m.CreatedAt, other, -m.Amount, moveMemo);
                 }
             }
 
@@ -622,9 +622,9 @@ namespace Seldazo.Core.Services
             // المرتبات المصروفة: السلف المخصومة والتأمينات المستحقة
             foreach (var p in db.Payrolls.AsNoTracking().Where(p => p.Status == "paid" && p.PaidAt >= start && p.PaidAt < end).ToList())
             {
-                var lines2 = db.PayrollLines.AsNoTracking().Where(l => l.PayrollId == p.Id).ToList();
-                var adv = lines2.Sum(l => l.Advances);
-                var ins = lines2.Sum(l => l.Insurance);
+                var payrollLines = db.PayrollLines.AsNoTracking().Where(l => l.PayrollId == p.Id).ToList();
+                var adv = payrollLines.Sum(l => l.Advances);
+                var ins = payrollLines.Sum(l => l.Insurance);
                 var when = p.PaidAt!.Value;
                 // Salary cash goes out through the "salary" account moves. Advances deducted and
                 // insurance withheld are extra salary cost that is settled against advances and
@@ -634,7 +634,7 @@ namespace Seldazo.Core.Services
             }
 
             // الأصول الثابتة
-            AssetService.PostToLedger(db, start, end, Add, acc => Cash2(acc, PaymentMethod.Cash));
+            AssetService.PostToLedger(db, start, end, Add, acc => CashAccountCode(acc, PaymentMethod.Cash));
 
             // الموردين من غير فاتورة: الرصيد الافتتاحي والتسويات
             foreach (var sm in db.SupplierMoves.AsNoTracking()
@@ -684,12 +684,12 @@ namespace Seldazo.Core.Services
             // gaps rather than being reused.
             var number = db.JournalEntries.Max(x => (int?)x.Number) ?? 0;
             var made = 0;
-            foreach (var (cur, daq) in days)
+            foreach (var (day, dayLines) in days)
             {
                 // Lines are merged per account, side and memo, so a day's many invoices collapse
                 // into one debit and one credit line per account and memo. Keeping the side in the
                 // key stops a debit and a credit on the same account from netting to zero.
-                var lines = daq.GroupBy(x => (x.Code, x.Debit > 0, x.Memo))
+                var lines = dayLines.GroupBy(x => (x.Code, x.Debit > 0, x.Memo))
                     .Select(g => new JournalLine { GlAccountId = Acc(g.Key.Code), Debit = g.Sum(x => x.Debit), Credit = g.Sum(x => x.Credit), Memo = g.Key.Memo })
                     .Where(l => l.Debit != 0 || l.Credit != 0).ToList();
                 if (lines.Count == 0) continue;
@@ -697,12 +697,12 @@ namespace Seldazo.Core.Services
                 // should balance exactly. A mismatch aborts the whole run before anything is
                 // saved, because the transaction is not committed.
                 if (lines.Sum(l => l.Debit) != lines.Sum(l => l.Credit))
-                    throw new InvalidOperationException(L.F("قيد يوم {0:yyyy/MM/dd} مش متوازن", cur));
+                    throw new InvalidOperationException(L.F("قيد يوم {0:yyyy/MM/dd} مش متوازن", day));
                 db.JournalEntries.Add(new JournalEntry
                 {
-                    Number = ++number, Date = cur,
-                    Description = L.F("قيد يومية آلي — {0:yyyy/MM/dd}", cur),
-                    Source = "auto", AutoKey = cur.ToString("yyyy-MM-dd"),
+                    Number = ++number, Date = day,
+                    Description = L.F("قيد يومية آلي — {0:yyyy/MM/dd}", day),
+                    Source = "auto", AutoKey = day.ToString("yyyy-MM-dd"),
                     CreatedAt = DateTime.Now, UserName = Session.UserName, Lines = lines,
                 });
                 made++;

@@ -206,10 +206,10 @@ public static class AssetService
         // Counting starts from the first of the purchase month, so a purchase on the 28th still
         // owes a full installment for that month.
         var start = new DateTime(a.PurchaseDate.Year, a.PurchaseDate.Month, 1);
-        var until1 = new DateTime(until.Year, until.Month, 1);
+        var untilMonth = new DateTime(until.Year, until.Month, 1);
         var months = new List<string>();
         // Capped at 1200 months, which matches the longest life Save accepts.
-        for (var m = start; m <= until1 && months.Count < 1200; m = m.AddMonths(1))
+        for (var m = start; m <= untilMonth && months.Count < 1200; m = m.AddMonths(1))
         {
             var key = m.ToString("yyyy-MM");
             if (!done.Contains(key)) months.Add(key);
@@ -347,7 +347,7 @@ public static class AssetService
         {
             var txt = L.T("شراء أصول ثابتة");
             add(a.PurchaseDate, GlOf(a.Category), a.Cost, txt);
-            add(a.PurchaseDate, a.AccountId is { } paid ? byAccount(paid) : "3101", -a.Cost, txt);
+            add(a.PurchaseDate, a.AccountId is { } paid ? byAccount(paid) : AccountingService.Capital, -a.Cost, txt);
         }
 
         foreach (var g in db.AssetDepreciations.AsNoTracking().ToList().GroupBy(d => d.Period))
@@ -355,14 +355,14 @@ public static class AssetService
             // Each period string "yyyy-MM" is posted on the last day of its month, with all assets
             // combined as one debit to 5205 and one credit to 1509.
             var day = DateTime.ParseExact(g.Key + "-01", "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-            var end1 = day.AddMonths(1).AddDays(-1);
+            var monthEnd = day.AddMonths(1).AddDays(-1);
             // The range is half-open, start inclusive and end exclusive, matching the purchase and
             // disposal filters.
-            if (end1 < start || end1 >= end) continue;
+            if (monthEnd < start || monthEnd >= end) continue;
             var amt = g.Sum(d => d.Amount);
             var txt = L.T("إهلاك الأصول");
-            add(end1, "5205", amt, txt);
-            add(end1, "1509", -amt, txt);
+            add(monthEnd, AccountingService.Depreciation, amt, txt);
+            add(monthEnd, AccountingService.AccDepreciation, -amt, txt);
         }
 
         // A disposal reverses cost and accumulated depreciation and books cash received. Any
@@ -376,10 +376,10 @@ public static class AssetService
             var txt = a.DisposalPrice > 0 ? L.T("بيع أصول ثابتة") : L.T("استبعاد أصول ثابتة");
             if (a.DisposalPrice > 0)
                 add(date, byAccount(a.DisposalAccountId), a.DisposalPrice, txt);
-            if (acc > 0) add(date, "1509", acc, txt);
+            if (acc > 0) add(date, AccountingService.AccDepreciation, acc, txt);
             add(date, GlOf(a.Category), -a.Cost, txt);
-            if (gain > 0) add(date, "4203", -gain, txt);
-            else if (gain < 0) add(date, "5303", -gain, txt);
+            if (gain > 0) add(date, AccountingService.AssetGain, -gain, txt);
+            else if (gain < 0) add(date, AccountingService.AssetLoss, -gain, txt);
         }
     }
 }

@@ -165,9 +165,9 @@ public static class BackupService
             throw new InvalidOperationException(L.T("ليس لديك صلاحية هذه العملية"));
 
         var meta = ReadManifest(backupPath);
-        // A schema newer than 14 is refused; an older one is brought forward by Db.Initialize
-        // after the copy.
-        if (meta.SchemaVersion > 14)
+        // A schema newer than Db.SchemaVersion is refused; an older one is brought forward by
+        // Db.Initialize after the copy.
+        if (meta.SchemaVersion > Db.SchemaVersion)
             throw new InvalidOperationException(L.T("هذه النسخة من إصدار أحدث من البرنامج — حدّث البرنامج أولاً ثم أعد المحاولة"));
 
         var staging = Path.Combine(Path.GetTempPath(), "Seldazo", Guid.NewGuid().ToString("N"));

@@ -80,7 +80,7 @@ public static class PromoService
             {
                 var l = lines[i];
                 // Only product sale lines (Kind 0 with a product) get automatic offers.
-                if (l.Kind != 0 || l.ProductId is null) continue;   // مبيعات صنف بس — مش خدمة/مرتجع/تسوية
+                if (l.Kind != LineKind.Product || l.ProductId is null) continue;   // مبيعات صنف بس — مش خدمة/مرتجع/تسوية
                 var it = outp[i];
                 var gross = PricingEngine.Money(it.Qty * it.UnitPrice);
                 decimal best = 0; var bestName = "";
@@ -96,7 +96,7 @@ public static class PromoService
                         // product, so the free units are computed once for the group and charged
                         // against the first such line only; the later lines skip.
                         var same = Enumerable.Range(0, Math.Min(lines.Count, outp.Count))
-                            .Where(k => lines[k].Kind == 0 && lines[k].ProductId == l.ProductId && !lines[k].IsPack).ToList();
+                            .Where(k => lines[k].Kind == LineKind.Product && lines[k].ProductId == l.ProductId && !lines[k].IsPack).ToList();
                         if (same[0] != i) continue;
                         var cycle = o.BuyQty + o.FreeQty;
                         // Free units = floor(total qty / (BuyQty + FreeQty)) * FreeQty, capped at
