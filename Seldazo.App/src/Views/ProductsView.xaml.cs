@@ -19,7 +19,6 @@ public partial class ProductsView : UserControl
     /// </summary>
     private void OnCountRowSelected(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        // Scan target row'a kayar
         if (sender is DataGrid grid && grid.SelectedItem != null)
             grid.ScrollIntoView(grid.SelectedItem);
     }

@@ -16,7 +16,7 @@ public partial class PurchaseView : UserControl
 
     private PurchaseViewModel? Vm => DataContext as PurchaseViewModel;
 
-    // Barkod okuyucu satırı ENTER'la bitirir
+    // A barcode scanner ends each read with Enter.
     private void OnSearchKey(object sender, KeyEventArgs e)
     {
         // Enter pushes the typed text to the view model at once, instead of waiting for the

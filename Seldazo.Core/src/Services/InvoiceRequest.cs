@@ -74,9 +74,9 @@ public sealed class InvoiceRequest
     public int? AccountTransfer { get; init; }
     public int? AccountTamara { get; init; }
     public int? AccountTabby { get; init; }
-    public int? OpenOrderId { get; init; }                // NEW-04: settle this open order
-    public string? Coupon { get; init; }                  // NEW-11: promotion code
-    public decimal RedeemPoints { get; init; }            // NEW-13: loyalty points to spend
+    public int? OpenOrderId { get; init; }                // settle this open order
+    public string? Coupon { get; init; }                  // promotion code
+    public decimal RedeemPoints { get; init; }            // loyalty points to spend
     public List<InvoiceLineRequest> Lines { get; init; } = [];
 }
 

@@ -2,9 +2,9 @@ using Seldazo.Core.Entities;
 
 namespace Seldazo.Core.Services;
 
-/// Строка Склада к заказу: остаток, сколько хватит, рекомендация.
+/// Reorder row: stock, days it lasts, suggestion.
 public sealed record ReorderRow(
     Product Product,
-    decimal AvgDaily,       // среднедневной расход
-    int?    DaysLeft,       // дней хватит
-    decimal Suggest);       // рекомендуемый дозаказ
+    decimal AvgDaily,       // average daily use
+    int?    DaysLeft,       // days left
+    decimal Suggest);       // suggested reorder qty

@@ -1,6 +1,6 @@
 namespace Seldazo.Core.Services;
 
-// ── DTOs សម្រាប់ Preview ──
+// ── DTOs for the shift preview ──
 
 public sealed record CountRow(int Id, string Name, decimal Expected, decimal? Counted)
 {
