@@ -252,7 +252,7 @@ public partial class AccountingViewModel : ObservableObject
         foreach (var r in Ledger) t.Rows.Add(r.Date.ToString("yyyy/MM/dd"), r.EntryNumber, r.Description, r.Debit, r.Credit, r.Balance);
         ExcelExporter.Export(new ReportResult
         {
-            Title = L.F("دفتر أستاذ {0}", LedgerAccount.Display1), Period = L.F("من {0:yyyy/MM/dd} إلى {1:yyyy/MM/dd}", From, To), Table = t,
+            Title = L.F("دفتر أستاذ {0}", LedgerAccount.CodeAndName), Period = L.F("من {0:yyyy/MM/dd} إلى {1:yyyy/MM/dd}", From, To), Table = t,
             Summary = [new SummaryItem(L.T("رصيد أول المدة"), LedgerOpening.ToString("N2")), new SummaryItem(L.T("رصيد آخر المدة"),
                 (Ledger.LastOrDefault()?.Balance ?? LedgerOpening).ToString("N2"), true)]
         });

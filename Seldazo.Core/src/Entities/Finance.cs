@@ -117,7 +117,7 @@ public class GlAccount
 
     [NotMapped] public string TypeName => Display.Of(Type);
     /// <summary>الكود والاسم معاً (عنوان كشف الحساب).</summary>
-    [NotMapped] public string Display1 => Code + " " + Name;
+    [NotMapped] public string CodeAndName => Code + " " + Name;
 }
 
 /// <summary>قيد يومية.</summary>
