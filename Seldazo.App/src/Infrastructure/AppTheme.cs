@@ -24,8 +24,8 @@ public static class AppTheme
     {
         // An empty or unparsable colour falls back to the default. The default constants are valid
         // hex, so the `!` on their parse always holds.
-        var baseAdj = Parse(accentHex) ?? Parse(DefaultAccent)!.Value;
-        var baseInk = Parse(inkHex) ?? Parse(DefaultInk)!.Value;
+        var accent = Parse(accentHex) ?? Parse(DefaultAccent)!.Value;
+        var ink = Parse(inkHex) ?? Parse(DefaultInk)!.Value;
 
         // الإبراز الفاتح جدًا بيتغمّق تدريجيًا لحد ما يبقى ظاهر على الخلفية الفاتحة،
         // والحبر كمان بيتغمّق لحد ما يبقى داكن كفاية.
@@ -33,35 +33,35 @@ public static class AppTheme
         // Each pass moves the accent 12% toward black until its luma is at most 0.38. The loop
         // stops after 30 passes, so it always ends. For example, pure white becomes 224,224,224
         // after one pass.
-        while (guard++ < 30 && Luma(baseAdj) > AccentLightMax)
-            baseAdj = Mix(baseAdj, Colors.Black, 0.12);
+        while (guard++ < 30 && Luma(accent) > AccentLightMax)
+            accent = Mix(accent, Colors.Black, 0.12);
         guard = 0;
         // The ink is darkened 20% toward black per pass until its luma is at most 0.07, again
         // capped at 30 passes.
-        while (guard++ < 30 && Luma(baseInk) > CharcoalLuma)
+        while (guard++ < 30 && Luma(ink) > CharcoalLuma)
         {
-            baseInk = Mix(baseInk, Colors.Black, 0.2);
+            ink = Mix(ink, Colors.Black, 0.2);
         }
 
         // The dark accent is 22% toward black. For example, 100 on a channel becomes 78.
-        var dark = Mix(baseAdj, Colors.Black, 0.22);
+        var dark = Mix(accent, Colors.Black, 0.22);
         return new Dictionary<string, Color>
         {
-            ["AccentColor"]      = baseAdj,
+            ["AccentColor"]      = accent,
             ["AccentDarkColor"]  = dark,
-            ["Accent"]           = baseAdj,
+            ["Accent"]           = accent,
             ["AccentDark"]       = dark,
-            ["AccentLight"]      = Mix(baseAdj, Colors.White, 0.80),
-            ["AccentSoft"]       = Mix(baseAdj, Colors.White, 0.93),
+            ["AccentLight"]      = Mix(accent, Colors.White, 0.80),
+            ["AccentSoft"]       = Mix(accent, Colors.White, 0.93),
 
-            ["Charcoal"]         = baseInk,
-            ["CharcoalLight"]    = Mix(baseInk, Colors.White, 0.07),
-            ["CharcoalColor"]    = baseInk,
-            ["CharcoalLightColor"] = Mix(baseInk, Colors.White, 0.07),
+            ["Charcoal"]         = ink,
+            ["CharcoalLight"]    = Mix(ink, Colors.White, 0.07),
+            ["CharcoalColor"]    = ink,
+            ["CharcoalLightColor"] = Mix(ink, Colors.White, 0.07),
 
-            ["OnAccent"]         = Luma(baseAdj) >= OnAccentShiftAt ? baseInk : Colors.White,
+            ["OnAccent"]         = Luma(accent) >= OnAccentShiftAt ? ink : Colors.White,
 
-            ["SideHover"]        = Mix(baseInk, Colors.White, 0.12),
+            ["SideHover"]        = Mix(ink, Colors.White, 0.12),
         };
     }
 
@@ -127,7 +127,7 @@ public static class AppTheme
     /// <summary>الثيمات الجاهزة اللي بتظهر في شاشة الاختيار.</summary>
     public static IReadOnlyList<Preset> Presets { get; } =
     [
-        new(Core.Localization.L.T("أخضر فيروزي"), "#0F8A7E", "#13202B"),
+        new(Core.Localization.L.T("أخضر فيروزي"), DefaultAccent, DefaultInk),
         new(Core.Localization.L.T("أزرق ملكي"), "#1E63D6", "#0F1E3D"),
         new(Core.Localization.L.T("أحمر"), "#D93A3A", "#2A1215"),
         new(Core.Localization.L.T("برتقالي"), "#F07A1A", "#2B1A0E"),

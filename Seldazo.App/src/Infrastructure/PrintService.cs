@@ -90,8 +90,7 @@ public static class PrintService
                 HorizontalAlignment = align,
             };
             RenderOptions.SetBitmapScalingMode(img, BitmapScalingMode.HighQuality);
-            var block = new BlockUIContainer(img) { Margin = new Thickness(0, 0, 0, 3) };
-            return block;
+            return new BlockUIContainer(img) { Margin = new Thickness(0, 0, 0, 3) };
         }
         catch (Exception ex)
         {

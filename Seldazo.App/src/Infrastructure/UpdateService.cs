@@ -35,7 +35,7 @@ public static class UpdateService
     /// <summary>Long timeout for the download; the manifest check has its own shorter limit.</summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
 
-    public static string CurrentText => LicenseManager.AppVersion;
+    public static string CurrentVersion => LicenseManager.AppVersion;
 
     /// <summary>"update.json" beside the licence endpoint, so it follows SELDAZO_LICENSE_URL.</summary>
     public static string ManifestUrl => new Uri(new Uri(LicenseConfig.ServerUrl), "update.json").ToString();
@@ -60,7 +60,7 @@ public static class UpdateService
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
         var info = await Http.GetFromJsonAsync<UpdateInfo>(manifest, cts.Token).ConfigureAwait(false)
                    ?? throw new InvalidOperationException("update manifest is empty");
-        if (Three(Version.Parse(info.Version)) <= Three(Version.Parse(CurrentText))) return null;
+        if (ToThreeParts(Version.Parse(info.Version)) <= ToThreeParts(Version.Parse(CurrentVersion))) return null;
         if (!UpdateTrust.IsTrusted(info.Version, info.Url, info.Sha256, info.Size, info.Signature,
                 manifest, LicenseConfig.PublicKeyPem, out var why))
             throw new InvalidOperationException("update refused: " + why);
@@ -68,7 +68,7 @@ public static class UpdateService
     }
 
     /// <summary>Compared on three parts, so "1.2.3.0" is not newer than "1.2.3".</summary>
-    private static Version Three(Version v) => new(v.Major, v.Minor, Math.Max(0, v.Build));
+    private static Version ToThreeParts(Version v) => new(v.Major, v.Minor, Math.Max(0, v.Build));
 
     /// <summary>
     /// Saves the file in a fresh temp folder and returns its path. Progress goes from 0 to 1.

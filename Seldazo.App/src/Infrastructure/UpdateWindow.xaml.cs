@@ -13,7 +13,7 @@ public partial class UpdateWindow : Window
     {
         InitializeComponent();
         _info = info;
-        VersionText.Text = L.F("النسخة الجديدة: {0} — نسختك الحالية: {1}", info.Version, UpdateService.CurrentText);
+        VersionText.Text = L.F("النسخة الجديدة: {0} — نسختك الحالية: {1}", info.Version, UpdateService.CurrentVersion);
         NotesText.Text = info.Notes;
     }
 

@@ -144,11 +144,9 @@ public partial class CustomersViewModel : ObservableObject
     private void Adjust()
     {
         if (Selected is null) { Dialogs.Error(L.T("اختر العميل أولاً")); return; }
-        decimal amount;
         // Zero or a cancelled prompt aborts; positive means the customer owes the shop, negative
         // means the shop owes the customer.
-        if (Dialogs.PromptNumber(L.T("إضافة رصيد / تسوية"), L.T("المبلغ (موجب = عليه للمحل، سالب = له عند المحل)"), null) is not decimal a || a == 0) return;
-        amount = a;
+        if (Dialogs.PromptNumber(L.T("إضافة رصيد / تسوية"), L.T("المبلغ (موجب = عليه للمحل، سالب = له عند المحل)"), null) is not decimal amount || amount == 0) return;
         var why = Dialogs.Prompt(L.T("إضافة رصيد / تسوية"), L.T("السبب"), "");
         // A reason is required; an empty or cancelled reason aborts without changing the balance.
         if (string.IsNullOrWhiteSpace(why)) return;

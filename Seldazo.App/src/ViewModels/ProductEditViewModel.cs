@@ -367,7 +367,7 @@ public partial class ProductEditViewModel : ObservableObject
         var withVariants = IsNew && CanVariants && Variants.Any;
         if (withVariants && Variants.TooMany)
         {
-            Dialogs.Error(L.F("أقصى {0} شكل للصنف الواحد", 100));
+            Dialogs.Error(L.F("أقصى {0} شكل للصنف الواحد", VariantService.MaxVariants));
             return;
         }
         // الرصيد الافتتاحي بيدخل بتاريخ انتهاء محدد — صنف ليه صلاحية لازم ييجي بتاريخه

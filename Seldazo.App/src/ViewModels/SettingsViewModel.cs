@@ -48,9 +48,9 @@ public partial class SettingsViewModel : ObservableObject
 
     /// <summary>Accent and ink colours, as hex strings.</summary>
     [ObservableProperty] private string _appColor =
-        string.IsNullOrWhiteSpace(AppSettings.AppColor) ? "#0F8A7E" : AppSettings.AppColor;
+        string.IsNullOrWhiteSpace(AppSettings.AppColor) ? AppTheme.DefaultAccent : AppSettings.AppColor;
     [ObservableProperty] private string _appInk =
-        string.IsNullOrWhiteSpace(AppSettings.AppInk) ? "#13202B" : AppSettings.AppInk;
+        string.IsNullOrWhiteSpace(AppSettings.AppInk) ? AppTheme.DefaultInk : AppSettings.AppInk;
     public IReadOnlyList<AppTheme.Preset> ThemePresets { get; } = AppTheme.Presets;
     public List<Option<BusinessType>> BusinessTypes { get; } = Options.BusinessTypes;
     [ObservableProperty] private Option<BusinessType>? _business;
@@ -129,8 +129,8 @@ public partial class SettingsViewModel : ObservableObject
         ScaleStatus = ScaleService.Instance.IsConnected
             ? Core.Localization.L.T("متصل ✓")
             : ScaleService.Instance.LastError ?? Core.Localization.L.T("غير متصل");
-        // An unknown saved size falls back to the first size. First, on the next line and at 122
-        // and 123, throws if the saved value is not in its list.
+        // An unknown saved size falls back to the first size. First, on the next line and in the
+        // language and business-type lookups above, throws if the saved value is not in its list.
         LabelSize = LabelSizes.FirstOrDefault(s => s.Value == AppSettings.LabelSize) ?? LabelSizes[0];
         LabelMode = LabelModes.First(m => m.Value == AppSettings.LabelMode);
         RefreshPrinters();
@@ -446,7 +446,7 @@ public partial class SettingsViewModel : ObservableObject
         // The test label uses the current on-screen label settings, which were applied just above.
         Guard.Run(() => LabelPrinter.Print(
             [new LabelItem(Core.Localization.L.T("صنف تجريبي"), "2000000000015",
-                (decimal)2.55, Core.Localization.L.T("قطعة"))]));
+                2.55m, Core.Localization.L.T("قطعة"))]));
     }
 
     [RelayCommand]
@@ -513,7 +513,7 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private string _updateStatus = "";
     [ObservableProperty] private bool _checkingUpdate;
     public string AppVersionText =>
-        Core.Localization.L.F("نسخة البرنامج: {0}", Seldazo.App.Infrastructure.UpdateService.CurrentText);
+        Core.Localization.L.F("نسخة البرنامج: {0}", Seldazo.App.Infrastructure.UpdateService.CurrentVersion);
 
     [RelayCommand]
     private async Task CheckUpdate()
@@ -622,8 +622,8 @@ public partial class SettingsViewModel : ObservableObject
         // a shop that never touches colours never has one invented for it.
         // A colour is saved only if it PARSES as a colour — never "leave
         // the old value" in a place where the user can't see it happened.
-        var colorUntouched = string.Equals(AppColor, "#0F8A7E", StringComparison.OrdinalIgnoreCase)
-            && string.Equals(AppInk, "#13202B", StringComparison.OrdinalIgnoreCase);
+        var colorUntouched = string.Equals(AppColor, AppTheme.DefaultAccent, StringComparison.OrdinalIgnoreCase)
+            && string.Equals(AppInk, AppTheme.DefaultInk, StringComparison.OrdinalIgnoreCase);
         // When both colours are still the defaults, empty strings are stored. An unparseable
         // colour is also stored as empty, never left as the old value.
         var newColor = colorUntouched ? "" : (AppTheme.Parse(AppColor) is { } ac ? AppTheme.Hex(ac) : "");

@@ -146,7 +146,7 @@ public partial class VariantEditorViewModel : ObservableObject
         var existing = master == null ? new List<VariantOption>() : VariantService.Options(master);
         // There are always three option slots; hidden ones stay in Options so AddOption can reveal
         // them.
-        for (var i = 0; i < 3; i++)
+        for (var i = 0; i < VariantService.MaxOptions; i++)
         {
             var ex = existing.ElementAtOrDefault(i);
             // A new product with no saved options starts with the first two preset names filled
@@ -175,8 +175,8 @@ public partial class VariantEditorViewModel : ObservableObject
         var n = filled.Aggregate(1, (a, o) => a * o.Values.Count);
         // Anything over 100 combinations is flagged; here that only changes the warning text and
         // does not block generation.
-        TooMany = filled.Count > 0 && n > 100;
-        CountText = filled.Count == 0 ? "" : L.F("هيتعمل {0} شكل", n) + (TooMany ? " — " + L.F("أكتر من الحد ({0})", 100) : "");
+        TooMany = filled.Count > 0 && n > VariantService.MaxVariants;
+        CountText = filled.Count == 0 ? "" : L.F("هيتعمل {0} شكل", n) + (TooMany ? " — " + L.F("أكتر من الحد ({0})", VariantService.MaxVariants) : "");
     }
 
     void LoadRows()
