@@ -134,7 +134,7 @@ internal static class LiveGuide
                                     L.T("رصيد افتتاحي"), p.CostPrice);
 
         // Seeded sales use fixed whole quantities only, so weighed items are left out.
-        var products_ = stock.Where(p => !p.IsWeighed && p.Barcode != "6221034000069").ToList();
+        var saleableStock = stock.Where(p => !p.IsWeighed && p.Barcode != "6221034000069").ToList();
         var customers = new[]
         {
             CustomerService.Save(new Customer { Name = L.T("منى السيد"), Phone = "01223334445" }),
@@ -158,7 +158,7 @@ internal static class LiveGuide
             var perDay = rnd.Next(4, 9);
             for (var n = 0; n < perDay; n++)
             {
-                var lines = products_.OrderBy(_ => rnd.Next()).Take(rnd.Next(1, 5))
+                var lines = saleableStock.OrderBy(_ => rnd.Next()).Take(rnd.Next(1, 5))
                     .Select(p => new InvoiceLineRequest { ProductId = p.Id, Qty = rnd.Next(1, 4), UnitPrice = p.SellPrice })
                     .ToList();
                 // The total is worked out through the sales service's own preview with the product
@@ -166,7 +166,7 @@ internal static class LiveGuide
                 var total = SalesService.Preview(InvoiceType.Sale, lines.Select(x => new LineInput
                 {
                     Qty = x.Qty, UnitPrice = x.UnitPrice,
-                    TaxRate = InventoryService.TaxRateOf(products_.First(p => p.Id == x.ProductId), null),
+                    TaxRate = InventoryService.TaxRateOf(saleableStock.First(p => p.Id == x.ProductId), null),
                 }).ToList()).Total;
 
                 // Mix payment methods so the accounts and end-of-day report have something in them.
@@ -187,7 +187,7 @@ internal static class LiveGuide
         }
 
         // A partly paid sale today for the first customer.
-        var first = products_.Take(2)
+        var first = saleableStock.Take(2)
             .Select(p => new InvoiceLineRequest { ProductId = p.Id, Qty = 3, UnitPrice = p.SellPrice }).ToList();
         // Only 50 in cash is paid against the total, so the first customer is left with a balance.
         SalesService.CreateInvoice(new InvoiceRequest
@@ -211,7 +211,7 @@ internal static class LiveGuide
         // A credit invoice for the second customer, so the customers screen has a due balance.
         try
         {
-            var credit = products_.Skip(3).Take(1)
+            var credit = saleableStock.Skip(3).Take(1)
                 .Select(p => new InvoiceLineRequest { ProductId = p.Id, Qty = 10, UnitPrice = p.SellPrice }).ToList();
             // Nothing is paid, so this relies on AllowCreditSales being set above. It is wrapped
             // on its own, so a rejected invoice does not stop the offer below.
@@ -391,7 +391,7 @@ internal static class LiveGuide
 
         ProductsViewModel? products = null;
         ProductWindow? win = null;
-        ProductEditViewModel? ped = null;
+        ProductEditViewModel? editVm = null;
         // Search is typed into the box and also set on the view-model, so the list filters even if
         // the binding has not pushed the text yet.
         Step("p_list", () => { ClickNav(vm, "products"); products = vm.CurrentPage as ProductsViewModel;
@@ -422,50 +422,50 @@ internal static class LiveGuide
             Pause(0.4);
             // No data is passed to the product window, so it opens empty for a new product.
             win = (ProductWindow)Popup(new ProductWindow(null, null));
-            ped = win.Vm;
+            editVm = win.Vm;
             Type(TextByBinding(win, "Name")!, L.T("عسل نحل 500 جم"));
             SelectCombo(ComboBySelected(win, "Category"),
-                 () => { ped!.Category = ped.Categories.FirstOrDefault(c => c.Name == L.T("بقالة جافة")) ?? ped.Categories.FirstOrDefault(); });
+                 () => { editVm!.Category = editVm.Categories.FirstOrDefault(c => c.Name == L.T("بقالة جافة")) ?? editVm.Categories.FirstOrDefault(); });
             MoveTo(ButtonByCommand(win, "GenerateBarcodeCommand"));
             Pause(0.3);
-            ped.GenerateBarcodeCommand.Execute(null);
+            editVm.GenerateBarcodeCommand.Execute(null);
             Pause(0.5);
-            Type(TextByBinding(win, "Unit")!, L.T("برطمان"), () => { ped!.Unit = L.T("برطمان"); });
+            Type(TextByBinding(win, "Unit")!, L.T("برطمان"), () => { editVm!.Unit = L.T("برطمان"); });
         });
 
         Step("p_prices", () =>
         {
-            Type(TextByBinding(win!, "SellPrice")!, "120", () => ped!.SellPrice = 120);
-            Type(TextByBinding(win!, "CostPrice")!, "92", () => ped!.CostPrice = 92);
+            Type(TextByBinding(win!, "SellPrice")!, "120", () => editVm!.SellPrice = 120);
+            Type(TextByBinding(win!, "CostPrice")!, "92", () => editVm!.CostPrice = 92);
             Show(TextByBinding(win!, "MarginText"));
             Pause(0.6);
-            Type(TextByBinding(win!, "WholesalePrice")!, "110", () => ped!.WholesalePrice = 110);
+            Type(TextByBinding(win!, "WholesalePrice")!, "110", () => editVm!.WholesalePrice = 110);
         });
 
         Step("p_pack", () =>
         {
-            Type(TextByBinding(win!, "PackUnit")!, L.T("كرتونة"), () => ped!.PackUnit = L.T("كرتونة"));
-            Type(TextByBinding(win!, "PackQty")!, "12", () => ped!.PackQty = 12);
-            Type(TextByBinding(win!, "PackPrice")!, "1380", () => ped!.PackPrice = 1380);
-            Type(TextByBinding(win!, "MinQty")!, "6", () => ped!.MinQty = 6);
+            Type(TextByBinding(win!, "PackUnit")!, L.T("كرتونة"), () => editVm!.PackUnit = L.T("كرتونة"));
+            Type(TextByBinding(win!, "PackQty")!, "12", () => editVm!.PackQty = 12);
+            Type(TextByBinding(win!, "PackPrice")!, "1380", () => editVm!.PackPrice = 1380);
+            Type(TextByBinding(win!, "MinQty")!, "6", () => editVm!.MinQty = 6);
         });
 
         Step("p_save", () =>
         {
-            Type(TextByBinding(win!, "OpeningQty")!, "24", () => ped!.OpeningQty = 24);
+            Type(TextByBinding(win!, "OpeningQty")!, "24", () => editVm!.OpeningQty = 24);
             Show(CheckByBinding(win!, "ShowInPos"));
             Pause(0.6);
             MoveTo(ButtonByCommand(win!, "SaveCommand"));
             Pause(0.5);
             // An InvalidOperationException from saving is swallowed, so the window still closes
             // and the step goes on.
-            try { ped!.SaveCommand.Execute(null); } catch (System.InvalidOperationException) { }
+            try { editVm!.SaveCommand.Execute(null); } catch (System.InvalidOperationException) { }
             win!.Close();
             Pause(0.5);
             // The list should show the new item without a manual refresh.
             if (vm.CurrentPage is ProductsViewModel pv)
             {
-                var saved = ped?.Saved;
+                var saved = editVm?.Saved;
                 if (saved is not null)
                 {
                     // The list is reloaded, then the saved product is looked up by Id in the
@@ -643,12 +643,12 @@ internal static class LiveGuide
                 pos.PlusCommand.Execute(milk);
             }
             Pause(0.8);
-            var pepsi = pos.Lines.FirstOrDefault(x => x.HasPack);
-            if (pepsi is not null)
+            var packLine = pos.Lines.FirstOrDefault(x => x.HasPack);
+            if (packLine is not null)
             {
-                MoveTo(FindAll<Button>(_main).FirstOrDefault(b => BindPath(b, ButtonBase.CommandProperty) == "DataContext.TogglePackCommand" && b.CommandParameter == pepsi));
+                MoveTo(FindAll<Button>(_main).FirstOrDefault(b => BindPath(b, ButtonBase.CommandProperty) == "DataContext.TogglePackCommand" && b.CommandParameter == packLine));
                 Pause(0.4);
-                pos.TogglePackCommand.Execute(pepsi);
+                pos.TogglePackCommand.Execute(packLine);
             }
         });
 
@@ -727,9 +727,9 @@ internal static class LiveGuide
 
             // Cash takes 40% of the total, rounded to whole units, and card takes the exact
             // remainder. Example: a total of 83.50 gives 33 cash and 50.5 card.
-            var half = Math.Round(pos.Total * 0.4m, 0);
-            Type(TextByBinding(_main, "PaidCash")!, half.ToString("0"), () => pos.PaidCash = half);
-            var rest = pos.Total - half;
+            var cashPart = Math.Round(pos.Total * 0.4m, 0);
+            Type(TextByBinding(_main, "PaidCash")!, cashPart.ToString("0"), () => pos.PaidCash = cashPart);
+            var rest = pos.Total - cashPart;
             Type(TextByBinding(_main, "PaidCard")!, rest.ToString("0.##"), () => pos.PaidCard = rest);
             Show(TextByBinding(_main, "Remaining"));
             Pause(0.6);
@@ -884,14 +884,14 @@ internal static class LiveGuide
         Step("e_add", () =>
         {
             ClickNav(vm, "expenses");
-            var e = vm.CurrentPage as ExpensesViewModel;
+            var expenses = vm.CurrentPage as ExpensesViewModel;
             SelectCombo(ComboBySelected(_main, "NewCategory"),
-                        () => e!.NewCategory = e.ActiveCategories.Skip(1).FirstOrDefault() ?? e.ActiveCategories.FirstOrDefault());
-            Type(TextByBinding(_main, "NewAmount")!, "650", () => e!.NewAmount = 650);
-            Type(TextByBinding(_main, "NewDescription")!, L.T("فاتورة الكهرباء"), () => e!.NewDescription = L.T("فاتورة الكهرباء"));
+                        () => expenses!.NewCategory = expenses.ActiveCategories.Skip(1).FirstOrDefault() ?? expenses.ActiveCategories.FirstOrDefault());
+            Type(TextByBinding(_main, "NewAmount")!, "650", () => expenses!.NewAmount = 650);
+            Type(TextByBinding(_main, "NewDescription")!, L.T("فاتورة الكهرباء"), () => expenses!.NewDescription = L.T("فاتورة الكهرباء"));
             MoveTo(ButtonByCommand(_main, "AddExpenseCommand"));
             Pause(0.4);
-            e!.AddExpenseCommand.Execute(null);
+            expenses!.AddExpenseCommand.Execute(null);
             Pause(0.8);
             Show(TextByBinding(_main, "Total"));
         });
@@ -905,38 +905,38 @@ internal static class LiveGuide
 
         Step("a_transfer", () =>
         {
-            var a = vm.CurrentPage as AccountsViewModel;
+            var accounts = vm.CurrentPage as AccountsViewModel;
             SelectCombo(ComboBySelected(_main, "TransferFrom"),
-                        () => { a!.TransferFrom = a.Active.FirstOrDefault(x => x.Type == AccountType.Cash); });
+                        () => { accounts!.TransferFrom = accounts.Active.FirstOrDefault(x => x.Type == AccountType.Cash); });
             SelectCombo(ComboBySelected(_main, "TransferTo"),
-                        () => { a!.TransferTo = a.Active.FirstOrDefault(x => x.Type == AccountType.Bank); });
-            Type(TextByBinding(_main, "TransferAmount")!, "3000", () => a!.TransferAmount = 3000);
+                        () => { accounts!.TransferTo = accounts.Active.FirstOrDefault(x => x.Type == AccountType.Bank); });
+            Type(TextByBinding(_main, "TransferAmount")!, "3000", () => accounts!.TransferAmount = 3000);
             MoveTo(ButtonByCommand(_main, "TransferCommand"));
             Pause(0.4);
-            a!.TransferCommand.Execute(null);
+            accounts!.TransferCommand.Execute(null);
             Pause(0.6);
             SelectTab(1); Pause(1.0); SelectTab(2);
         });
 
         Step("sh_close", () => { ClickNav(vm, "shift");
-            var w = vm.CurrentPage as ShiftViewModel;
+            var shift = vm.CurrentPage as ShiftViewModel;
             Pause(0.6);
-            if (!w!.HasMine)
+            if (!shift!.HasMine)
             {
-                Type(TextByBinding(_main, "OpenFloat")!, "500", () => w.OpenFloat = "500");
+                Type(TextByBinding(_main, "OpenFloat")!, "500", () => shift.OpenFloat = "500");
                 MoveTo(ButtonByCommand(_main, "OpenCommand"));
                 Pause(0.4);
-                w.OpenCommand.Execute(null);
+                shift.OpenCommand.Execute(null);
                 Pause(0.8);
             }
             // The counted amount is exactly what is expected, in the invariant culture so the
             // decimal point is always '.'. The shift then closes with no difference.
-            var counted = w.Expected.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
-            Type(TextByBinding(_main, "Counted")!, counted, () => w.Counted = counted);
+            var counted = shift.Expected.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+            Type(TextByBinding(_main, "Counted")!, counted, () => shift.Counted = counted);
             Pause(0.6);
             MoveTo(ButtonByCommand(_main, "CloseCommand"));
             Pause(0.4);
-            w.CloseCommand.Execute(null);
+            shift.CloseCommand.Execute(null);
         });
 
         Step("ac_view", () => { ClickNav(vm, "accounting");
@@ -1062,10 +1062,10 @@ internal static class LiveGuide
             VerticalScrollBarVisibility = ScrollBarVisibility.Hidden,
             Background = Brushes.White,
         };
-        var w = Popup(win);
+        Popup(win);
         // Held until the step's time is almost up.
         Pause(StepLeft(id) - 0.4);
-        w.Close();
+        win.Close();
     }
 
     /// <summary>An input dialog that shows what is being typed for a moment and then closes.</summary>
@@ -1105,11 +1105,11 @@ internal static class LiveGuide
             body();
         }
         catch (Exception e) { _log.WriteLine($"ERR {id} {e.GetType().Name}: {e.Message}"); }
-        var step = (Now() - _stepStart) / 1000.0;
+        var elapsed = (Now() - _stepStart) / 1000.0;
         // A step more than 0.6 s over its timed length is logged as LONG. It is not cut short, so
         // every later step starts late against the narration by that much.
-        if (step > _timing.GetValueOrDefault(id, 4) + 0.6)
-            _log.WriteLine($"LONG {id} {step:0.0}s > {_timing.GetValueOrDefault(id, 4):0.0}s");
+        if (elapsed > _timing.GetValueOrDefault(id, 4) + 0.6)
+            _log.WriteLine($"LONG {id} {elapsed:0.0}s > {_timing.GetValueOrDefault(id, 4):0.0}s");
 
         // Steps that already hold their own window until StepLeft runs out pass keepRemainder
         // false. A second hold here would stretch them past their time.

@@ -138,7 +138,7 @@ public static class PartyExcel
             try
             {
                 var phone = Num.Digits(S("Phone"));
-                var o = D("Opening");
+                var openingBalance = D("Opening");
                 if (customers)
                 {
                     // Customers match by phone first; the name is used only when both the row and
@@ -160,7 +160,7 @@ public static class PartyExcel
                     if (isNew) { customerCache.Add(saved); added++; } else updated++;
                     // The opening balance only counts toward the total when SetOpening reports it
                     // was applied.
-                    if (o != 0 && CustomerService.SetOpening(saved.Id, o)) opening += o;
+                    if (openingBalance != 0 && CustomerService.SetOpening(saved.Id, openingBalance)) opening += openingBalance;
                 }
                 else
                 {
@@ -177,8 +177,8 @@ public static class PartyExcel
                     if (S("Notes") != "") existing.Notes = S("Notes");
                     if (isNew)
                     {
-                        var saved = SupplierService.Save(existing, o);              // includes the opening
-                        supplierCache.Add(saved); added++; opening += o;
+                        var saved = SupplierService.Save(existing, openingBalance);              // includes the opening
+                        supplierCache.Add(saved); added++; opening += openingBalance;
                     }
                     else
                     {
@@ -187,7 +187,7 @@ public static class PartyExcel
                         // value.
                         SupplierService.Save(existing, 0);
                         updated++;
-                        if (o != 0 && SupplierService.SetOpening(existing.Id, o)) opening += o;
+                        if (openingBalance != 0 && SupplierService.SetOpening(existing.Id, openingBalance)) opening += openingBalance;
                     }
                 }
             }

@@ -342,15 +342,15 @@ internal static class SmokeRunner
             var saleInvoices = SalesService.GetRecent(50);
             // First() throws when the recent invoices hold no sale, and that ends the whole
             // receipt section with RECEIPT FAIL.
-            var answered = saleInvoices.First(i => i.Type == InvoiceType.Sale);
+            var sale = saleInvoices.First(i => i.Type == InvoiceType.Sale);
             // Each paper size builds its own document because a FlowDocument can be laid out only
             // once per page setup.
-            RenderInvoice(SalesService.GetInvoice(answered.Id), "80mm", 1000, Path.Combine(outDir, "00r-receipt-80.png"));
-            RenderInvoice(SalesService.GetInvoice(answered.Id), "58mm", 1000, Path.Combine(outDir, "00r-receipt-58.png"));
-            RenderInvoice(SalesService.GetInvoice(answered.Id), "A4", 1123, Path.Combine(outDir, "00r-a4.png"));
+            RenderInvoice(SalesService.GetInvoice(sale.Id), "80mm", 1000, Path.Combine(outDir, "00r-receipt-80.png"));
+            RenderInvoice(SalesService.GetInvoice(sale.Id), "58mm", 1000, Path.Combine(outDir, "00r-receipt-58.png"));
+            RenderInvoice(SalesService.GetInvoice(sale.Id), "A4", 1123, Path.Combine(outDir, "00r-a4.png"));
             // One purchase invoice, to render the supplier-side document.
-            var buying = saleInvoices.FirstOrDefault(i => i.Type == InvoiceType.Purchase);
-            if (buying != null) RenderInvoice(Seldazo.Core.Services.SalesService.GetInvoice(buying.Id), "A4", 1123,
+            var purchase = saleInvoices.FirstOrDefault(i => i.Type == InvoiceType.Purchase);
+            if (purchase != null) RenderInvoice(Seldazo.Core.Services.SalesService.GetInvoice(purchase.Id), "A4", 1123,
                 Path.Combine(outDir, "00r-purchase-a4.png"));
 
             // The kitchen ticket for an open order.
@@ -445,16 +445,16 @@ internal static class SmokeRunner
             foreach (var size in labelSizes)
             {
                 AppSettings.LabelSize = size;
-                var sel = LabelPrinter.Build(LabelItem.Of(item));
+                var label = LabelPrinter.Build(LabelItem.Of(item));
                 // Measured and arranged by hand because the label is never in a window, so no
                 // layout pass would run otherwise.
-                sel.Measure(new Size(sel.Width, sel.Height));
-                sel.Arrange(new Rect(0, 0, sel.Width, sel.Height));
-                sel.UpdateLayout();
+                label.Measure(new Size(label.Width, label.Height));
+                label.Arrange(new Rect(0, 0, label.Width, label.Height));
+                label.UpdateLayout();
                 // Four times the pixels at 384 DPI (4 × 96), so a 50-unit label gives a
                 // 200-pixel-wide image and small barcode bars stay readable.
-                var bmp = new RenderTargetBitmap((int)(sel.Width * 4), (int)(sel.Height * 4), 384, 384, System.Windows.Media.PixelFormats.Pbgra32);
-                bmp.Render(sel);
+                var bmp = new RenderTargetBitmap((int)(label.Width * 4), (int)(label.Height * 4), 384, 384, System.Windows.Media.PixelFormats.Pbgra32);
+                bmp.Render(label);
                 var enc = new PngBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bmp));
                 using (var fs = File.Create(Path.Combine(outDir, "label-" + size + ".png"))) enc.Save(fs);
@@ -695,26 +695,26 @@ internal static class SmokeRunner
                 // opening balance of 2500, and one row with no phone and a balance of "(300)",
                 // which is the bracket form of a negative amount. So digit conversion and negative
                 // parsing are covered.
-                var xp = Path.Combine(Path.GetTempPath(), "smoke-import-" + (isCustomers ? "c" : "s") + ".xlsx");
-                using (var xb = new XLWorkbook())
+                var sheetPath = Path.Combine(Path.GetTempPath(), "smoke-import-" + (isCustomers ? "c" : "s") + ".xlsx");
+                using (var workbook = new XLWorkbook())
                 {
-                    var xw = xb.Worksheets.Add("S");
-                    var hs = new[] { "الاسم", "الهاتف", "العنوان", "الرصيد الافتتاحي" };
-                    for (int i = 0; i < hs.Length; i++) xw.Cell(1, i + 1).Value = hs[i];
-                    xw.Cell(2, 1).Value = isCustomers ? "عميل مستورد" : "مورد مستورد";
-                    xw.Cell(2, 2).Value = "٠١٥٥٥٥٥٥٥٥٥";
-                    xw.Cell(2, 4).Value = 2500;
-                    xw.Cell(3, 1).Value = isCustomers ? "عميل مستورد 2" : "مورد مستورد 2";
-                    xw.Cell(3, 4).Value = "(300)";
-                    xb.SaveAs(xp);
+                    var sheet = workbook.Worksheets.Add("S");
+                    var headers = new[] { "الاسم", "الهاتف", "العنوان", "الرصيد الافتتاحي" };
+                    for (int i = 0; i < headers.Length; i++) sheet.Cell(1, i + 1).Value = headers[i];
+                    sheet.Cell(2, 1).Value = isCustomers ? "عميل مستورد" : "مورد مستورد";
+                    sheet.Cell(2, 2).Value = "٠١٥٥٥٥٥٥٥٥٥";
+                    sheet.Cell(2, 4).Value = 2500;
+                    sheet.Cell(3, 1).Value = isCustomers ? "عميل مستورد 2" : "مورد مستورد 2";
+                    sheet.Cell(3, 4).Value = "(300)";
+                    workbook.SaveAs(sheetPath);
                 }
-                var first = PartyExcel.ImportFile(xp, isCustomers);
+                var first = PartyExcel.ImportFile(sheetPath, isCustomers);
                 // The same file is imported twice; the second run should add nothing and only
                 // update, keeping the opening balances from being counted twice.
-                var second = PartyExcel.ImportFile(xp, isCustomers);
+                var second = PartyExcel.ImportFile(sheetPath, isCustomers);
                 File.AppendAllText(log,
                     $"import {(isCustomers ? "customers" : "suppliers")}: added {first.Added} opening {first.Opening} failed {first.Failed} | again: added {second.Added} updated {second.Updated} opening {second.Opening}" + Environment.NewLine);
-                File.Delete(xp);
+                File.Delete(sheetPath);
             }
             // The phone looked up here is the imported one in Latin digits, so finding it shows
             // the Arabic-Indic digits were converted.
@@ -1069,8 +1069,7 @@ internal static class SmokeRunner
             // Includes the empty query.
             foreach (var q in new[] { "", "لبن", "أحمد", "فواتير" })
             {
-                // The condition picks q either way, so the query is passed as written.
-                var hits = QuickSearchWindow.Search(vm, Seldazo.Core.Localization.L.IsEnglish && q != "" ? q : q);
+                var hits = QuickSearchWindow.Search(vm, q);
                 File.AppendAllText(log, $"quick search «{q}»: {hits.Count} — {string.Join(", ", hits.GroupBy(h => h.Group).Select(g => g.Key + " " + g.Count()))}" + Environment.NewLine);
             }
             // Opening the first customer hit should move to the customers page with that customer
@@ -1092,7 +1091,7 @@ internal static class SmokeRunner
         // exe is never touched.
         if (Environment.GetEnvironmentVariable("SELDAZO_SMOKE_UPDATE") == "1") try
         {
-            File.AppendAllText(log, "update: current " + UpdateService.CurrentText + " — manifest " + UpdateService.ManifestUrl + Environment.NewLine);
+            File.AppendAllText(log, "update: current " + UpdateService.CurrentVersion + " — manifest " + UpdateService.ManifestUrl + Environment.NewLine);
             // Run on the thread pool and waited on, so the async code does not need this blocked
             // UI thread to continue.
             var info = System.Threading.Tasks.Task.Run(() => UpdateService.CheckAsync()).GetAwaiter().GetResult();
@@ -1226,15 +1225,15 @@ internal static class SmokeRunner
         w.UpdateLayout();
         // This assumes the window content is a FrameworkElement and throws otherwise; the caller's
         // try block turns that into a FAIL line.
-        var style = (FrameworkElement)w.Content;
+        var root = (FrameworkElement)w.Content;
         // Render from the window's AdornerDecorator when there is one, at its
         // actual size, over the window background; right-to-left content is
         // mirrored back.
-        FrameworkElement content = style;
+        FrameworkElement content = root;
         // Walks up from the content rather than down, so the first AdornerDecorator between the
         // content and the window is used. With no decorator above it, the content itself is
         // rendered.
-        for (System.Windows.DependencyObject? d = style; d != null;
+        for (System.Windows.DependencyObject? d = root; d != null;
              d = System.Windows.Media.VisualTreeHelper.GetParent(d))
             if (d is System.Windows.Documents.AdornerDecorator adorner) { content = adorner; break; }
 

@@ -144,11 +144,11 @@ public partial class HrViewModel : ObservableObject
         // Falls back to the employee selected in the list when no attendance employee is chosen.
         var e = AttEmployee ?? Selected;
         if (e == null) { Dialogs.Error(L.T("اختار الموظف")); return; }
-        var cin = false;
+        var clockedIn = false;
         // Punch returns true when it recorded a clock-in and false for a clock-out, which picks
         // the message below.
-        if (!Guard.Run(() => cin = HrService.Punch(e.Id, "pos"))) return;
-        Dialogs.Info(cin ? L.F("تم تسجيل حضور {0} ({1:HH:mm})", e.Name, DateTime.Now) : L.F("تم تسجيل انصراف {0} ({1:HH:mm})", e.Name, DateTime.Now));
+        if (!Guard.Run(() => clockedIn = HrService.Punch(e.Id, "pos"))) return;
+        Dialogs.Info(clockedIn ? L.F("تم تسجيل حضور {0} ({1:HH:mm})", e.Name, DateTime.Now) : L.F("تم تسجيل انصراف {0} ({1:HH:mm})", e.Name, DateTime.Now));
         LoadAttendance();
     }
 
@@ -169,13 +169,13 @@ public partial class HrViewModel : ObservableObject
     private void SaveAttendance()
     {
         if (AttEmployee == null) { Dialogs.Error(L.T("اختار الموظف")); return; }
-        var i = ParseTime(AttIn);
-        if (i == null) { Dialogs.Error(L.T("اكتب ساعة الحضور (مثلاً 09:00)")); return; }
+        var timeIn = ParseTime(AttIn);
+        if (timeIn == null) { Dialogs.Error(L.T("اكتب ساعة الحضور (مثلاً 09:00)")); return; }
         // A blank leave time is allowed and stored as null, meaning no clock-out yet; only
         // non-blank text that fails to parse is rejected.
-        TimeSpan? o = string.IsNullOrWhiteSpace(AttOut) ? null : ParseTime(AttOut);
-        if (!string.IsNullOrWhiteSpace(AttOut) && o == null) { Dialogs.Error(L.T("ساعة الانصراف غير صحيحة (مثلاً 17:00)")); return; }
-        if (!Guard.Run(() => HrService.SaveAttendance(AttEmployee.Id, AttDay, i.Value, o, AttNotes))) return;
+        TimeSpan? timeOut = string.IsNullOrWhiteSpace(AttOut) ? null : ParseTime(AttOut);
+        if (!string.IsNullOrWhiteSpace(AttOut) && timeOut == null) { Dialogs.Error(L.T("ساعة الانصراف غير صحيحة (مثلاً 17:00)")); return; }
+        if (!Guard.Run(() => HrService.SaveAttendance(AttEmployee.Id, AttDay, timeIn.Value, timeOut, AttNotes))) return;
         AttNotes = "";
         LoadAttendance();
     }

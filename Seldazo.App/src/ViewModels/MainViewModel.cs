@@ -76,10 +76,10 @@ public partial class MainViewModel : ObservableObject,
 
         // Users without the dashboard land on tables (or the till); everyone
         // else lands on the first item.
-        var tables = NavItems.FirstOrDefault(n => n.Key == (Features.Tables ? "tables" : "pos"));
+        var landing = NavItems.FirstOrDefault(n => n.Key == (Features.Tables ? "tables" : "pos"));
         // Picks the landing item only for users without the dashboard; if the chosen item is not
         // in the list, the first visible item is used, or null when the list is empty.
-        SelectedNav = tables is not null && !Session.Can(Perm.DashboardView) ? tables : NavItems.FirstOrDefault();
+        SelectedNav = landing is not null && !Session.Can(Perm.DashboardView) ? landing : NavItems.FirstOrDefault();
     }
 
     private void BuildNav()

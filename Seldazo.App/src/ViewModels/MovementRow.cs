@@ -6,14 +6,14 @@ namespace Seldazo.App.ViewModels;
 /// Signed Qty splits into two columns: positive shows under In, negative under Out as a positive
 /// number, zero shows in neither.
 /// </summary>
-public sealed record MovementRow(StockMovement M)
+public sealed record MovementRow(StockMovement Movement)
 {
-    public DateTime Date => M.CreatedAt;
-    public string ProductName => M.Product?.Name ?? "";
-    public string ReasonName => Display.Of(M.Reason);
-    public decimal? In => M.Qty > 0 ? M.Qty : null;
-    public decimal? Out => M.Qty < 0 ? -M.Qty : null;
-    public decimal Cost => M.CostValue;
-    public string Notes => M.Notes ?? "";
-    public string UserName => M.UserName;
+    public DateTime Date => Movement.CreatedAt;
+    public string ProductName => Movement.Product?.Name ?? "";
+    public string ReasonName => Display.Of(Movement.Reason);
+    public decimal? In => Movement.Qty > 0 ? Movement.Qty : null;
+    public decimal? Out => Movement.Qty < 0 ? -Movement.Qty : null;
+    public decimal Cost => Movement.CostValue;
+    public string Notes => Movement.Notes ?? "";
+    public string UserName => Movement.UserName;
 }

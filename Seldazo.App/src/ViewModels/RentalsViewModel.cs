@@ -511,8 +511,8 @@ public partial class RentalsViewModel : ObservableObject
             // Proposes the deposit still owed, never a negative amount when more than the agreed
             // deposit was paid. Example: deposit 5000 with 3000 paid proposes 2000; with 6000 paid
             // it proposes 0.
-            decimal heldNow = Math.Max(0, c.Deposit - c.DepositPaid);
-            DepositAmount = heldNow.ToString("0.##");
+            decimal depositOwed = Math.Max(0, c.Deposit - c.DepositPaid);
+            DepositAmount = depositOwed.ToString("0.##");
             RenewRent = "";
             // Proposes a renewal length of roughly one year in the contract's own period unit (7
             // days, 4 quarters, 2 halves); any other period falls back to a single period.

@@ -13,6 +13,6 @@ public partial class BookingsView : UserControl
         // Column headers come from BookingService.Word, so the client and provider wording follows
         // that service rather than fixed XAML text.
         ColClient.Header = BookingService.Word("client");
-        ColProvider.Header = ColProvider2.Header = BookingService.Word("provider");
+        ColProvider.Header = ColPatientBookingProvider.Header = BookingService.Word("provider");
     }
 }

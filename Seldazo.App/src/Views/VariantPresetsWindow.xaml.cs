@@ -23,7 +23,7 @@ public partial class VariantPresetsWindow : Window
         // Each list's values are joined into one editable cell with "، ". On save, SplitValues
         // turns the text back into separate values.
         Fill(VariantService.Presets());
-        Grid.ItemsSource = _rows;
+        PresetsGrid.ItemsSource = _rows;
     }
 
     private void Fill(IEnumerable<VariantOption> list)
@@ -49,8 +49,8 @@ public partial class VariantPresetsWindow : Window
     {
         var row = new PresetRow();
         _rows.Add(row);
-        Grid.ScrollIntoView(row);
-        Grid.SelectedItem = row;
+        PresetsGrid.ScrollIntoView(row);
+        PresetsGrid.SelectedItem = row;
     }
 
     private void OnDelete(object sender, RoutedEventArgs e)
@@ -77,7 +77,7 @@ public partial class VariantPresetsWindow : Window
     {
         // Commit the row being edited first, or the last typed cell may not reach the row before
         // saving.
-        Grid.CommitEdit(DataGridEditingUnit.Row, true);
+        PresetsGrid.CommitEdit(DataGridEditingUnit.Row, true);
         if (Guard.Run(() => VariantService.SavePresets(_rows.Select(r => new VariantOption(r.Name, VariantService.SplitValues(r.Values))).ToList())))
             DialogResult = true;
     }
