@@ -235,10 +235,9 @@ public class AppDbContext : DbContext
         foreach (var fk in b.Model.GetEntityTypes().SelectMany(e => e.GetForeignKeys()))
         {
             // Skips only the InvoiceLine-to-Invoice and JournalLine-to-JournalEntry keys, so the
-            // two cascades configured above survive. Every other key on
-            // those line types, such as InvoiceLine to Product or JournalLine to GlAccount, still
-            // falls through to Restrict. A line can vanish with its header, but a product or
-            // ledger account in use can never be deleted.
+            // two cascades configured above survive. Every other key on those line types, such as
+            // JournalLine to GlAccount, still falls through to Restrict. A line can vanish with its
+            // header, but a ledger account in use can never be deleted.
             if ((fk.DeclaringEntityType.ClrType == typeof(InvoiceLine) &&
                  fk.PrincipalEntityType.ClrType == typeof(Invoice)) ||
                 (fk.DeclaringEntityType.ClrType == typeof(JournalLine) &&

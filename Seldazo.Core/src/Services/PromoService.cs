@@ -79,7 +79,7 @@ public static class PromoService
             for (int i = 0; i < outp.Count && i < lines.Count; i++)
             {
                 var l = lines[i];
-                // Only product sale lines (Kind 0 with a product) get automatic offers.
+                // Only product sale lines (LineKind.Product with a product) get automatic offers.
                 if (l.Kind != LineKind.Product || l.ProductId is null) continue;   // مبيعات صنف بس — مش خدمة/مرتجع/تسوية
                 var it = outp[i];
                 var gross = PricingEngine.Money(it.Qty * it.UnitPrice);
