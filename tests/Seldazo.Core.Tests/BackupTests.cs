@@ -72,6 +72,8 @@ public class BackupTests
         var good = Path.Combine(shop.Folder, "good" + BackupService.Extension);
         BackupService.CreateBackup(good);
         Assert.Throws<InvalidOperationException>(() => BackupService.Restore(good));
+        AuthService.Logout();
+        Assert.Throws<InvalidOperationException>(() => BackupService.Restore(good));
     }
 
     [Fact]

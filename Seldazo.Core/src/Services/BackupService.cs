@@ -159,9 +159,8 @@ public static class BackupService
     /// </summary>
     public static string Restore(string backupPath)
     {
-        // With no signed-in user the permission check is skipped, so a restore can run before
-        // anyone logs in.
-        if (Security.Session.User != null && !Security.Session.Can(Security.Perm.BackupManage))
+        // With no signed-in user Can is false, so a restore cannot run before anyone logs in.
+        if (!Security.Session.Can(Security.Perm.BackupManage))
             throw new InvalidOperationException(L.T("ليس لديك صلاحية هذه العملية"));
 
         var meta = ReadManifest(backupPath);
