@@ -74,7 +74,15 @@ public class RentalsTests
         Assert.Throws<InvalidOperationException>(() => RentalService.InvoiceBill(last.Id, 0));
         Assert.Equal(11000m, CustomerService.GetBalance(c.CustomerId));
 
-        RentalService.AddCost(u.Id, null, 500, DateTime.Today, "سباكة");
+        // A cost the tenant bears, paid from a stopped account, fails whole: no charge is left on the contract.
+        var stopped = AccountService.Save(new Account { Name = "خزنة قديمة", Type = AccountType.Cash, IsActive = false });
+        Assert.Throws<InvalidOperationException>(() => RentalService.AddCost(u.Id, null, 200, DateTime.Today, "كسر",
+            PaymentMethod.Cash, stopped.Id, chargeTenant: true));
+        Assert.Equal(4, RentalService.Bills(c.Id).Count);
+
+        var cost = RentalService.AddCost(u.Id, null, 500, DateTime.Today, "سباكة", chargeTenant: true);
+        var charge = Assert.Single(RentalService.Bills(c.Id), b => b.Bill.Id == cost.BillId).Bill;
+        Assert.Equal((500m, "extra"), (charge.Amount, charge.Kind));
         var row = Assert.Single(RentalService.Profit(Month.AddMonths(-2), Month.AddMonths(2)));
         Assert.Equal((12000m, 500m, 11500m), (row.Income, row.Cost, row.Net));
         Assert.Equal(6000m, RentalService.Profit(Month.AddMonths(-2), Month.AddDays(-1)).Single().Income);

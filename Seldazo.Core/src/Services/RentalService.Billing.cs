@@ -15,13 +15,16 @@ public static partial class RentalService
     }
 
     /// <summary>مستحق حر خارج الدورة (تلفيات / رسوم إضافية) — يتفوتر زي اللي بيتولد من العقد.</summary>
-    public static RentBill AddCharge(int contractId, string kind, decimal amount, string? desc, DateTime? due = null)
+    /// <param name="tdb">A caller's open transaction to save the charge in; otherwise it is saved on its own.</param>
+    public static RentBill AddCharge(int contractId, string kind, decimal amount, string? desc, DateTime? due = null,
+        AppDbContext? tdb = null)
     {
         Require();
         // Ended contracts can still take charges; only cancelled ones are refused.
         if (Contract(contractId).Status == Cancelled) throw new InvalidOperationException(T("العقد ملغي"));
         if (amount <= 0) throw new InvalidOperationException(T("المبلغ يجب أن يكون أكبر من صفر"));
-        using var db = Db.Create();
+        using var own = tdb == null ? Db.Create() : null;
+        var db = tdb ?? own!;
         var b = new RentBill
         {
             ContractId = contractId, Seq = db.RentBills.Where(x => x.ContractId == contractId).Max(x => (int?)x.Seq) + 1 ?? 1,

@@ -96,20 +96,18 @@ public static partial class RentalService
         }
         var description = Clean(desc, 250) ?? m?.Title ?? T("مصاريف الوحدة");
 
+        using var tdb = Db.Create();
+        // Tenant charge, category creation, expense, account movement and cost record commit
+        // together or not at all.
+        using var tx = tdb.Database.BeginTransaction();
+
         // لو المستأجر هيتحمّل المصروف بيتعمل عليه مستحق إضافي (صيانة أو رسوم) على العقد الساري
         RentBill? bill = null;
         if (chargeTenant)
         {
             if (contractId == null) throw new InvalidOperationException(T("مفيش عقد ساري على الوحدة عشان المصروف يتحمّله المستأجر"));
-            // The tenant charge is saved before and outside the expense transaction, so it stays
-            // if the expense fails.
-            bill = AddCharge(contractId.Value, m != null ? Maintenance : "extra", amount, description);
+            bill = AddCharge(contractId.Value, m != null ? Maintenance : "extra", amount, description, tdb: tdb);
         }
-
-        using var tdb = Db.Create();
-        // Category creation, expense, account movement and cost record commit together or not at
-        // all.
-        using var tx = tdb.Database.BeginTransaction();
         var cat = tdb.ExpenseCategories.FirstOrDefault(x => x.Name == MaintCostCategory);
         if (cat == null)
         {
