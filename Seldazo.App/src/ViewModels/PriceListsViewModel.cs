@@ -68,11 +68,12 @@ public partial class PriceListsViewModel : ObservableObject
         var counts = PriceListService.CustomerCounts();
 
         Lists.Clear();
-        foreach (var l in PriceListService.GetAll(activeOnly: true))
+        // Inactive lists stay in the sidebar, marked by their status, so they can be reactivated.
+        foreach (var l in PriceListService.GetAll(activeOnly: false))
             Lists.Add(new PriceListRow(l, counts.GetValueOrDefault(l.Id)));
 
         // Rows are rebuilt as new records, so the old Selected is matched by Id; a list that is
-        // now inactive or deleted is excluded by GetAll and leaves nothing selected.
+        // now deleted leaves nothing selected.
         Selected = Lists.FirstOrDefault(r => r.List.Id == keep);
     }
 
